@@ -1,0 +1,10 @@
+namespace CysaFen
+{
+    /// <summary>
+    /// No is 0, so the default value is No.
+    /// </summary>
+    public enum AnswerOption
+    {
+        No, Yes
+    }
+}

@@ -1,0 +1,13 @@
+namespace CysaFen
+{
+    /// <summary>
+    /// Chart styles that a dashboard item can show.
+    /// </summary>
+    public enum ChartType
+    {
+        USmap,
+        MapOnly,
+        LinerGraph,
+        Pie
+    }
+}

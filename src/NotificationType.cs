@@ -1,0 +1,11 @@
+namespace CysaFen
+{
+    /// <summary>
+    /// Channels a notification can be sent through.
+    /// </summary>
+    public enum NotificationType
+    {
+        Email,
+        SMS
+    }
+}

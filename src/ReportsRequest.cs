@@ -1,0 +1,11 @@
+namespace CysaFen
+{
+    /// <summary>
+    /// Several reports are returned either as one merged PDF or as a zip archive.
+    /// </summary>
+    public enum ReportsRequest
+    {
+        MergedPdf,
+        ZipArchive
+    }
+}

@@ -1,0 +1,12 @@
+namespace CysaFen
+{
+    /// <summary>
+    /// Ways a dashboard tile shows its progress.
+    /// </summary>
+    public enum TileProgressType
+    {
+        Ratio,
+        InvertedRatio,
+        Progressive
+    }
+}
