@@ -7,6 +7,7 @@ namespace CysaFen
     {
         Collection,
         Submitter,
-        PublicHealthOfficial
+        PublicHealthOfficial,
+        FacilityBusiness
     }
 }

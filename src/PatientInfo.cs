@@ -1,5 +1,4 @@
 using CORE.Repositories;
-using CORE.Security;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using System;
 using CORE.Repositories;
-using CORE.Security;
 
 namespace CysaFen
 {

@@ -9,6 +9,10 @@ namespace CysaFen
         Active,
         Retired,
         Locked,
-        Draft
+        Draft,
+        RetiredInLims,
+        NotInLims,
+        SyncPending,
+        Inactive
     }
 }

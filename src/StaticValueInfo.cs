@@ -1,5 +1,4 @@
 using CORE.Repositories;
-using CORE.Toolbars;
 
 namespace CysaFen
 {

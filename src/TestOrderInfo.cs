@@ -31,6 +31,11 @@ namespace CysaFen
         }
 
         public string FormName { get; set; }//For Distingushing x , y , z Test order form
+
+        /// <summary>
+        /// Key of the form model the order was entered with.
+        /// </summary>
+        public string ModelKey { get; set; }
        
         public string UserLocalTime { get; set; }
 
@@ -522,6 +527,12 @@ namespace CysaFen
         public string ReportOfVerifiedCaseOfTuberculosis { get; set; }
 
         public string MaterialApproved { get; set; }
+
+        public string Vaccine { get; set; }
+
+        public DateTime? VaccinationDate1 { get; set; }
+
+        public DateTime? VaccinationDate2 { get; set; }
 
 
         public string SuspectedDisease { get; set; }
@@ -1568,7 +1579,7 @@ namespace CysaFen
         /// Copies only the address, phone and email fields. The LIMS ids, codes and type fields are
         /// left untouched.
         /// </summary>
-        public void FillFacilityDetails(CORE.Repositories.FacilityInfo Facility)
+        public void FillFacilityDetails(FacilityInfo Facility)
         {
             FacilityKey = Facility.Key;
             FacilityName = Facility.Name;
@@ -1589,7 +1600,7 @@ namespace CysaFen
         /// Works like FillFacilityDetails but fills the CollectionFacility fields. The contact and
         /// LIMS fields are left as they are.
         /// </summary>
-        public void FillCollectionFacilityDetails(CORE.Repositories.FacilityInfo facility)
+        public void FillCollectionFacilityDetails(FacilityInfo facility)
         {
             CollectionFacilityKey = facility.Key;
             CollectionFacilityName = facility.Name;

@@ -17,6 +17,12 @@ namespace CysaFen
         Denied,
         Errored,
         Amended,
-        Rejected
+        Rejected,
+        Completed,
+        CompletedPending,
+        Deleted,
+        Draft,
+        Logged,
+        Accessioning
     }
 }

@@ -2,8 +2,6 @@ using CORE.RequestAndResponses;
 using CORE.Synchronizing;
 using LWP.Business;
 using LWP.Business.Entity;
-using LWP.Business.Questions;
-using LWP.Business.Questions.TestOrders;
 using System;
 using System.Collections.Generic;
 using System.Data;

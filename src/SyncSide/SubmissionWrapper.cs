@@ -5,7 +5,6 @@ using LWP.Business.Entity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 
 namespace CysaFen.SyncSide
 {

@@ -451,7 +451,7 @@ namespace CysaFen.SyncSide
                 {
                     var oFacility = Core.FirstOrDefault("Facility", filter);
                     if (oFacility == null) break;
-                    var fac = oFacility.ToObject<LWP.Business.Entity.FacilityInfo>();
+                    var fac = oFacility.ToObject<FacilityInfo>();
                     fac.DataSynchronized = false;
                     Core.Upsert("Facility", fac, false);
                     WriteToLog("Facility \"" + fac.Name + "\" has been reset!");
@@ -732,7 +732,7 @@ namespace CysaFen.SyncSide
 
         internal static IClientAccess DataAccess { get; set; }
 
-        public static List<LWP.Business.Entity.StaticValueInfo> StaticData { get; set; }
+        public static List<StaticValueInfo> StaticData { get; set; }
 
         public static List<Processors.IProcessor> Processors = new List<Processors.IProcessor>();
 
@@ -776,16 +776,16 @@ namespace CysaFen.SyncSide
         public static CORE.Interfaces.ILogger Logger { get; set; }
 
         /// <summary>
-        /// CodeBase is a file URI; after GetDirectoryName it starts with "file:\", which is
-        /// stripped to leave a local path.
+        /// CodeBase is a file URI; after GetDirectoryName it starts with "file:\" on Windows and
+        /// "file:/" elsewhere, and "file:" is stripped to leave a local path.
         /// </summary>
         public static string AppPath
         {
             get
             {
                 string dir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
-                if (dir.StartsWith(@"file:\"))
-                    dir = dir.Substring(6);
+                if (dir.StartsWith("file:"))
+                    dir = dir.Substring(5).TrimStart('\\');
                 return dir;
             }
         }

@@ -110,7 +110,7 @@ namespace CysaFen.SyncSide.Processors {
 
 		private FacilityInfo GetFacility() {
 			// Also stores the result in Facility, so each call refreshes the public property.
-			Facility = Common.Core.Get<LWP.Business.Entity.FacilityInfo>("Facility", Settings.FacilityKey);
+			Facility = Common.Core.Get<FacilityInfo>("Facility", Settings.FacilityKey);
 			return Facility;
 		}
 
@@ -130,7 +130,7 @@ namespace CysaFen.SyncSide.Processors {
 			GetFacility();
 			if(this.Facility == null)
 				throw new MissingMemberException($"The {Settings.RepoName} with the Key {Settings.FacilityKey} was not found!");
-			if(Facility.InternalStatus != LWP.Business.Entity.FacilityStatus.Active)
+			if(Facility.InternalStatus != PortalStatus.Active)
 				throw new NotImplementedException("This Facility is not an active facility in the system.");
 		}
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -13,7 +14,6 @@ using CORE.Synchronizing;
 using LWP.Business;
 using LWP.Business.DataRequest;
 using LWP.Business.Entity;
-using LWP.Business.Enums;
 
 namespace CysaFen.SyncSide.Translators
 {
@@ -319,7 +319,7 @@ namespace CysaFen.SyncSide.Translators
 
                 retVal.ParentFacilityKey = facility.Key;
 
-                retVal.InternalType = FacilityType.CollectionSite;
+                retVal.InternalType = FacilityType.Collection;
                 retVal.LimsId = uniqueKey;
                 retVal.InternalStatus = PortalStatus.Active;
 

@@ -7,7 +7,6 @@ using CORE.RequestAndResponses;
 using CORE.Synchronizing;
 using LWP.Business;
 using LWP.Business.Entity;
-using LWP.Business.Enums;
 using Newtonsoft.Json.Linq;
 
 namespace CysaFen.SyncSide.Translators
@@ -499,7 +498,7 @@ namespace CysaFen.SyncSide.Translators
 
         /// <summary>
         /// Runs the first-time load at most once. It returns at once if a previous run completed or
-        /// is still running. It covers only facilities that synced successfully and are not yet
+        /// is still running. It covers only Active facilities that are not yet
         /// marked DataSynchronized.
         /// </summary>
         public void GetEachRecord(Action<string, object> runForEachRecord)
@@ -516,7 +515,7 @@ namespace CysaFen.SyncSide.Translators
             filterInfo.UseFacilityAccess = false;
             filterInfo.UseHotDate = false;
             filterInfo.ResourceName = "Facility";
-            filterInfo.Filters.Add(QueryFieldFilterInfo.EqualsValue("InternalStatus", PortalStatus.SynchronizeSuccess));
+            filterInfo.Filters.Add(QueryFieldFilterInfo.EqualsValue("InternalStatus", PortalStatus.Active));
             filterInfo.Filters.Add(QueryFieldFilterInfo.EqualsValue("DataSynchronized", false));
 
             while (true)
@@ -547,7 +546,7 @@ namespace CysaFen.SyncSide.Translators
         }
 
         /// <summary>
-        /// Refreshes every successfully synced facility, using the same 300-per-page paging and the
+        /// Refreshes every Active facility, using the same 300-per-page paging and the
         /// same stop at fewer than 299 rows.
         /// </summary>
         public void RefreshContacts()
@@ -558,7 +557,7 @@ namespace CysaFen.SyncSide.Translators
             filterInfo.UseFacilityAccess = false;
             filterInfo.UseHotDate = false;
             filterInfo.ResourceName = "Facility";
-            filterInfo.Filters.Add(QueryFieldFilterInfo.EqualsValue("InternalStatus", PortalStatus.SynchronizeSuccess));
+            filterInfo.Filters.Add(QueryFieldFilterInfo.EqualsValue("InternalStatus", PortalStatus.Active));
 
             while (true)
             {

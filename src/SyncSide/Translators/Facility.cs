@@ -3,7 +3,6 @@ using CORE.Support;
 using CORE.Synchronizing;
 using LWP.Business;
 using LWP.Business.Entity;
-using LWP.Business.Enums;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -7,8 +7,6 @@ using CORE.Support;
 using CORE.Synchronizing;
 using LWP.Business;
 using LWP.Business.Entity;
-using LWP.Business.Enums;
-using LWP.Business.JsonConverters;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

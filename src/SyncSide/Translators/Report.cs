@@ -9,7 +9,6 @@ using System.Linq;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using System.Data;
-using LWP.Business.Enums;
 using Newtonsoft.Json;
 using LWP.Business;
 using System.Security.Policy;

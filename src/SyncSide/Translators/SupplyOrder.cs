@@ -1,10 +1,7 @@
 using CORE.RequestAndResponses;
 using CORE.Synchronizing;
-using CORE.ObjectExtensions;
-using CORE.DataExtensions;
 using LWP.Business;
 using LWP.Business.Entity;
-using LWP.Business.Entity.Environmental;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

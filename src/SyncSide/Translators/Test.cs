@@ -10,8 +10,6 @@ using System.IO;
 using System.Linq;
 using CORE.Support;
 using CORE;
-using CORE.ObjectExtensions;
-using CORE.DataExtensions;
 
 namespace CysaFen.SyncSide.Translators
 {

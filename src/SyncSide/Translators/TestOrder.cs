@@ -1,13 +1,11 @@
 using CORE;
 using CORE.Exceptions;
-using CORE.Models;
 using CORE.Repositories;
 using CORE.RequestAndResponses;
 using CORE.Support;
 using CORE.Synchronizing;
 using LWP.Business;
 using LWP.Business.Entity;
-using LWP.Business.Enums;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -107,7 +105,7 @@ namespace CysaFen.SyncSide.Translators
             var itemObject = JObject.Parse(jsonString);
             var item = JSON.Deserialize<TestOrderInfo>(jsonString);
 
-            if (item.Status == TestOrderStatus.Cancelled) return KeyResponse.NoKey();
+            if (item.Status == TestOrderStatus.Canceled) return KeyResponse.NoKey();
             if (item.Status == TestOrderStatus.Deleted) return KeyResponse.NoKey();
             if (item.Status == TestOrderStatus.CompletedPending) return KeyResponse.NoKey();
             if (item.Status == TestOrderStatus.Rejected) return KeyResponse.NoKey();
@@ -156,7 +154,7 @@ namespace CysaFen.SyncSide.Translators
             KeyResponse response = new KeyResponse();
             var item = JSON.Deserialize<TestOrderInfo>(itemJson);
 
-            if (item.Status == TestOrderStatus.Cancelled) return KeyResponse.NoKey();
+            if (item.Status == TestOrderStatus.Canceled) return KeyResponse.NoKey();
             if (item.Status == TestOrderStatus.Deleted) return KeyResponse.NoKey();
             if (item.Status == TestOrderStatus.CompletedPending) return KeyResponse.NoKey();
             if (item.Status == TestOrderStatus.Rejected) return KeyResponse.NoKey();

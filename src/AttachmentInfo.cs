@@ -1,0 +1,9 @@
+namespace CysaFen
+{
+    /// <summary>
+    /// File attached to a result.
+    /// </summary>
+    public class AttachmentInfo
+    {
+    }
+}
