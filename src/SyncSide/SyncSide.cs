@@ -386,8 +386,8 @@ namespace CysaFen.SyncSide
         /// </summary>
         private void RunCommands()
         {
-            // Each *.COMMAND file may queue a processor, limited by AllowedProcessorCount; files
-            // are not deleted here.
+            // Each *.COMMAND file may queue a processor, limited by AllowedProcessorCount; a
+            // processor takes its file by renaming it to *.ACTIVE.
             var files = Directory.GetFiles(Common.AppPath, "*.COMMAND");
             foreach (var file in files)
             {
@@ -606,6 +606,7 @@ namespace CysaFen.SyncSide
             SynchronizeAllData("StaticData");
             SynchronizeAllData("Facility");
             SynchronizeAllData("Contact");
+            SynchronizeAllData("Patient");
             SynchronizeAllData("Test");
             SynchronizeAllData("CollectionFacility");
 
@@ -618,7 +619,7 @@ namespace CysaFen.SyncSide
         }
         /// <summary>
         /// The full sync only counts as finished once both TestOrder and Patient marker files
-        /// exist. Nothing here creates them, so they are expected from the translators.
+        /// exist; each translator's full load writes its marker when it is done.
         /// </summary>
         private void GetFirstTimeSyncDataAsync()
         {
@@ -688,7 +689,9 @@ namespace CysaFen.SyncSide
             switch (command.ToUpper())
             {
                 case "RESYNCFACILITY":
-                    Common.Processors.Add(Processors.ResyncFacilityProcessor.LoadfromFile(file));
+                    var processor = Processors.ResyncFacilityProcessor.LoadfromFile(file);
+                    Common.Processors.Add(processor);
+                    Task.Run(processor.StartAsync);
                     break;
             }
         }

@@ -32,9 +32,18 @@ namespace CysaFen.SyncSide.Processors {
 			return s;
 		}
 
+		/// <summary>
+		/// The command is taken: its file becomes *.ACTIVE while the run goes on, and the run logs
+		/// to a file of the same name in the Logs folder.
+		/// </summary>
 		public static ResyncFacilityProcessor LoadfromFile(string filePath) {
 			var info = JSON.LoadFromFile<ResyncFacilitySettings>(filePath);
-			return Load(info);
+			var s = Load(info);
+			s.CommandFilePath = Path.ChangeExtension(filePath, ".ACTIVE");
+			File.Move(filePath, s.CommandFilePath);
+			Directory.CreateDirectory(s.LogDirectory);
+			s.LogFilePath = Path.Combine(s.LogDirectory, Path.GetFileNameWithoutExtension(filePath) + ".log");
+			return s;
 		}
 
 		private void WriteToLog(string message) {
@@ -93,6 +102,7 @@ namespace CysaFen.SyncSide.Processors {
 			// Done after the final log line, since later WriteToLog calls would recreate a file at
 			// the old path.
 			File.Move(this.LogFilePath, path);
+			File.Delete(CommandFilePath);
 
 			if(Settings.TellSlackWhenComplete) {
 			}
@@ -121,6 +131,17 @@ namespace CysaFen.SyncSide.Processors {
 			VerifyStart();
 
 			TestOrder to = new TestOrder();
+			// The facility's orders go from the lab into core, each stored as SynchronizeAllData
+			// stores a record; the progress is kept in memory only.
+			var details = new FirstTimeSyncInfo(null) { OverwriteExisting = Settings.OverwriteExisiting, PageNumber = Settings.PageNumber };
+			to.GetRecordsForFacility(Facility.GetKey(Common.ClientId), (uniqueKey, item) => {
+				var order = (TestOrderInfo)item;
+				order.UpsertKey(Common.ClientId, uniqueKey);
+				var r = Common.Core.Upsert(to.RepoName, item, false);
+				order.Key = (string)r["key"];
+				to.AfterUpdateCoreJournalItem(order.Key, r);
+			}, details);
+			CompleteTask();
 		}
 
 		public void VerifyStart() {

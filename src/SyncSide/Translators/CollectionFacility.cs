@@ -118,8 +118,10 @@ namespace CysaFen.SyncSide.Translators
             else
             {
                 retVal.UniqueId = response.Message;
-                // On success the new LIMS id is stored as this client's key and the portal record
-                // is upserted.
+                if (!retVal.UniqueId.StartsWith("[env]"))
+                    retVal.UniqueId = $"[env]{retVal.UniqueId}";
+                // On success the new LIMS id, with the "[env]" prefix every sample point key
+                // carries, is stored as this client's key and the portal record is upserted.
                 item.UpsertKey(Common.ClientId, retVal.UniqueId);
                 Core.Upsert<FacilityInfo>(RepoName, item, false);
             }

@@ -21,7 +21,7 @@ namespace CysaFen.SyncSide.Translators
         private CORE.Synchronizing.SynchronizerSettings SyncSettings { get { return Common.SyncSettings; } }
         private CORE.Support.CoreConnectionV8 Core { get { return Common.Core; } }
         private IClientAccess DataAccess { get { return Common.DataAccess; } }
-        public string RepoName { get { return "Report"; } }
+        public string RepoName { get { return "Reporting"; } }
         private string TableName { get { return "RR_REPORT_DELIVERY_QUEUE"; } }
         private string UniqueKeyField { get { return "ORIGREC"; } }
 

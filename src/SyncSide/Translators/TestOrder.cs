@@ -214,7 +214,7 @@ namespace CysaFen.SyncSide.Translators
                 foreach (var column in objectProperties.Properties())
                 {
                     if (!column.HasValues) continue;
-                    if (column.Value == coreItem[column.Name]) continue;
+                    if (JToken.DeepEquals(column.Value, coreItem[column.Name])) continue;
 
                     coreItem[column.Name] = column.Value;
                     SynchronizionInfo.LogEvent(column.Name + " = " + column.Value?.ToString());
@@ -665,7 +665,7 @@ namespace CysaFen.SyncSide.Translators
                 if (row.Table.Columns.Contains("InvestigationId"))
                     item.InvestigationId = Convert.ToString(row["InvestigationId"].DbNullToNull())?.Trim();
                 if (row.Table.Columns.Contains("InvestigationCode"))
-                    item.InvestigationId = Convert.ToString(row["InvestigationCode"].DbNullToNull())?.Trim();
+                    item.InvestigationCode = Convert.ToString(row["InvestigationCode"].DbNullToNull())?.Trim();
                 if (row.Table.Columns.Contains("OfficialLastName"))
                     item.OfficialLastName = Convert.ToString(row["OfficialLastName"].DbNullToNull())?.Trim();
                 if (row.Table.Columns.Contains("OfficialFirstName"))
