@@ -36,7 +36,7 @@ namespace SyncHost
             plugIn.Setup(new ClientSynchronizerSetup
             {
                 AppId = AppId,
-                Settings = new SynchronizerSettings { JournalLocation = Path.GetFullPath("Journals"), AllowedProcessorCount = 1 },
+                Settings = new SynchronizerSettings { JournalLocation = Path.Combine(AppContext.BaseDirectory, "Journals"), AllowedProcessorCount = 1 },
                 CoreConnection = core,
                 Logger = new Logger("SyncHost")
             });
