@@ -1,4 +1,6 @@
 using CysaFen.SyncSide;
+using Newtonsoft.Json;
+using System;
 using System.IO;
 using Xunit;
 
@@ -27,5 +29,23 @@ public class FirstTimeSyncInfoTests
 
         FirstTimeSyncInfo.Delete("UnitRepo");
         Assert.False(File.Exists(info.CompleteFile));
+    }
+
+    /// <summary>
+    /// A first-time load is left alone while another run reported within ten minutes, and taken
+    /// over after that; a complete one never runs again.
+    /// </summary>
+    [Theory]
+    [InlineData("_Test.Synchronization.Pending", 5, false)]
+    [InlineData("_Test.Synchronization.Pending", 11, true)]
+    [InlineData("Test.Synchronization.Complete", 60, false)]
+    public void ALoadRunsUnlessItIsCompleteOrReportedInTheLastTenMinutes(string marker, int minutesAgo, bool runs)
+    {
+        var lab = new Lab();
+        File.WriteAllText(Lab.AppFile(marker), JsonConvert.SerializeObject(new FirstTimeSyncInfo("Test") { LastReported = DateTime.Now.AddMinutes(-minutesAgo) }));
+
+        lab.PlugIn.SynchronizeAllData("Test");
+
+        Assert.Equal(runs ? 3 : 0, lab.Core.Query("Test").TotalItems);
     }
 }
