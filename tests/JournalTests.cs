@@ -244,8 +244,8 @@ public class JournalTests
     }
 
     /// <summary>
-    /// F1 and order 5001 (FOLD5001) as core holds them once the portal has them, and supply order
-    /// 9501 made in the portal.
+    /// F1, order 5001 (FOLD5001) and patient 3001 as core holds them once the portal has them,
+    /// and supply order 9501 made in the portal.
     /// </summary>
     private static Lab LabWithOrder()
     {
@@ -254,6 +254,9 @@ public class JournalTests
         var order = new TestOrderInfo { SpecimenId = "FOLD5001", OutcomePending = "Negative|" + Released };
         order.UpsertKey(Lab.ClientId, "5001");
         lab.Core.Upsert("TestOrder", order);
+        var patient = new PatientInfo();
+        patient.UpsertKey(Lab.ClientId, "3001");
+        lab.Core.Upsert("Patient", patient);
         var supplies = new SupplyOrderInfo { CreatedByName = "Mark Diaz" };
         supplies.UpsertKey(Lab.ClientId, "9501");
         lab.Core.Upsert("SupplyOrder", supplies);
@@ -271,7 +274,7 @@ public class JournalTests
         var journal = Journal(repo, key);
         lab.PlugIn.ProcessingJournal(journal.JournalRecordKey);
         var translator = lab.PlugIn.Translators[journal.RepoName];
-        var item = lab.PlugIn.UpdateCoreJournalItem(journal, translator.GetOrAdd(journal.ItemKey) ?? new JObject());
+        var item = lab.PlugIn.UpdateCoreJournalItem(journal, lab.ByClientKey(translator.RepoName, journal.ItemKey) ?? new JObject());
         JObject stored = null;
         if (item != null)
         {

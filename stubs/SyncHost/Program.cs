@@ -56,7 +56,8 @@ namespace SyncHost
         }
 
         /// <summary>
-        /// One cycle: each journal of the change scan becomes a core record.
+        /// One cycle: each journal of the change scan becomes a core record. The plug-in gets the
+        /// record core holds for the journal's LIMS key, or an empty one.
         /// </summary>
         static void RunJournals(DataSynchronizer plugIn, CoreConnectionV8 core)
         {
@@ -66,7 +67,7 @@ namespace SyncHost
             {
                 plugIn.ProcessingJournal(journal.JournalRecordKey);
                 var translator = plugIn.Translators[journal.RepoName];
-                var item = plugIn.UpdateCoreJournalItem(journal, translator.GetOrAdd(journal.ItemKey) ?? new JObject());
+                var item = plugIn.UpdateCoreJournalItem(journal, core.GetByClientKey(translator.RepoName, AppId, journal.ItemKey) ?? new JObject());
                 var key = "(nothing to store)";
                 if (item != null)
                 {
