@@ -410,9 +410,7 @@ namespace Lims
                         return WriteOrder(slim, Text(Value(slim, "ClientKey")));
                     case "Facility":
                         var id = Text(Value(slim, "ENVSAMPOINTID"))?.Replace("[env]", "");
-                        var response = Write(slim, "ENVSAMPLEPOINTS", "ENVSAMPOINTID", id, "RASCLIENTID", true);
-                        if (response.IsGood && response.Message != "-1") response.Message = "[env]" + response.Message;
-                        return response;
+                        return Write(slim, "ENVSAMPLEPOINTS", "ENVSAMPOINTID", id, "RASCLIENTID", true);
                     case "SupplyOrder":
                         Rename(slim, SupplyOrderNames);
                         return Write(slim, "MediaOrders", "OrderNumber", Text(Value(slim, "ClientKey")), "RASCLIENTID", false);
