@@ -64,7 +64,7 @@ public class Lab
     /// </summary>
     public FacilityInfo ActiveFacility(string rasClientId)
     {
-        var facility = new FacilityInfo { Name = "Facility " + rasClientId, LimsId = rasClientId, InternalStatus = PortalStatus.Active };
+        var facility = new FacilityInfo { Name = "Facility " + rasClientId, LimsId = rasClientId, InternalType = FacilityType.FacilityBusiness, InternalStatus = PortalStatus.Active };
         facility.UpsertKey(ClientId, rasClientId);
         return Core.Upsert("Facility", facility);
     }

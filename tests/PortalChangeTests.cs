@@ -198,7 +198,6 @@ public class PortalChangeTests
         foreach (var marker in markers.Append("Facility.Synchronization.Complete"))
             File.WriteAllText(Lab.AppFile(marker), "{}");
         var facility = lab.ActiveFacility("F1");
-        facility.InternalType = FacilityType.FacilityBusiness;
 
         Assert.False(lab.PlugIn.UpdateItem("Facility", "F1", Store(lab, "Facility", facility)).Compete);
 
@@ -212,7 +211,6 @@ public class PortalChangeTests
     {
         var lab = new Lab();
         var facility = lab.ActiveFacility("F1");
-        facility.InternalType = FacilityType.FacilityBusiness;
         facility.InternalStatus = PortalStatus.Inactive;
         facility.DataSynchronized = true;
 
