@@ -1,5 +1,4 @@
 using CORE.Repositories;
-using CORE.Support;
 using CysaFen;
 using CysaFen.SyncSide;
 using CysaFen.SyncSide.Processors;
@@ -25,7 +24,7 @@ public class CommandTests
         lock (lab.Lims.Data)
         {
             // The LIMS is held busy, so the run cannot end yet.
-            Scan(lab);
+            lab.Scan();
             Assert.False(File.Exists(CommandFile));
             Assert.True(File.Exists(Lab.AppFile("RESYNCFACILITY.ACTIVE")));
             Assert.True(Assert.Single(Common.Processors).StillRunning);
@@ -48,7 +47,7 @@ public class CommandTests
         for (var i = 0; i < 3; i++)
         {
             Command(f1.Key);
-            Scan(lab);
+            lab.Scan();
             Lab.WaitFor(() => Common.Processors.All(p => !p.StillRunning));
         }
 
@@ -67,12 +66,12 @@ public class CommandTests
         Common.Processors.Add(busy);
         Command(f1.Key);
 
-        Scan(lab);
+        lab.Scan();
         Assert.True(File.Exists(CommandFile));
         Assert.Equal(new IProcessor[] { busy }, Common.Processors);
 
         busy.Done = true;
-        Scan(lab);
+        lab.Scan();
         Assert.False(File.Exists(CommandFile));
         Assert.DoesNotContain(busy, Common.Processors);
         Lab.WaitFor(() => Common.Processors.All(p => !p.StillRunning));
@@ -106,7 +105,7 @@ public class CommandTests
         if (limsKey != "") order.UpsertKey(Lab.ClientId, limsKey);
         var key = lab.Core.Upsert("TestOrder", order).Key;
 
-        Scan(lab);
+        lab.Scan();
 
         var stored = lab.Core.Get<TestOrderInfo>("TestOrder", key);
         Assert.False(stored.NeedsReSynced);
@@ -123,7 +122,7 @@ public class CommandTests
         Synchronized(lab, "F1");
         Synchronized(lab, "F2");
 
-        Scan(lab);
+        lab.Scan();
 
         var synchronized = new List<QueryFieldFilterInfo> { QueryFieldFilterInfo.EqualsValue("DataSynchronized", true) };
         Assert.Null(lab.Core.FirstOrDefault("Facility", synchronized));
@@ -134,7 +133,7 @@ public class CommandTests
 
         File.WriteAllText(Lab.AppFile("AllFirstTime.Synchronization.Complete"), "{}");
         var f3 = Synchronized(lab, "F3");
-        Scan(lab);
+        lab.Scan();
         Assert.True(lab.Core.Get<FacilityInfo>("Facility", f3.Key).DataSynchronized);
     }
 
@@ -150,18 +149,18 @@ public class CommandTests
             File.WriteAllText(file + ".ERRORINFO", "error");
         }
 
-        Scan(lab);
+        lab.Scan();
         Assert.Equal(new[] { "a.Journal" }, Directory.GetFiles(portal).Select(Path.GetFileName));
         Assert.Equal(new[] { "b.Journal" }, Directory.GetFiles(client).Select(Path.GetFileName));
         Assert.True(File.Exists(Lab.AppFile("ResetErrorJournals.Completed")));
 
         File.WriteAllText(Path.Combine(portal, "c.ERROR"), "journal");
-        Scan(lab);
+        lab.Scan();
         Assert.True(File.Exists(Path.Combine(portal, "c.ERROR")));
 
         var next = Installed();
         next.Settings.JournalLocation = lab.Settings.JournalLocation;
-        Scan(next);
+        next.Scan();
         Assert.True(File.Exists(Path.Combine(portal, "c.Journal")));
         Directory.Delete(lab.Settings.JournalLocation, true);
     }
@@ -202,24 +201,6 @@ public class CommandTests
         var facility = new FacilityInfo { Name = "Facility " + rasClientId, InternalStatus = PortalStatus.Active, DataSynchronized = true };
         facility.UpsertKey(Lab.ClientId, rasClientId);
         return lab.Core.Upsert("Facility", facility);
-    }
-
-    /// <summary>
-    /// Runs a scan and waits for the re-sync of flagged orders it starts in the background.
-    /// </summary>
-    static void Scan(Lab lab)
-    {
-        int before;
-        lock (CommandLog.History) before = CommandLog.History.Count;
-        lab.PlugIn.GetNextJournals();
-        Lab.WaitFor(() =>
-        {
-            lock (CommandLog.History)
-            {
-                var runs = CommandLog.History.Skip(before).ToList();
-                return runs.Any(r => r.CommandName == "ResyncNeededOrders") && runs.All(r => r.Finished != null);
-            }
-        });
     }
 
     class Busy : IProcessor

@@ -1,4 +1,3 @@
-using CORE.Support;
 using CysaFen;
 using CysaFen.SyncSide;
 using Newtonsoft.Json;
@@ -22,7 +21,7 @@ public class FirstTimeLoadTests
         // Contact 102 is then on no order, so only the contact load can bring it.
         lab.Lims.Data.Tables["FOLDERCONTACTS"].Rows.RemoveAt(1);
 
-        Scan(lab);
+        lab.Scan();
         Lab.WaitFor(() => File.Exists(Lab.AppFile("AllFirstTime.Synchronization.Complete")));
 
         Assert.Equal("Facility F1", (string)lab.ByClientKey("Facility", "F1")["name"]);
@@ -77,16 +76,5 @@ public class FirstTimeLoadTests
     private static string[] ClientKeys(Lab lab, string repoName)
     {
         return lab.Core.Query(repoName).Data.Select(r => (string)((JObject)r)["keysAsDictionary"][Lab.ClientId]).OrderBy(k => k).ToArray();
-    }
-
-    /// <summary>
-    /// A scan as the host runs it, waiting for the re-sync of flagged orders it starts.
-    /// </summary>
-    private static void Scan(Lab lab)
-    {
-        int runs;
-        lock (CommandLog.History) runs = CommandLog.History.Count;
-        lab.PlugIn.GetNextJournals();
-        Lab.WaitFor(() => { lock (CommandLog.History) return CommandLog.History.Count > runs && CommandLog.History.All(l => l.Finished != null); });
     }
 }

@@ -1,4 +1,3 @@
-using CORE.Support;
 using CORE.Synchronizing;
 using CysaFen;
 using Newtonsoft.Json.Linq;
@@ -25,7 +24,7 @@ public class JournalTests
         Lab.MarkInstalled();
         File.WriteAllText(StampFile, "{\"Hot\":0}");
 
-        var journals = Scan(lab);
+        var journals = lab.Scan();
 
         Assert.Equal("Facility/RASCLIENTS/100:F1 F2 F3, Contact/RASCLIENTCONTACTSEXT/200:101 102 103 104 105, "
             + "Patient/PATIENTS/300:3001 3002 3003, TestOrder/CENTRALRECEIVING/800:5001 5002 5003 5001 5002 5003 5001 5002 5001 5002, "
@@ -33,7 +32,7 @@ public class JournalTests
             string.Join(", ", journals.GroupBy(j => $"{j.RepoName}/{j.ItemLocation}/{j.Priority}").Select(g => g.Key + ":" + string.Join(" ", g.Select(j => j.ItemKey)))));
         Assert.All(journals, j => Assert.Equal(j.ItemKey, j.JournalRecordKey));
         Assert.Equal(66L, SavedStamp());
-        Assert.Empty(Scan(lab));
+        Assert.Empty(lab.Scan());
     }
 
     [Fact]
@@ -52,15 +51,15 @@ public class JournalTests
             File.Delete(Lab.AppFile("_NO SYNC.bin"));
         }
 
-        Assert.Empty(Scan(lab));
+        Assert.Empty(lab.Scan());
         Assert.Equal(66L, SavedStamp());
 
         Touch(lab, "TESTS", 0);
-        Assert.Empty(Scan(lab));
+        Assert.Empty(lab.Scan());
         Assert.Equal(66L, SavedStamp());
 
         Touch(lab, "PATIENTS", 2);
-        Assert.Equal("Patient 3003", string.Join(", ", Scan(lab).Select(j => j.RepoName + " " + j.ItemKey)));
+        Assert.Equal("Patient 3003", string.Join(", ", lab.Scan().Select(j => j.RepoName + " " + j.ItemKey)));
         Assert.Equal(68L, SavedStamp());
     }
 
@@ -289,18 +288,6 @@ public class JournalTests
     /// Order 5001 converted from its LIMS row as a new core item.
     /// </summary>
     private static JObject ConvertOrder(Lab lab) => lab.PlugIn.UpdateCoreJournalItem(Journal("TestOrder", "5001"), new JObject());
-
-    /// <summary>
-    /// Scans and waits for the re-sync of flagged orders that every scan starts in the background.
-    /// </summary>
-    private static List<JournalIndex> Scan(Lab lab)
-    {
-        int before;
-        lock (CommandLog.History) before = CommandLog.History.Count;
-        var journals = lab.PlugIn.GetNextJournals();
-        Lab.WaitFor(() => { lock (CommandLog.History) return CommandLog.History.Count > before && CommandLog.History.Skip(before).All(c => c.Finished != null); });
-        return journals;
-    }
 
     private static void Touch(Lab lab, string table, int row) => lab.Lims.Data.Tables[table].Rows[row]["STAMP"] = (long)lab.Lims.GetNextHotStamp() + 1;
 

@@ -5,7 +5,9 @@ using CysaFen.SyncSide;
 using Lims;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 /// <summary>
@@ -70,6 +72,26 @@ public class Lab
     }
 
     public JObject ByClientKey(string repoName, string clientKey) => Core.GetByClientKey(repoName, ClientId, clientKey);
+
+    /// <summary>
+    /// A change scan as the host runs it, waiting for the re-sync of flagged orders that every
+    /// scan starts in the background.
+    /// </summary>
+    public List<JournalIndex> Scan()
+    {
+        int before;
+        lock (CommandLog.History) before = CommandLog.History.Count;
+        var journals = PlugIn.GetNextJournals();
+        WaitFor(() =>
+        {
+            lock (CommandLog.History)
+            {
+                var runs = CommandLog.History.Skip(before).ToList();
+                return runs.Any(r => r.CommandName == "ResyncNeededOrders") && runs.All(r => r.Finished != null);
+            }
+        });
+        return journals;
+    }
 
     /// <summary>
     /// Waits for work the plug-in runs in the background.

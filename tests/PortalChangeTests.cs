@@ -1,4 +1,3 @@
-using CORE.Support;
 using CysaFen;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
@@ -84,17 +83,17 @@ public class PortalChangeTests
     {
         var lab = new Lab();
         Lab.MarkInstalled();
-        Scan(lab);
+        lab.Scan();
         var json = Store(lab, "Facility", new FacilityInfo { Name = "Mobile Unit", ParentFacilityKey = lab.ActiveFacility("F1").Key, InternalType = FacilityType.Collection, FacilityType = "Collection" });
 
         var added = lab.PlugIn.AddNewItem(repo, json);
 
         Assert.Equal("[env]703", added.UniqueId);
         Assert.Equal("F1", Row(lab, "ENVSAMPLEPOINTS", "ENVSAMPOINTID", "703")["RASCLIENTID"]);
-        var journal = Assert.Single(Scan(lab));
+        var journal = Assert.Single(lab.Scan());
         Assert.Equal("[env]703", journal.ItemKey);
         var translator = lab.PlugIn.Translators[journal.RepoName];
-        lab.Core.Upsert("Facility", lab.PlugIn.UpdateCoreJournalItem(journal, translator.GetOrAdd(journal.ItemKey) ?? new JObject()));
+        lab.Core.Upsert("Facility", lab.PlugIn.UpdateCoreJournalItem(journal, lab.ByClientKey(translator.RepoName, journal.ItemKey) ?? new JObject()));
         Assert.Equal(2, lab.Core.Query("Facility").TotalItems);
         Assert.Equal((string)JObject.Parse(json)["key"], (string)lab.ByClientKey("Facility", "[env]703")["key"]);
     }
@@ -301,16 +300,4 @@ public class PortalChangeTests
 
     private static string[] Linked(Lab lab, string table, string column) =>
         lab.Lims.Data.Tables[table].Rows.Cast<DataRow>().Where(r => (string)r["FOLDERNO"] == "FOLD5004").Select(r => (string)r[column]).ToArray();
-
-    /// <summary>
-    /// A change scan, waiting for the background order resync it starts.
-    /// </summary>
-    private static List<CORE.Synchronizing.JournalIndex> Scan(Lab lab)
-    {
-        int Finished() { lock (CommandLog.History) return CommandLog.History.Count(c => c.CommandName == "ResyncNeededOrders" && c.Finished != null); }
-        var before = Finished();
-        var journals = lab.PlugIn.GetNextJournals();
-        Lab.WaitFor(() => Finished() > before);
-        return journals;
-    }
 }
