@@ -659,12 +659,7 @@ namespace CysaFen.SyncSide
                         // Refreshed per record; GetFirstTimeSyncData reads it to detect a sync
                         // still in progress.
                         Common.FullSyncInfo.LastReportedTime = DateTime.Now;
-                        ((LWP.Business.Entity.EntityRecord)item).UpsertKey(Common.ClientId, uniqueKey);
-                        var r = Core.Upsert(trans.RepoName, item, false);
-                        var key = r["key"].Value<string>();
-                        ((LWP.Business.Entity.EntityRecord)item).Key = key;
-                        if (!string.IsNullOrEmpty(key))
-                            trans.AfterUpdateCoreJournalItem(key, r);
+                        Common.StoreRecord(trans, uniqueKey, item);
                     }
                     catch (Exception e)
                     {
@@ -747,6 +742,20 @@ namespace CysaFen.SyncSide
                 Core.ReportError(info.Subject, info.Message);
             }
             catch { }
+        }
+
+        /// <summary>
+        /// Stores a record a translator read from the lab in core under its lab key, then lets the
+        /// translator follow up on the stored record.
+        /// </summary>
+        public static void StoreRecord(Translators.ITranslator trans, string uniqueKey, object item)
+        {
+            ((LWP.Business.Entity.EntityRecord)item).UpsertKey(ClientId, uniqueKey);
+            var r = Core.Upsert(trans.RepoName, item, false);
+            var key = r["key"].Value<string>();
+            ((LWP.Business.Entity.EntityRecord)item).Key = key;
+            if (!string.IsNullOrEmpty(key))
+                trans.AfterUpdateCoreJournalItem(key, r);
         }
 
         public static SynchronizeProcessInfo SyncProcessInfo

@@ -134,13 +134,7 @@ namespace CysaFen.SyncSide.Processors {
 			// The facility's orders go from the lab into core, each stored as SynchronizeAllData
 			// stores a record; the progress is kept in memory only.
 			var details = new FirstTimeSyncInfo(null) { OverwriteExisting = Settings.OverwriteExisiting, PageNumber = Settings.PageNumber };
-			to.GetRecordsForFacility(Facility.GetKey(Common.ClientId), (uniqueKey, item) => {
-				var order = (TestOrderInfo)item;
-				order.UpsertKey(Common.ClientId, uniqueKey);
-				var r = Common.Core.Upsert(to.RepoName, item, false);
-				order.Key = (string)r["key"];
-				to.AfterUpdateCoreJournalItem(order.Key, r);
-			}, details);
+			to.GetRecordsForFacility(Facility.GetKey(Common.ClientId), (uniqueKey, item) => Common.StoreRecord(to, uniqueKey, item), details);
 			CompleteTask();
 		}
 
