@@ -21,7 +21,7 @@ namespace LWP.Business
             ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() }
         };
 
-        public static JsonSerializer Serializer => JsonSerializer.Create(Settings);
+        public static JsonSerializer Serializer { get; } = JsonSerializer.Create(Settings);
 
         /// <summary>
         /// A missing file gives the type's default (null for classes).
