@@ -122,10 +122,23 @@ public class JournalTests
         Assert.NotNull(lab.PlugIn.UpdateCoreJournalItem(Journal("Reporting", "8001"), report));
         Assert.Equal(key, (string)lab.ByClientKey("OrderResult", "9001")["orderKey"]);
         Assert.Equal((TestOrderStatus.Released, "Negative"), (info.Status, info.Outcome));
+    }
 
-        Assert.Null(lab.PlugIn.UpdateCoreJournalItem(Journal("TestOrder", "5001"), order));
-        lab.PlugIn.AfterUpdateToCoreItemJournal("TestOrder", key, order);
-        Assert.Single(lab.Core.Query("Reporting").Data);
+    [Fact]
+    public void ANewReportForAnOrderInCoreReachesCoreThroughTheOrderJournal()
+    {
+        var lab = LabWithOrder();
+        Lab.MarkInstalled();
+        var key = (string)Process(lab, "TestOrder", "5001")["key"];
+        Assert.Empty(lab.Scan());
+        var reports = lab.Lims.Data.Tables["RR_REPORT_DELIVERY_QUEUE"];
+        reports.Rows.Add(reports.Rows[0].ItemArray)["ORIGREC"] = "8003";
+        Touch(lab, "RR_REPORT_DELIVERY_QUEUE", reports.Rows.Count - 1);
+
+        var journal = Assert.Single(lab.Scan());
+        Process(lab, journal.RepoName, journal.ItemKey);
+
+        Assert.Equal(key, (string)lab.ByClientKey("Reporting", "8003")["attachedToKey"]);
     }
 
     [Fact]
@@ -265,7 +278,7 @@ public class JournalTests
     private static JournalIndex Journal(string repo, string key) => new JournalIndex { RepoName = repo, ItemKey = key, JournalRecordKey = key, CrudAction = "Upsert" };
 
     /// <summary>
-    /// One journal as the host handles it (stubs/SyncHost/Program.cs, RunJournals); the stored
+    /// One journal as the host handles it (stubs/SyncHost/Program.cs, RunCycle); the stored
     /// item, or null.
     /// </summary>
     private static JObject Process(Lab lab, string repo, string key)

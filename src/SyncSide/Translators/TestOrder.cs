@@ -214,7 +214,7 @@ namespace CysaFen.SyncSide.Translators
                 foreach (var column in objectProperties.Properties())
                 {
                     if (!column.HasValues) continue;
-                    if (JToken.DeepEquals(column.Value, coreItem[column.Name])) continue;
+                    if (column.Value == coreItem[column.Name]) continue;
 
                     coreItem[column.Name] = column.Value;
                     SynchronizionInfo.LogEvent(column.Name + " = " + column.Value?.ToString());

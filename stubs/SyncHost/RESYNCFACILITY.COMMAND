@@ -1,0 +1,1 @@
+{"FacilityKey": "{Facility:F1}"}
