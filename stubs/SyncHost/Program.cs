@@ -1,8 +1,9 @@
 // Stand-in for the sync service that loads the plug-in. It does the host's part and no more: it
 // creates the core stand-in, the settings, the plug-in's Logger, the LIMS stand-in and the
 // plug-in's start class, calls Setup, runs a cycle of LIMS journals into core, feeds a file of
-// portal changes to the plug-in, drops the command files it was given, runs further cycles until
-// the plug-in is idle, and prints what happened and what core and the LIMS then hold.
+// portal changes to the plug-in, runs further cycles, drops the command files it was given once the
+// first-time load is complete, goes on until the plug-in is idle, and prints what happened and what
+// core and the LIMS then hold.
 using CORE.Support;
 using CORE.Synchronizing;
 using CysaFen.SyncSide;
@@ -48,17 +49,22 @@ namespace SyncHost
 
             RunCycle(plugIn, core, journalFolder);
             RunPortalChanges(plugIn, core, args[1]);
-            foreach (var commandFile in args.Skip(2))
-                File.WriteAllText(Path.Combine(plugInFolder, Path.GetFileName(commandFile)), Resolve(core, File.ReadAllText(commandFile)));
-            // Further cycles until the first-time load is complete, no command is left and a cycle
-            // found no journal.
+            // Further cycles. After the first one that ends with the first-time load complete, the
+            // command files are dropped beside the plug-in, as an operator would on a running
+            // service; the cycles go on until no command is left and a cycle found no journal.
+            var dropped = false;
             for (var cycle = 0; cycle < 20; cycle++)
             {
                 Thread.Sleep(1000);
                 var found = RunCycle(plugIn, core, journalFolder);
-                if (found == 0 && File.Exists(Path.Combine(plugInFolder, "AllFirstTime.Synchronization.Complete"))
-                    && Directory.GetFiles(plugInFolder, "*.COMMAND").Length + Directory.GetFiles(plugInFolder, "*.ACTIVE").Length == 0)
+                if (dropped && found == 0 && Directory.GetFiles(plugInFolder, "*.COMMAND").Length + Directory.GetFiles(plugInFolder, "*.ACTIVE").Length == 0)
                     break;
+                if (!dropped && File.Exists(Path.Combine(plugInFolder, "AllFirstTime.Synchronization.Complete")))
+                {
+                    foreach (var commandFile in args.Skip(2))
+                        File.WriteAllText(Path.Combine(plugInFolder, Path.GetFileName(commandFile)), Resolve(core, File.ReadAllText(commandFile)));
+                    dropped = true;
+                }
             }
 
             Console.WriteLine("== What core holds");
