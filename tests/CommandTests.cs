@@ -114,6 +114,21 @@ public class CommandTests
     }
 
     [Fact]
+    public void AFlaggedOrderThatFailsKeepsItsFlagAndTheRunEnds()
+    {
+        var lab = Installed();
+        lab.ActiveFacility("F1");
+        lab.Lims.Data.Tables["CENTRALRECEIVING"].Rows[0]["PatientClientKey"] = "3999";
+        var order = new TestOrderInfo { NeedsReSynced = true };
+        order.UpsertKey(Lab.ClientId, "5001");
+        var key = lab.Core.Upsert("TestOrder", order).Key;
+
+        lab.Scan();
+
+        Assert.True(lab.Core.Get<TestOrderInfo>("TestOrder", key).NeedsReSynced);
+    }
+
+    [Fact]
     public void ResyncActiveFacilitiesClearsDataSynchronizedOnceAndRedoesTheFirstTimeLoad()
     {
         var lab = new Lab();

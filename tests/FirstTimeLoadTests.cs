@@ -73,6 +73,18 @@ public class FirstTimeLoadTests
         Assert.True((bool)lab.ByClientKey("Facility", "F1")["dataSynchronized"]);
     }
 
+    [Fact]
+    public void FacilitiesPastTheFirstPageAreLoadedToo()
+    {
+        var lab = new Lab();
+        for (var i = 0; i < 300; i++) lab.Core.Upsert("Facility", new FacilityInfo { InternalStatus = PortalStatus.Active });
+        lab.ActiveFacility("F1");
+
+        lab.PlugIn.SynchronizeAllData("TestOrder");
+
+        Assert.Equal(new[] { "5001" }, ClientKeys(lab, "TestOrder"));
+    }
+
     private static string[] ClientKeys(Lab lab, string repoName)
     {
         return lab.Core.Query(repoName).Data.Select(r => (string)((JObject)r)["keysAsDictionary"][Lab.ClientId]).OrderBy(k => k).ToArray();

@@ -142,6 +142,30 @@ public class JournalTests
     }
 
     [Fact]
+    public void AReportSentMoreThanEightHoursAgoIsOldWhateverTheMachinesZone()
+    {
+        var lab = LabWithOrder();
+        var sent = DateTime.UtcNow.AddHours(-12);
+        var report = lab.Lims.Data.Tables["RR_REPORT_DELIVERY_QUEUE"].Rows[0];
+        report["SENT_DATE"] = sent.ToString("yyyy-MM-dd");
+        report["SENT_TIME"] = sent.ToString("HH:mm");
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Etc/GMT+10");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Process(lab, "TestOrder", "5001");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+
+        Assert.True((bool)lab.ByClientKey("Reporting", "8001")["isOld"]);
+    }
+
+    [Fact]
     public void JournalHousekeepingAndErrorNoticesReachTheLims()
     {
         var lab = new Lab();

@@ -182,9 +182,8 @@ namespace CysaFen.SyncSide.Translators
         info.AlertText = Convert.ToString(row["AlertText"].DbNullToNull())?.Trim();
         info.Method = Convert.ToString(row["Method"].DbNullToNull())?.Trim();
         info.ResultCode = Convert.ToString(row["ResultCode"].DbNullToNull())?.Trim();
-        // Sorter is read without DBNull handling, so a DBNull value throws here and reaches the
-        // catch.
-        info.Sorter = Convert.ToInt32(row["Sorter"]);
+        // A null Sorter becomes 0.
+        info.Sorter = Convert.ToInt32(row["Sorter"].DbNullToNull());
 
         // The optional columns below are set only when the query returns them; otherwise the model
         // keeps its earlier values.

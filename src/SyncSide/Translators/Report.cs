@@ -256,11 +256,11 @@ namespace CysaFen.SyncSide.Translators
                         //Not Done yet, next order
                         continue;
                     }
-                    // Only new reports are checked for age. An old report moves the order's viewed
-                    // date to the report date, but only when that date was already set.
+                    // Only new reports are checked for age. An old report sets the order's viewed
+                    // date to the report date when that date was not set yet.
                     DetermineIfOld(newOne);
                     if (newOne.IsOld)
-                        if (to.DateFinalReportViewed != null)
+                        if (to.DateFinalReportViewed == null)
                         {
                             to.DateFinalReportViewed = newOne.DateReceived;
                             Core.Upsert<TestOrderInfo>("TestOrder", to);
@@ -298,9 +298,9 @@ namespace CysaFen.SyncSide.Translators
             if (Common.FullSyncInfo?.CurrentKey == report.AttachedToKey) report.IsOld = true;
             else
             {
-                // A report received within the last eight hours counts as new. DateReceived is UTC
-                // while DateTime.Now is local time, so the window moves by the machine's offset.
-                if (report.DateReceived > DateTime.Now.AddHours(-8)) report.IsOld = false;
+                // A report received within the last eight hours counts as new. DateReceived is UTC,
+                // so it is compared with the UTC time.
+                if (report.DateReceived > DateTime.UtcNow.AddHours(-8)) report.IsOld = false;
                 else report.IsOld = true;
             }
         }

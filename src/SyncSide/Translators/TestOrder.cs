@@ -732,16 +732,16 @@ namespace CysaFen.SyncSide.Translators
                 if (row.Table.Columns.Contains("Question1")) item.Question1 = Convert.ToString(row["Question1"].DbNullToNull())?.Trim();
                 if (row.Table.Columns.Contains("Question2")) item.Question2 = Convert.ToString(row["Question2"].DbNullToNull())?.Trim();
                 if (row.Table.Columns.Contains("Question3")) item.Question3 = Convert.ToString(row["Question3"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question4")) item.Question3 = Convert.ToString(row["Question4"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question5")) item.Question1 = Convert.ToString(row["Question5"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question6")) item.Question2 = Convert.ToString(row["Question6"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question7")) item.Question3 = Convert.ToString(row["Question7"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question8")) item.Question3 = Convert.ToString(row["Question8"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question9")) item.Question3 = Convert.ToString(row["Question9"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question10")) item.Question1 = Convert.ToString(row["Question10"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question11")) item.Question2 = Convert.ToString(row["Question11"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question12")) item.Question3 = Convert.ToString(row["Question12"].DbNullToNull())?.Trim();
-                if (row.Table.Columns.Contains("Question13")) item.Question3 = Convert.ToString(row["Question13"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question4")) item.Question4 = Convert.ToString(row["Question4"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question5")) item.Question5 = Convert.ToString(row["Question5"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question6")) item.Question6 = Convert.ToString(row["Question6"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question7")) item.Question7 = Convert.ToString(row["Question7"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question8")) item.Question8 = Convert.ToString(row["Question8"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question9")) item.Question9 = Convert.ToString(row["Question9"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question10")) item.Question10 = Convert.ToString(row["Question10"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question11")) item.Question11 = Convert.ToString(row["Question11"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question12")) item.Question12 = Convert.ToString(row["Question12"].DbNullToNull())?.Trim();
+                if (row.Table.Columns.Contains("Question13")) item.Question13 = Convert.ToString(row["Question13"].DbNullToNull())?.Trim();
                 #endregion
 
                 // A successful conversion clears the re-sync flag, so ResyncNeeded stops selecting
@@ -974,10 +974,10 @@ namespace CysaFen.SyncSide.Translators
                     // An ICD entry keeps only the text before its first space, with commas
                     // removed. For example, "A01.1 Typhoid fever" is sent as "A01.1", and the
                     // codes are joined as "A01.1,B20".
-                    if (code.IndexOf(" ") == -1) icdCodes.Add(code.Replace(",", "").Trim());
+                    if (code.Trim().IndexOf(" ") == -1) icdCodes.Add(code.Replace(",", "").Trim());
                     else
                     {
-                        var newCode = code.Trim().Substring(0, code.IndexOf(" "));
+                        var newCode = code.Trim().Substring(0, code.Trim().IndexOf(" "));
                         icdCodes.Add(newCode.Replace(",", "").Trim());
                     }
                 }
@@ -1226,10 +1226,10 @@ namespace CysaFen.SyncSide.Translators
                 var icdCodes = new List<string>();
                 foreach (var code in order.IcdCodes)
                 {
-                    if (code.IndexOf(" ") == -1) icdCodes.Add(code.Replace(",", "").Trim());
+                    if (code.Trim().IndexOf(" ") == -1) icdCodes.Add(code.Replace(",", "").Trim());
                     else
                     {
-                        var newCode = code.Trim().Substring(0, code.IndexOf(" "));
+                        var newCode = code.Trim().Substring(0, code.Trim().IndexOf(" "));
                         icdCodes.Add(newCode.Replace(",", "").Trim());
                     }
                 }
@@ -1547,7 +1547,8 @@ namespace CysaFen.SyncSide.Translators
         /// <summary>
         /// Re-converts every portal order flagged NeedsReSynced from its lab row. The query stays
         /// on page 1, because each order processed normally has its flag cleared and drops out of
-        /// the filter. The loop ends at the first empty page.
+        /// the filter. A page on which every order failed keeps its flags for the next run, so the
+        /// next page is read. The loop ends at the first empty page.
         /// </summary>
         internal void ResyncNeeded()
         {
@@ -1570,6 +1571,7 @@ namespace CysaFen.SyncSide.Translators
             {
                 var results = Core.Query(queryFilter);
                 var dataToProcess = results.Data;
+                var failures = 0;
                 if (!firstRun)
                 {
                     totalItems = results.TotalItems;
@@ -1601,7 +1603,7 @@ namespace CysaFen.SyncSide.Translators
                         {
                             order.NeedsReSynced = false;
                             Core.Upsert(RepoName, order, false);
-                            Common.Logger.LogEvent("ISSUE: Order {order.Key} attached to item {id} should be removed as it is not able to be synced!");
+                            Common.Logger.LogEvent($"ISSUE: Order {order.Key} attached to item {clientId} should be removed as it is not able to be synced!");
                             continue;
                         }
 
@@ -1614,7 +1616,7 @@ namespace CysaFen.SyncSide.Translators
                             order = ((JObject)item).ToObject<TestOrderInfo>();
                             order.NeedsReSynced = false;
                             Core.Upsert(RepoName, order, false);
-                            Common.Logger.LogEvent("Order {order.Key} attached to item {id} should be removed as it is not able to be synced!");
+                            Common.Logger.LogEvent($"Order {order.Key} attached to item {clientId} should be removed as it is not able to be synced!");
                             continue;
                         }
 
@@ -1634,15 +1636,19 @@ namespace CysaFen.SyncSide.Translators
                         {
                             order.NeedsReSynced = false;
                             Core.Upsert(RepoName, order, false);
-                            Common.Logger.LogEvent("Order {order.Key} attached to item {id} should be removed as it is not able to be synced because of no Contacts for the sample!");
+                            Common.Logger.LogEvent($"Order {order.Key} attached to item {clientId} should be removed as it is not able to be synced because of no Contacts for the sample!");
                             continue;
                         }
                         else  // all other unhandled errors 
+                        {
+                            failures++;
                             Common.Logger.LogError(new Exception("Could not Resync the TestOrder!!! Core Error: " + e.Message));
+                        }
                     }
                 }
 
                 if (dataToProcess.Count() == 0) break;
+                if (failures == dataToProcess.Count()) queryFilter.PageNumber += 1;
             }
 
             Common.FullSyncInfo.CurrentFacility = string.Empty;
@@ -1678,6 +1684,7 @@ namespace CysaFen.SyncSide.Translators
             {
                 var facilities = Core.Query(queryFilter);
                 var dataToProcess = facilities.Data;
+                var failures = 0;
                 foreach (var item in dataToProcess)
                 {
                     Common.FullSyncInfo.LastReportedTime = DateTime.Now;
@@ -1697,12 +1704,15 @@ namespace CysaFen.SyncSide.Translators
                     }
                     catch (Exception e)
                     {
+                        failures++;
                         details.LogError(new Exception("Could not upsert the Facility!!! Core Error: " + e.Message));
                     }
                 }
 
                 if (dataToProcess.Count() == 0) break;
-                queryFilter.PageNumber += 1;
+                // A synchronized facility drops out of the filter, so the same page is read again
+                // unless every facility on it failed to be marked.
+                if (failures == dataToProcess.Count()) queryFilter.PageNumber += 1;
             }
 
             Common.FullSyncInfo.CurrentFacility = string.Empty;
