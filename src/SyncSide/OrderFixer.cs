@@ -173,10 +173,10 @@ namespace CysaFen.SyncSide
                 while( true )
                 {
                     var qr = Common.Core.Query( qf );
-                    // An empty page ends the method at once, so keys still held in pats are not
-                    // deleted.
+                    // An empty page ends the method once no keys are held. Keys still held in pats
+                    // are deleted first.
                     if( qr.Data.Count() == 0 )
-                        return;
+                    { if( pats.Count == 0 ) return; break; }
                     var data = qr.Data;
                     foreach( JObject jo in data )
                     {
@@ -207,7 +207,7 @@ namespace CysaFen.SyncSide
                 }
 
                 pats.Clear();
-                qf.PageNumber = 23;
+                qf.PageNumber = 1;
             }
         }
 
@@ -236,7 +236,7 @@ namespace CysaFen.SyncSide
                 {
                     var qr = Common.Core.Query( qf );
                     if( qr.Data.Count() == 0 )
-                        return;
+                    { if( pats.Count == 0 ) return; break; }
                     var data = qr.Data;
                     foreach( JObject jo in data )
                     {
@@ -784,6 +784,8 @@ namespace CysaFen.SyncSide
                     var dob = p.DateOfBirth;
                     var val = pKey + " - " + name + " - " + dob;
                 }
+
+                qf.PageNumber++;
             }
         }
 
@@ -840,15 +842,21 @@ namespace CysaFen.SyncSide
                 var data = qr.Data;
                 if( data.Count() == 0 )
                     return;
+                var leftFilter = false;
                 foreach( JObject jo in data )
                 {
                     var or = jo.ToObject<OrderResultInfo>();
                     var to = Core.Get<TestOrderInfo>( "TestOrder", or.OrderKey );
                     or.FacilityKey = to.FacilityKey;
+                    if( !string.IsNullOrEmpty( or.FacilityKey ) )
+                        leftFilter = true;
                     Core.Upsert<OrderResultInfo>( "OrderResult", or, false );
                 }
 
-                qf.PageNumber++;
+                // A result given a key leaves the filter and later rows move up, so the page is
+                // advanced only when none left.
+                if( !leftFilter )
+                    qf.PageNumber++;
             }
         }
 
@@ -866,7 +874,7 @@ namespace CysaFen.SyncSide
                 UseHotDate = false,
                 ResourceName = "Report"
             };
-            var filters = new List<QueryFieldFilterInfo> { QueryFieldFilterInfo.GreaterThanOrEqualsValue( "DateReceived", DateTime.Now.AddMonths( -3 ) ), QueryFieldFilterInfo.GreaterThanOrEqualsValue( "TypeOfReport", "Final" ) };
+            var filters = new List<QueryFieldFilterInfo> { QueryFieldFilterInfo.GreaterThanOrEqualsValue( "DateReceived", DateTime.Now.AddMonths( -3 ) ), QueryFieldFilterInfo.EqualsValue( "TypeOfReport", "Final" ) };
             qf.Ordering.Add( QueryOrderingInfo.DecendingOrder( "DateReceived" ) );
             qf.Filters = filters;
             while( true )
@@ -937,7 +945,7 @@ namespace CysaFen.SyncSide
                 var qr = Common.Core.Query( qf );
                 var data = qr.Data;
                 if( data.Count() == 0 )
-                { if( qf.PageNumber == 1 ) return; }
+                    return;
                 foreach( JObject jo in data )
                 {
                     var at = jo.ToObject<AuditTrailInfo>();
@@ -1010,6 +1018,8 @@ namespace CysaFen.SyncSide
                     var u = jo.ToObject<UserInfo>();
                     var key = u.Key;
                 }
+
+                qf.PageNumber++;
             }
         }
 
@@ -1329,9 +1339,11 @@ namespace CysaFen.SyncSide
                     if( key.StartsWith( "DRAFT" ) )
                     {
                         // A draft starting contact is converted first, so that the match query and
-                        // later steps use a real key. If DraftContactReplace returns null here,
-                        // the next line throws.
+                        // later steps use a real key. A draft with no orders comes back null and is
+                        // skipped.
                         item = DraftContactReplace( item );
+                        if( item == null )
+                            continue;
                         key = item.Key;
                     }
 
@@ -1371,12 +1383,13 @@ namespace CysaFen.SyncSide
                     }
                     else
                     {
+                        var converted = new Dictionary<string, ContactInfo>();
                         foreach( var item2 in sortList )
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
                             var bao = (ContactInfo)item2;
-                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = DraftContactReplace( item2 );
+                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = converted[item2.Key] = DraftContactReplace( item2 );
                             if( bao == null )
                                 continue;
                             if( !gotGoodPat )
@@ -1398,13 +1411,13 @@ namespace CysaFen.SyncSide
                         goodItem.NeedsReSynced = true;
                         Common.Core.Upsert<ContactInfo>( "Contact", goodItem, false );
 
-                        // Drafts in the group are converted before the key comparison, because
-                        // conversion gives them a new key that can never equal the survivor's key.
+                        // Drafts in the group are converted (or their copy from the loop above taken)
+                        // before the key comparison, as the survivor holds a converted key.
                         foreach( var item2 in sortList )
                         {
                             var bad = item2;
                             if( item2.Key.StartsWith( "DRAFT" ) )
-                                bad = DraftContactReplace( item2 );
+                                bad = converted.ContainsKey( item2.Key ) ? converted[item2.Key] : DraftContactReplace( item2 );
                             if( bad == null )
                                 continue;
                             if( bad.Key == goodItem.Key )
@@ -1800,6 +1813,8 @@ namespace CysaFen.SyncSide
                     if( key.StartsWith( "DRAFT" ) )
                     {
                         item = DraftContactReplace( item );
+                        if( item == null )
+                            continue;
                         key = item.Key;
                     }
 
@@ -1847,12 +1862,13 @@ namespace CysaFen.SyncSide
                     }
                     else
                     {
+                        var converted = new Dictionary<string, ContactInfo>();
                         foreach( var item2 in sortList )
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
                             var bao = item2;
-                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = DraftContactReplace( item2 );
+                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = converted[item2.Key] = DraftContactReplace( item2 );
                             if( bao == null )
                                 continue;
                             if( !gotGoodPat )
@@ -1874,7 +1890,7 @@ namespace CysaFen.SyncSide
                         {
                             var bad = item2;
                             if( item2.Key.StartsWith( "DRAFT" ) )
-                                bad = DraftContactReplace( item2 );
+                                bad = converted.ContainsKey( item2.Key ) ? converted[item2.Key] : DraftContactReplace( item2 );
                             // The progress check runs before the null check, so a long run still
                             // logs and saves the key set while it skips converted drafts.
                             if( DateTime.Now > nextCheckInDateTime )
@@ -2206,12 +2222,13 @@ namespace CysaFen.SyncSide
                 // then take the first record that has a LimsId. If none has a LimsId, take the
                 // first eligible record. For keys A, B, C where only B has a LimsId, B survives
                 // and A and C are merged into it.
+                var converted = new Dictionary<string, ContactInfo>();
                 foreach( var item in sortList )
                 {
                     if( item.InternalStatus == PortalStatus.OFF_HOLD )
                         continue;
                     var bao = (ContactInfo)item;
-                    if( item.Key.StartsWith( "DRAFT" ) ) bao = DraftContactReplace( item );
+                    if( item.Key.StartsWith( "DRAFT" ) ) bao = converted[item.Key] = DraftContactReplace( item );
                     if( bao == null )
                         continue;
                     if( !gotGoodPat )
@@ -2227,12 +2244,12 @@ namespace CysaFen.SyncSide
                 }
 
                 // Every match other than the survivor has its orders moved and is then deleted.
-                // Drafts are converted first, so the key being moved is the one the orders
-                // actually hold after conversion.
+                // Drafts are converted first, or their copy from the loop above is taken, so the
+                // key being moved is the one the orders actually hold after conversion.
                 foreach( var item in sortList )
                 {
                     var bad = item;
-                    if( item.Key.StartsWith( "DRAFT" ) ) bad = DraftContactReplace( item );
+                    if( item.Key.StartsWith( "DRAFT" ) ) bad = converted.ContainsKey( item.Key ) ? converted[item.Key] : DraftContactReplace( item );
                     if( bad == null )
                         continue;
                     if( bad.Key == goodItem.Key )
@@ -2301,12 +2318,13 @@ namespace CysaFen.SyncSide
             }
             else
             {
+                var converted = new Dictionary<string, ContactInfo>();
                 foreach( var item in sortList )
                 {
                     if( item.InternalStatus == PortalStatus.OFF_HOLD )
                         continue;
                     var bao = (ContactInfo)item;
-                    if( item.Key.StartsWith( "DRAFT" ) ) bao = DraftContactReplace( item );
+                    if( item.Key.StartsWith( "DRAFT" ) ) bao = converted[item.Key] = DraftContactReplace( item );
                     if( bao == null )
                         continue;
                     if( !gotGoodPat )
@@ -2324,7 +2342,7 @@ namespace CysaFen.SyncSide
                 foreach( var item in sortList )
                 {
                     var bad = item;
-                    if( item.Key.StartsWith( "DRAFT" ) ) bad = DraftContactReplace( item );
+                    if( item.Key.StartsWith( "DRAFT" ) ) bad = converted.ContainsKey( item.Key ) ? converted[item.Key] : DraftContactReplace( item );
                     if( bad == null )
                         continue;
                     if( bad.Key == goodItem.Key )
@@ -2486,6 +2504,8 @@ namespace CysaFen.SyncSide
                         Common.Core.EntityUpdate( "Contact", c );
                     }
                 }
+
+                qf.PageNumber++;
             }
         }
 
@@ -2510,8 +2530,8 @@ namespace CysaFen.SyncSide
                     newKeySet.Add( item.Key, item.Value );
             }
 
-            // One contact is read per page, so each query returns the next contact after earlier
-            // deletions.
+            // One contact is read per page, and the page is advanced only past a contact that is
+            // still there, so each query returns the next contact after earlier deletions.
             var qf = new QueryFilterInfo
             {
                 NumberPerPage = 1,
@@ -2617,7 +2637,7 @@ namespace CysaFen.SyncSide
                         // The survivor's NPI is rewritten to the group's lowest NPI. For NPIs
                         // 1234567893 and 1111111111 across the group, the survivor gets
                         // 1111111111.
-                        if( Convert.ToInt64( newGood.Npi ) != lowestNPI )
+                        if( lowestNPI != Int64.MaxValue && newGood.Npi != lowestNPI.ToString() )
                         {
                             newGood.Npi = lowestNPI.ToString();
                             Core.Upsert<ContactInfo>( "Contact", newGood, true );
@@ -2659,7 +2679,8 @@ namespace CysaFen.SyncSide
                         }
                     }
                 }
-                qf.PageNumber++;
+                if( Core.Get<ContactInfo>( "Contact", ( (JObject)data.First() ).ToObject<ContactInfo>().Key ) != null )
+                    qf.PageNumber++;
             }
             Common.Logger.LogEvent( $"DONE: Ralbevik_KillDuplicatesInGS\nRemoved: {removeCount}\nUpdated Orders: {updatedOrderJournals}");
         }
@@ -2705,6 +2726,7 @@ namespace CysaFen.SyncSide
                 var data = qr.Data;
                 if( data.Count() == 0 )
                     break;
+                var removed = false;
                 foreach( JObject jo in data )
                 {
                     var item = jo.ToObject<ContactInfo>();
@@ -2748,12 +2770,13 @@ namespace CysaFen.SyncSide
                     }
                     else
                     {
+                        var converted = new Dictionary<string, ContactInfo>();
                         foreach( var item2 in sortList )
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
                             var bao = item2;
-                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = DraftContactReplace( item2 );
+                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = converted[item2.Key] = DraftContactReplace( item2 );
                             // A client key of -1 excludes a contact from becoming the survivor.
                             // The draft conversion above still runs first.
                             if( item2.GetKey(Common.ClientId) == "-1" ) continue;
@@ -2775,16 +2798,17 @@ namespace CysaFen.SyncSide
                             // With no survivor, the outer contact is deleted only when its client
                             // key is -1. Otherwise it is kept, and the iteration skips the delete
                             // at the end.
-                            if( key == "-1" ) Core.Delete( "Contact", item.Key );
+                            if( key == "-1" ) { Core.Delete( "Contact", item.Key ); removed = true; }
                             continue;
                         }
+                        updatedOrderJournals += ReplaceAllOrdersWithContact( item.Key, newGood.Key );
 
                         foreach( var item2 in sortList )
                         {
                             var theOneToRemove = item2;
                             if( item2.Key == newGood.Key ) continue;
-                            if( item2.Key.StartsWith( "DRAFT" ) ) theOneToRemove = DraftContactReplace( item2 );
-                            if( theOneToRemove == null )
+                            if( item2.Key.StartsWith( "DRAFT" ) ) theOneToRemove = converted.ContainsKey( item2.Key ) ? converted[item2.Key] : DraftContactReplace( item2 );
+                            if( theOneToRemove == null || theOneToRemove.Key == newGood.Key )
                                 continue;
                             if( !newKeySet.ContainsKey( theOneToRemove.Key ) )
                                 newKeySet.Add( theOneToRemove.Key, newGood.Key );
@@ -2806,8 +2830,12 @@ namespace CysaFen.SyncSide
                     // The contact being processed is always deleted once its group is handled. Its
                     // orders were moved above when a survivor existed.
                     Core.Delete( "Contact", item.Key );
+                    removed = true;
                 }
-                qf.PageNumber++;
+                // Deleted contacts leave the filter and later ones move up, so the page is
+                // advanced only when none was deleted.
+                if( !removed )
+                    qf.PageNumber++;
             }
             Common.Logger.LogEvent( $"DONE: RemoveDuplicatePhysiciansFromMain\nRemoved: {removeCount}\nUpdated Orders: {updatedOrderJournals}" );
         }
