@@ -134,14 +134,13 @@ namespace CysaFen
                     }
                 }
                 string sAge = "";
-                // Month label is singular even for counts above one; zero days also reads as "1
-                // Day".
+                // Zero days also reads as "1 Day".
                 if (age == 1)
                     return "1 Year";
                 else if (age > 0)
                     return string.Format("{0} Years", age);
                 else if (months > 0)
-                    return string.Format("{0} Month", months);
+                    return string.Format(months == 1 ? "{0} Month" : "{0} Months", months);
                 else if (days == 1)
                     return "1 Day";
                 else if (days == 0)

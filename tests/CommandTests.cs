@@ -35,7 +35,7 @@ public class CommandTests
         Assert.Null(lab.ByClientKey("TestOrder", "5002"));
         Assert.False(Directory.Exists(lab.Settings.JournalLocation));
         Assert.False(File.Exists(Lab.AppFile("RESYNCFACILITY.ACTIVE")));
-        Assert.Contains("Task Completed", File.ReadAllText(Log("*.Completed")));
+        Assert.Contains("Task Completed", File.ReadAllText(Log("Completed")));
         DeleteLogs();
     }
 
@@ -51,9 +51,9 @@ public class CommandTests
             Lab.WaitFor(() => Common.Processors.All(p => !p.StillRunning));
         }
 
-        Assert.True(File.Exists(Log("*.Completed")));
-        Assert.True(File.Exists(Log("*.Completed(1)")));
-        Assert.True(File.Exists(Log("*.Completed(2)")));
+        Assert.True(File.Exists(Log("Completed")));
+        Assert.True(File.Exists(Log("Completed(1)")));
+        Assert.True(File.Exists(Log("Completed(2)")));
         DeleteLogs();
     }
 

@@ -1,3 +1,4 @@
+using CysaFen;
 using CysaFen.SyncSide;
 using System;
 using Xunit;
@@ -21,5 +22,19 @@ public class ExtensionsTests
         Assert.Null(DBNull.Value.DbNullToNull());
         Assert.Null(((object)null).DbNullToNull());
         Assert.Equal("A", "A".DbNullToNull());
+    }
+
+    [Fact]
+    public void AnObjectHasItsPublicProperties()
+    {
+        Assert.True(new PatientInfo().HasProperty("firstName"));
+    }
+
+    [Fact]
+    public void APropertyIsSetByItsCamelCaseName()
+    {
+        var patient = new PatientInfo();
+        patient.SetProperty("firstName", "Maria");
+        Assert.Equal("Maria", patient.FirstName);
     }
 }

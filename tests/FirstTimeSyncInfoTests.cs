@@ -31,6 +31,22 @@ public class FirstTimeSyncInfoTests
         Assert.False(File.Exists(info.CompleteFile));
     }
 
+    [Fact]
+    public void ARunLoadedFromThePendingFileKeepsLoggingAfterItsEntries()
+    {
+        var info = FirstTimeSyncInfo.Load("UnitRepo");
+        File.Delete(info.CompleteFile);
+        File.Delete(info.RunnerFile);
+        info = FirstTimeSyncInfo.Load("UnitRepo");
+        info.LogEvent("first");
+        info.LogEvent("second");
+
+        FirstTimeSyncInfo.Load("UnitRepo").LogEvent("third");
+
+        Assert.Equal(3, FirstTimeSyncInfo.Load("UnitRepo").Log.Count);
+        File.Delete(info.RunnerFile);
+    }
+
     /// <summary>
     /// A first-time load is left alone while another run reported within ten minutes, and taken
     /// over after that; a complete one never runs again.

@@ -63,6 +63,19 @@ public class JournalTests
         Assert.Equal(68L, SavedStamp());
     }
 
+    [Fact]
+    public void ALimsThatGivesNoStampOnALaterScanGivesNoJournals()
+    {
+        var lab = new Lab();
+        Lab.MarkInstalled();
+        Assert.Empty(lab.Scan());
+
+        foreach (DataTable table in lab.Lims.Data.Tables) table.Rows.Clear();
+
+        Assert.Empty(lab.Scan());
+        Assert.Equal(66L, SavedStamp());
+    }
+
     [Theory]
     [InlineData("Facility", "F1", "name", "Riverside Clinic")]
     [InlineData("CollectionFacility", "[env]701", "name", "Riverside Drive-Up")]

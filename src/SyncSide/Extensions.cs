@@ -29,7 +29,7 @@ namespace CysaFen.SyncSide
         {
             string properCase = propertyName[0].ToString().ToUpper() + propertyName.Substring(1);
             var type = objectToCheck.GetType();
-            if (type.HasProperty(properCase))
+            if (objectToCheck.HasProperty(properCase))
                 type.GetProperty(properCase).SetValue(objectToCheck, value);
         }
         public static bool HasProperty(this object objectToCheck, string propertyName)
@@ -38,9 +38,7 @@ namespace CysaFen.SyncSide
             {
                 string properCase = propertyName[0].ToString().ToUpper() + propertyName.Substring(1);
                 var type = objectToCheck.GetType();
-                // BindingFlags.Public alone, without Instance or Static, matches nothing, so this
-                // returns false unless the lookup is ambiguous.
-                return type.GetProperty(properCase, BindingFlags.Public) != null;
+                return type.GetProperty(properCase, BindingFlags.Public | BindingFlags.Instance) != null;
             }
             catch (AmbiguousMatchException)
             {

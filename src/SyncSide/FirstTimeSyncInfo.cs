@@ -18,10 +18,9 @@ namespace CysaFen.SyncSide
         public string RepoName { get; set; }
 
         /// <summary>
-        /// Static, so every instance shares one counter, and each constructor call resets it to
-        /// zero, including the one deserialization makes.
+        /// Saved with the log, so a run loaded from its file goes on numbering after its entries.
         /// </summary>
-        public static int LogItemCounter { get; set; }
+        public int LogItemCounter { get; set; }
         public bool OverwriteExisting { get; set; } = false;
         public long TotalRecords { get; set; }
         public int PageNumber { get; set; }
@@ -77,7 +76,7 @@ namespace CysaFen.SyncSide
         public static object Locker { get; set; } = new object();
 
         /// <summary>
-        /// Log is keyed by the shared static counter; if a key already exists, TryAdd drops the
+        /// Log is keyed by the instance's counter; if a key already exists, TryAdd drops the
         /// entry without error.
         /// </summary>
         private void LogIt(string logText, LogType logType)

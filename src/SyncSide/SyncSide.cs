@@ -251,6 +251,8 @@ namespace CysaFen.SyncSide
 
             var lasthot = HotStamp;
             var hot = DataAccess.GetNextHotStamp();
+            if (hot == null)
+                return ret;
             // Byte-array stamps become Base64 strings so they compare by value and serialize to
             // JSON; the stored stamp is already in this form.
             var stamp = ConvertStamp(hot);
@@ -469,9 +471,7 @@ namespace CysaFen.SyncSide
             catch (Exception ex)
             {
                 WriteToLog("ERROR: " + ex.ToString());
-                // completeFile is a full path, so prefixing "ERROR." forms a relative path in the
-                // working directory, not a sibling file.
-                File.Move(LogFileForUpdates, "ERROR." + completeFile);
+                File.Move(LogFileForUpdates, Path.Combine(Common.AppPath, "ERROR." + Path.GetFileName(completeFile)), true);
                 throw;
             }
         }
@@ -532,11 +532,9 @@ namespace CysaFen.SyncSide
             try
             {
                 var folder = Path.Combine(SyncSettings.JournalLocation, Core.ServiceCode);
-                // An early return still goes through finally, so the Completed marker is written
-                // even when a folder is missing. If no log line was written, the Move there
-                // throws.
-                if (!Directory.Exists(folder)) return;
-                ResetErrorJournals2(folder);
+                // A missing folder is skipped; an early return still goes through finally, so the
+                // Completed marker is written.
+                if (Directory.Exists(folder)) ResetErrorJournals2(folder);
 
                 folder = Path.Combine(SyncSettings.JournalLocation, Common.ClientId);
                 if (!Directory.Exists(folder)) return;
@@ -726,6 +724,7 @@ namespace CysaFen.SyncSide
     /// </summary>
     static class Common
     {
+        [ThreadStatic]
         private static SynchronizeProcessInfo _syncInfo;
 
         internal static IClientAccess DataAccess { get; set; }
@@ -758,6 +757,9 @@ namespace CysaFen.SyncSide
                 trans.AfterUpdateCoreJournalItem(key, r);
         }
 
+        /// <summary>
+        /// One per thread, so a sync running in the background does not replace the one in use.
+        /// </summary>
         public static SynchronizeProcessInfo SyncProcessInfo
         {
             get

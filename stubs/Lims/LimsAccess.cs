@@ -191,11 +191,11 @@ namespace Lims
 
         #region Change stamps
         /// <summary>
-        /// The highest stamp of every table.
+        /// The highest stamp of every table, or null when no table holds a row.
         /// </summary>
         public object GetNextHotStamp()
         {
-            lock (Data) return HighestStamp();
+            lock (Data) return Data.Tables.Cast<DataTable>().Any(t => t.Rows.Count > 0) ? HighestStamp() : (object)null;
         }
 
         /// <summary>

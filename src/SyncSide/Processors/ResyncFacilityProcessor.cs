@@ -91,12 +91,12 @@ namespace CysaFen.SyncSide.Processors {
 		private void CompleteTask() {
 			this.IsDone = true;
 			WriteToLog($"Task Completed: {DateTime.Now}");
-			// The wildcard is kept literally in the new name; if that name exists, a counter is
-			// appended, so the second completed log gets "(1)", the third "(2)".
-			var path = Path.ChangeExtension(LogFilePath, $"*.Completed");
+			// If the completed name exists, a counter is appended, so the second completed log gets
+			// "(1)", the third "(2)".
+			var path = Path.ChangeExtension(LogFilePath, $".Completed");
 			int i = 1;
 			while(File.Exists(path)) {
-				path = Path.ChangeExtension(LogFilePath, $"*.Completed({i})");
+				path = Path.ChangeExtension(LogFilePath, $".Completed({i})");
 				i++;
 			}
 			// Done after the final log line, since later WriteToLog calls would recreate a file at
