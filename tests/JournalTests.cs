@@ -85,7 +85,6 @@ public class JournalTests
     [InlineData("OrderResult", "9002", "alertText", "Abnormal")]
     [InlineData("StaticData", "F", "display", "Female")]
     [InlineData("Test", "HCV ANTIBODY", "testGroup", "Serology")]
-    [InlineData("SupplyOrder", "9501", "createdByName", "Mark Diaz")]
     public void AJournalStoresTheLimsRowInCore(string repo, string key, string field, string value)
     {
         var lab = LabWithOrder();
@@ -108,6 +107,45 @@ public class JournalTests
         var lab = LabWithOrder();
 
         Assert.Null(lab.PlugIn.UpdateCoreJournalItem(Journal(repo, key), new JObject()));
+    }
+
+    [Fact]
+    public void AnUnchangedSupplyOrderGivesNothingToStore()
+    {
+        var lab = LabWithOrder();
+
+        Assert.Null(lab.PlugIn.UpdateCoreJournalItem(Journal("SupplyOrder", "9501"), lab.ByClientKey("SupplyOrder", "9501")));
+    }
+
+    [Fact]
+    public void APatientJournalDropsRacesTheLimsRowNoLongerHolds()
+    {
+        var lab = LabWithOrder();
+        var patient = lab.ByClientKey("Patient", "3001").ToObject<PatientInfo>();
+        patient.Races = new List<string> { "White", "Black or African American" };
+        lab.Core.Upsert("Patient", patient);
+
+        var stored = Process(lab, "Patient", "3001").ToObject<PatientInfo>();
+
+        Assert.Equal(("White", ""), (stored.Race, stored.RacesString));
+    }
+
+    [Fact]
+    public void APatientsBirthDateKeepsItsDayWhereTheServiceRunsAheadOfUtc()
+    {
+        var lab = LabWithOrder();
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.Equal(new DateTime(1980, 4, 12).ToShortDateString(), (string)Process(lab, "Patient", "3001")["dateOfBirth"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]

@@ -240,6 +240,18 @@ public class PortalChangeTests
     }
 
     [Fact]
+    public void UpdatingASamplePointWithNoParentSendsNothingToTheLims()
+    {
+        var lab = new Lab();
+        var point = new FacilityInfo { Name = "Riverside Drive-Up", InternalType = FacilityType.Collection, FacilityType = "Collection" };
+        point.UpsertKey(Lab.ClientId, "[env]701");
+
+        var updated = lab.PlugIn.UpdateItem("CollectionFacility", "[env]701", Store(lab, "Facility", point));
+
+        Assert.Equal((false, null), (updated.Compete, updated.ErrorMessage));
+    }
+
+    [Fact]
     public void UpdatingASupplyOrderWritesItsMediaOrder()
     {
         var lab = new Lab();

@@ -106,11 +106,10 @@ namespace CysaFen.SyncSide.Translators
             {
                 retVal.ErrorMessage = response.Message;
 
-                // Reads the same JSON again as ContactInfo only to get Key and FullName for the
-                // message.
-                var selected = JSON.Deserialize<ContactInfo>(jsonString);
+                // Reads the same JSON again only to get Key and Name for the message.
+                var selected = JSON.Deserialize<FacilityInfo>(jsonString);
                 SynchronizionInfo.Message = $"Sample Point did not add in StarLims " +
-                    $"[PortalKey: {selected.Key}, Name: {selected.FullName}] " +
+                    $"[PortalKey: {selected.Key}, Name: {selected.Name}] " +
                     $"do to the Error: {retVal.ErrorMessage}";
                 SynchronizionInfo.Subject = $"Error adding item From the Portal with key: {selected.Key}";
                 SynchronizionInfo.RequestObject = newItem;
@@ -135,6 +134,9 @@ namespace CysaFen.SyncSide.Translators
             KeyResponse retVal = new KeyResponse();
             var item = JSON.Deserialize<FacilityInfo>(itemJson);
             var newItem = ConvertToSL(item);
+            // As in the add, no parent facility means nothing is sent and no key is given.
+            if (newItem == null)
+                return KeyResponse.NoKey();
 
             var dictionary = JSON.Deserialize<Dictionary<string, object>>(itemJson);
             if (!dictionary.ContainsKey("recordType"))

@@ -148,6 +148,8 @@ namespace CysaFen.SyncSide.Translators
 
             ContactInfo info = LWP.Business.JSON.Deserialize<ContactInfo>(itemJson);
             Dictionary<string, object> clientObject = ConvertToClient(info);
+            // As in the add, a contact without a facility in the portal store is not sent.
+            if (clientObject == null) return KeyResponse.NoKey();
             Dictionary<string, object> clientFields = LWP.Business.JSON.Deserialize<Dictionary<string, object>>(itemJson);
             if (!clientFields.ContainsKey("recordType")) clientFields.Add("recordType", RepoName);
 
@@ -580,9 +582,8 @@ namespace CysaFen.SyncSide.Translators
         /// <summary>
         /// Starts from the facility's current portal contacts and removes each one the database
         /// still returns, creating it first if it is missing. Whatever remains afterwards is
-        /// deleted from the portal. A row that throws leaves its contact in the list, so that
-        /// contact is deleted below. Any other failure ends this facility's refresh without
-        /// deleting anything.
+        /// deleted from the portal. Any failure, a row's included, ends this facility's refresh
+        /// without deleting anything and is passed on to the caller.
         /// </summary>
         public void RefreshContactsForFacility(FacilityInfo facility)
         {
@@ -623,13 +624,16 @@ namespace CysaFen.SyncSide.Translators
                                 }
                             }
 
+                            // A row that is not converted (an invoice contact, for example) has
+                            // no portal contact to keep.
+                            if (coreObj == null) continue;
                             key = coreObj["key"].Value<string>();
                             // Matching is on the portal key, so duplicate entries with the same
                             // key are all removed.
                             int removed = currentContacts.RemoveAll(x => x.Key == key);
                         }
                         catch (Exception ex)
-                        { }
+                        { throw; }
                     }
 
                     page++;
@@ -642,7 +646,7 @@ namespace CysaFen.SyncSide.Translators
                 }
             }
             catch (Exception ex)
-            { }
+            { throw; }
         }
 
         /// <summary>

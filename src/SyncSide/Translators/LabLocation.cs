@@ -111,8 +111,8 @@ namespace CysaFen.SyncSide.Translators
             var jObject = JObject.FromObject(coreModel);
             foreach (var property in jObject.Properties())
             {
-                // Only properties that hold values overwrite the core item, so a property that
-                // serializes empty on the converted model leaves the core value in place.
+                // HasValues is true for every property, so each one of the converted model,
+                // nulls included, overwrites the core item.
                 if (property.HasValues)
                     coreItem[property.Name] = property.Value;
             }
@@ -266,7 +266,8 @@ namespace CysaFen.SyncSide.Translators
 
                         var coreContactInfo = ConvertToCore(row);
 
-                        runForEachRecord(key, coreContactInfo);
+                        if (coreContactInfo != null)
+                            runForEachRecord(key, coreContactInfo);
                     }
                     catch (Exception e)
                     {

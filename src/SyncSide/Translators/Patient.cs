@@ -280,10 +280,10 @@ namespace CysaFen.SyncSide.Translators
 
 				// The DBNull value becomes null, and Convert.ToDateTime(null) gives
 				// DateTime.MinValue, so an empty birth date is skipped and no earlier value is
-				// overwritten.
+				// overwritten. The date is kept as the lab gives it, with no zone conversion.
 				var dob = Convert.ToDateTime(row["DateOfBirth"].DbNullToNull());
 				if (dob != DateTime.MinValue)
-					patient.DateOfBirth = Convert.ToDateTime(row["DateOfBirth"].DbNullToNull()).ToUniversalTime().ToShortDateString();
+					patient.DateOfBirth = Convert.ToDateTime(row["DateOfBirth"].DbNullToNull()).ToShortDateString();
 
 				if (row.Table.Columns.Contains("SocialSecurityNumber"))
 					patient.SocialSecurityNumber = Convert.ToString(row["SocialSecurityNumber"].DbNullToNull())?.Trim()?.StripMask();
@@ -307,10 +307,10 @@ namespace CysaFen.SyncSide.Translators
 				if (row.Table.Columns.Contains("Race"))
 				{
 					var races = Convert.ToString(row["Race"].DbNullToNull())?.Trim();
-					if (patient.Races == null) patient.Races = new List<string>();
-					// A comma-separated value goes into Races as translated entries, with blanks
-					// and duplicates dropped, so "A,B,A" gives two entries. A single value goes
-					// into Race.
+					patient.Races = new List<string>();
+					// Races is rebuilt from the row. A comma-separated value goes into Races as
+					// translated entries, with blanks and duplicates dropped, so "A,B,A" gives two
+					// entries. A single value goes into Race and leaves Races empty.
 					if (!string.IsNullOrEmpty(races) && races.Contains(","))
 					{
 						var raceSplit = races.Split(new char[] { ',' });
@@ -598,7 +598,7 @@ namespace CysaFen.SyncSide.Translators
 			}
 			catch (Exception)
 			{
-				return false;
+				throw;
 			}
 		}
 		private void AddInsurances(PatientInfo patient)

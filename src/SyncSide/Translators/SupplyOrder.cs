@@ -215,13 +215,12 @@ namespace CysaFen.SyncSide.Translators
                 bool hasChanges = false;
                 foreach (var propr in theOrderJson.Properties())
                 {
-                    // Properties with no child values, such as plain scalars, are skipped here, so
-                    // only object and array properties are copied onto coreItem.
+                    // HasValues is true for every property, so none is skipped here.
                     if (!propr.HasValues)
                         continue;
-                    // This compares JToken references, not values, so a property taken from a
-                    // freshly serialised object will nearly always count as changed.
-                    if (propr.Value == coreItem[propr.Name])
+                    // Values are compared, so a property the lab row left as it was does not
+                    // count as changed.
+                    if (JToken.DeepEquals(propr.Value, coreItem[propr.Name]))
                         continue;
 
                     coreItem[propr.Name] = propr.Value;

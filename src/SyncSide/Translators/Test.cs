@@ -320,6 +320,9 @@ namespace CysaFen.SyncSide.Translators
                         // uniqueKey lives outside the loop, so if reading the column throws, the
                         // error journal uses the previous row's key.
                         uniqueKey = row[UniqueKeyField].DbNullToNull()?.ToString().Trim();
+                        // As in journal paging, a row with no test name is skipped.
+                        if (string.IsNullOrEmpty(uniqueKey))
+                            continue;
                         firstTimeInfo.LogEvent("doing " + uniqueKey);
 
                         JObject existingCore = Core.GetByClientKey(RepoName, Common.ClientId, uniqueKey);
