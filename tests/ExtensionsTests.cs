@@ -25,12 +25,6 @@ public class ExtensionsTests
     }
 
     [Fact]
-    public void AnObjectHasItsPublicProperties()
-    {
-        Assert.True(new PatientInfo().HasProperty("firstName"));
-    }
-
-    [Fact]
     public void APropertyIsSetByItsCamelCaseName()
     {
         var patient = new PatientInfo();

@@ -134,18 +134,7 @@ public class JournalTests
     public void APatientsBirthDateKeepsItsDayWhereTheServiceRunsAheadOfUtc()
     {
         var lab = LabWithOrder();
-        var zone = Environment.GetEnvironmentVariable("TZ");
-        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
-        TimeZoneInfo.ClearCachedData();
-        try
-        {
-            Assert.Equal(new DateTime(1980, 4, 12).ToShortDateString(), (string)Process(lab, "Patient", "3001")["dateOfBirth"]);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("TZ", zone);
-            TimeZoneInfo.ClearCachedData();
-        }
+        InZone("Asia/Tokyo", () => Assert.Equal(new DateTime(1980, 4, 12).ToShortDateString(), (string)Process(lab, "Patient", "3001")["dateOfBirth"]));
     }
 
     [Fact]
@@ -200,18 +189,7 @@ public class JournalTests
         var report = lab.Lims.Data.Tables["RR_REPORT_DELIVERY_QUEUE"].Rows[0];
         report["SENT_DATE"] = sent.ToString("yyyy-MM-dd");
         report["SENT_TIME"] = sent.ToString("HH:mm");
-        var zone = Environment.GetEnvironmentVariable("TZ");
-        Environment.SetEnvironmentVariable("TZ", "Etc/GMT+10");
-        TimeZoneInfo.ClearCachedData();
-        try
-        {
-            Process(lab, "TestOrder", "5001");
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("TZ", zone);
-            TimeZoneInfo.ClearCachedData();
-        }
+        InZone("Etc/GMT+10", () => Process(lab, "TestOrder", "5001"));
 
         Assert.True((bool)lab.ByClientKey("Reporting", "8001")["isOld"]);
     }
@@ -378,6 +356,25 @@ public class JournalTests
     private static JObject ConvertOrder(Lab lab) => lab.PlugIn.UpdateCoreJournalItem(Journal("TestOrder", "5001"), new JObject());
 
     private static void Touch(Lab lab, string table, int row) => lab.Lims.Data.Tables[table].Rows[row]["STAMP"] = (long)lab.Lims.GetNextHotStamp() + 1;
+
+    /// <summary>
+    /// Runs the step with the machine's time zone set to the given one, then puts it back.
+    /// </summary>
+    private static void InZone(string zone, Action step)
+    {
+        var before = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            step();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", before);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
 
     private static long SavedStamp() => (long)JObject.Parse(File.ReadAllText(StampFile)).GetValue("hot", StringComparison.OrdinalIgnoreCase);
 }
