@@ -56,16 +56,16 @@ namespace CysaFen
                     return "-1";
 
                 // When DateOfDeath is set, age is measured up to death instead of now.
-                DateTime dateTime = DateTime.Now;
+                DateTime endDate = DateTime.Now;
                 if (!string.IsNullOrEmpty(this.DateOfDeath))
-                    dateTime = Convert.ToDateTime(this.DateOfDeath);
+                    endDate = Convert.ToDateTime(this.DateOfDeath);
 
                 // Subtract one year if this year's birthday has not come yet: born 2000-06-10, on
                 // 2024-03-01 gives 24 - 1 = 23.
-                int age = dateTime.Year - birthDate.Year;
+                int age = endDate.Year - birthDate.Year;
                 if (age > 0)
                 {
-                    age -= Convert.ToInt32(dateTime.Date < birthDate.Date.AddYears(age));
+                    age -= Convert.ToInt32(endDate.Date < birthDate.Date.AddYears(age));
                 }
                 else
                 {
@@ -88,23 +88,23 @@ namespace CysaFen
                 if (birthDate == DateTime.MinValue)
                     return "-1";
 
-                DateTime dateTime = DateTime.Now;
+                DateTime endDate = DateTime.Now;
                 if (!string.IsNullOrEmpty(this.DateOfDeath))
-                    dateTime = Convert.ToDateTime(this.DateOfDeath);
+                    endDate = Convert.ToDateTime(this.DateOfDeath);
 
                 // Births on or after the end date give "-1" here, while Age gives "0".
-                if (birthDate >= dateTime)
+                if (birthDate >= endDate)
                     return "-1";
 
-                TimeSpan ts = dateTime - birthDate;
+                TimeSpan ts = endDate - birthDate;
 
-                int age = dateTime.Year - birthDate.Year;
+                int age = endDate.Year - birthDate.Year;
                 int months = 0;
                 int days = 0;
 
                 if (age > 0)
                 {
-                    age -= Convert.ToInt32(dateTime.Date < birthDate.Date.AddYears(age));
+                    age -= Convert.ToInt32(endDate.Date < birthDate.Date.AddYears(age));
                 }
                 else
                 {
@@ -115,15 +115,15 @@ namespace CysaFen
                 // gives (12 - 11) + 2 = 3, minus 1 for the day = 2.
                 if (age == 0)
                 {
-                    if (dateTime.Year == birthDate.Year)
+                    if (endDate.Year == birthDate.Year)
                     {
-                        months = dateTime.Month - birthDate.Month;
+                        months = endDate.Month - birthDate.Month;
                     }
                     else
                     {
-                        months = (12 - birthDate.Month) + dateTime.Month;
+                        months = (12 - birthDate.Month) + endDate.Month;
                     }
-                    if (dateTime.Day < birthDate.Day)
+                    if (endDate.Day < birthDate.Day)
                         months--;
 
                     // Days are only counted when under one full month; ts.Days is whole elapsed
