@@ -133,7 +133,6 @@ namespace CysaFen
                         days = ts.Days;
                     }
                 }
-                string sAge = "";
                 // Zero days also reads as "1 Day".
                 if (age == 1)
                     return "1 Year";
@@ -148,7 +147,7 @@ namespace CysaFen
                 else if (days > 1)
                     return string.Format("{0} Days", days);
 
-                return sAge;
+                return "";
             }
         }
         public string SocialSecurityNumber { get; set; }

@@ -989,7 +989,6 @@ namespace CysaFen
                     }
                 }
                 //year format
-                string format = "";
                 if (yearsC == 1)
                     return "1 Year";
                 else if (yearsC > 0)
@@ -1006,7 +1005,7 @@ namespace CysaFen
                     return string.Format("{0} Days", daysC);
                 // This stays empty only when monthsC is negative with no years. That can happen
                 // when a month count of zero is lowered by the day check.
-                return format;
+                return "";
 
 
             }
