@@ -7,9 +7,9 @@ namespace CysaFen
         /// <summary>
         /// Returns Enum.GetName, which is null when the value matches no named member.
         /// </summary>
-        public static string EnumToString(this Enum s)
+        public static string EnumToString(this Enum value)
         {
-            return Enum.GetName(s.GetType(), s);
+            return Enum.GetName(value.GetType(), value);
         }
     }
 }
