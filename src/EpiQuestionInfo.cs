@@ -88,10 +88,10 @@ namespace CysaFen
                 case QuestionType.MultiSelect:
                     // Only spaces are trimmed, and only ", " is collapsed; "a ,b" keeps "a " as an
                     // item. A null answer throws here.
-                    string splitAnswer = answer.Trim(new []{ ' ' }).Replace(", ", ",");
+                    string trimmedAnswer = answer.Trim(new []{ ' ' }).Replace(", ", ",");
                     // Empty input yields one empty item, not an empty list.
-                    string[] array = splitAnswer.Split(new []{ ',' });
-                    UserAnswer.Values = new List<string>(array);
+                    string[] items = trimmedAnswer.Split(new []{ ',' });
+                    UserAnswer.Values = new List<string>(items);
                     break;
                 case QuestionType.Text:
                     UserAnswer.Text = answer;
