@@ -534,11 +534,11 @@ namespace CysaFen.SyncSide
                 var folder = Path.Combine(SyncSettings.JournalLocation, Core.ServiceCode);
                 // A missing folder is skipped; an early return still goes through finally, so the
                 // Completed marker is written.
-                if (Directory.Exists(folder)) ResetErrorJournals2(folder);
+                if (Directory.Exists(folder)) ResetErrorJournalsIn(folder);
 
                 folder = Path.Combine(SyncSettings.JournalLocation, Common.ClientId);
                 if (!Directory.Exists(folder)) return;
-                ResetErrorJournals2(folder);
+                ResetErrorJournalsIn(folder);
                 WriteToLog("Completed: " + DateTime.Now.ToString());
             }
             finally
@@ -548,7 +548,7 @@ namespace CysaFen.SyncSide
             }
         }
 
-        private void ResetErrorJournals2(string folder)
+        private void ResetErrorJournalsIn(string folder)
         {
             WriteToLog("Started " + folder + "::::::: " + DateTime.Now.ToString());
             var files = Directory.GetFiles(folder, "*.ERROR");
