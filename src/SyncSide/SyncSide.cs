@@ -288,8 +288,7 @@ namespace CysaFen.SyncSide
             var type = limsStamp.GetType();
             if (type == typeof(byte[]))
             {
-                var res = Convert.ToBase64String(limsStamp as byte[]);
-                return res.ToString();
+                return Convert.ToBase64String(limsStamp as byte[]);
             }
             return limsStamp;
         }
