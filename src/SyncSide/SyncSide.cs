@@ -826,11 +826,11 @@ namespace CysaFen.SyncSide
                 time = string.Format("{0:t}", time);
                 time = time.Insert(2, ":");
             }
-            string[] al = time.Split(':');
-            string temphh = al[0].ToString().PadLeft(2, '0');
+            string[] parts = time.Split(':');
+            string hours = parts[0].PadLeft(2, '0');
             // Minutes are padded on the right, so "9:3" reads as 09:30, not 09:03.
-            string tempmm = al[1].ToString().PadRight(2, '0');
-            time = temphh + ":" + tempmm;
+            string minutes = parts[1].PadRight(2, '0');
+            time = hours + ":" + minutes;
 
             DateTime dateTime = DateTime.ParseExact(time, "HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 
@@ -838,9 +838,9 @@ namespace CysaFen.SyncSide
             // the neighbouring day before the time is applied.
             var dtSLZone = TimeZoneInfo.ConvertTimeFromUtc(utcDateFromSL, tz);
 
-            var rte = new DateTime(dtSLZone.Year, dtSLZone.Month, dtSLZone.Day, dateTime.Hour, dateTime.Minute, dateTime.Second, DateTimeKind.Unspecified);
+            var labDateTime = new DateTime(dtSLZone.Year, dtSLZone.Month, dtSLZone.Day, dateTime.Hour, dateTime.Minute, dateTime.Second, DateTimeKind.Unspecified);
 
-            return TimeZoneInfo.ConvertTimeToUtc(rte, tz);
+            return TimeZoneInfo.ConvertTimeToUtc(labDateTime, tz);
         }
 
         /// <summary>
