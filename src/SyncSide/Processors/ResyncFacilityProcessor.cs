@@ -48,10 +48,10 @@ namespace CysaFen.SyncSide.Processors {
 
 		private void WriteToLog(string message) {
 			var stamp = DateTime.Now;
-			var l = $"{stamp} - {message}";
+			var line = $"{stamp} - {message}";
 			// Each call appends one timestamped line, creating the file if absent; LogFilePath
 			// must be set first or the write fails.
-			File.AppendAllLines(this.LogFilePath, new List<string>() { l });
+			File.AppendAllLines(this.LogFilePath, new List<string>() { line });
 		}
 
 		private string LogDirectory => Path.Combine(Common.AppPath, "Logs");
@@ -93,7 +93,7 @@ namespace CysaFen.SyncSide.Processors {
 			WriteToLog($"Task Completed: {DateTime.Now}");
 			// If the completed name exists, a counter is appended, so the second completed log gets
 			// "(1)", the third "(2)".
-			var path = Path.ChangeExtension(LogFilePath, $".Completed");
+			var path = Path.ChangeExtension(LogFilePath, ".Completed");
 			int i = 1;
 			while(File.Exists(path)) {
 				path = Path.ChangeExtension(LogFilePath, $".Completed({i})");
