@@ -99,8 +99,7 @@ namespace CysaFen.SyncSide
             foreach (var f in field.LookupFields)
             {
                 string entityField = $"{repoOrGroupName}{f.EntityField}";
-                string mappedField = $"{entityField}";
-                Mapping[entityField] = mappedField;
+                Mapping[entityField] = entityField;
             }
         }
     }
