@@ -50,7 +50,7 @@ namespace CysaFen.SyncSide
         {
             // Each log type gets its own file, prefixed with the type name, for example
             // "Error_name.log".
-            List<string> newLogItem = new List<string> { $"[{DateTime.Now.ToString($"ddMMMyy HHmm")}] = {logText}" };
+            List<string> newLogItem = new List<string> { $"[{DateTime.Now.ToString("ddMMMyy HHmm")}] = {logText}" };
             lock (locker)
             {
                 File.AppendAllLines($@"{LogPath}\{logType}_{LogFileName}", newLogItem);
