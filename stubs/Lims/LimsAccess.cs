@@ -43,7 +43,7 @@ namespace Lims
         };
 
         /// <summary>
-        /// Portal names that differ from the LIMS column names (lims.md §4).
+        /// Portal names that differ from the LIMS column names.
         /// </summary>
         private static readonly Dictionary<string, string> ContactNames = new Dictionary<string, string>
         {
