@@ -183,11 +183,11 @@ namespace CysaFen.SyncSide.Translators
             if (slModel == null)
                 return null;
 
-            var newSettings = JObject.FromObject(slModel);
+            var converted = JObject.FromObject(slModel);
 
             // Only properties that have child values are copied onto the portal item, so scalar
             // properties are left unchanged.
-            foreach (var item in newSettings.Properties())
+            foreach (var item in converted.Properties())
             {
                 if (item.HasValues)
                     coreItem[item.Name] = item.Value;
