@@ -209,8 +209,8 @@ namespace CysaFen.SyncSide.Translators
         /// </summary>
         public JObject GetOrAdd(string clientUniqueKey)
         {
-            JObject coreContacts = Core.GetByClientKey(this.RepoName, Common.ClientId, clientUniqueKey);
-            if (coreContacts != null) return coreContacts;
+            JObject coreContact = Core.GetByClientKey(this.RepoName, Common.ClientId, clientUniqueKey);
+            if (coreContact != null) return coreContact;
             ContactInfo coreModel = GetCoreModel(clientUniqueKey);
             if (coreModel == null) return null;
 
@@ -280,7 +280,7 @@ namespace CysaFen.SyncSide.Translators
 
         /// <summary>
         /// Returns null instead of a contact when the facility is not yet in the portal store, when
-        /// the facility's InternalStatus is not 0, or when the contact type is empty or starts with
+        /// the facility's InternalStatus is not Active, or when the contact type is empty or starts with
         /// "Invoice". Any exception is rethrown after the step and key are recorded in the sync
         /// info.
         /// </summary>
@@ -303,7 +303,7 @@ namespace CysaFen.SyncSide.Translators
                 // changed even when null is returned.
                 info.FacilityKey = facility.Key;
 
-                if (facility.InternalStatus != 0) return null;
+                if (facility.InternalStatus != PortalStatus.Active) return null;
 
                 info.UpsertKey(Common.ClientId, uniqueIdKey);
 
@@ -312,8 +312,8 @@ namespace CysaFen.SyncSide.Translators
                 // CONTACTTYPE.
                 if (row.Table.Columns.Contains("LICENSE_NO"))
                 {
-                    string contactId = Convert.ToString(Extensions.DbNullToNull(row["LICENSE_NO"]))?.Trim();
-                    if (!string.IsNullOrEmpty(contactId))
+                    string licenseNo = Convert.ToString(Extensions.DbNullToNull(row["LICENSE_NO"]))?.Trim();
+                    if (!string.IsNullOrEmpty(licenseNo))
                     {
                         info.Npi = Convert.ToString(Extensions.DbNullToNull(row["LICENSE_NO"]))?.Trim();
                         info.ContactType = "Physician";
@@ -630,7 +630,7 @@ namespace CysaFen.SyncSide.Translators
                             key = coreObj["key"].Value<string>();
                             // Matching is on the portal key, so duplicate entries with the same
                             // key are all removed.
-                            int removed = currentContacts.RemoveAll(x => x.Key == key);
+                            currentContacts.RemoveAll(x => x.Key == key);
                         }
                         catch (Exception ex)
                         { throw; }
