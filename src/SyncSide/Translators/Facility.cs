@@ -123,7 +123,7 @@ namespace CysaFen.SyncSide.Translators
 						// on the next pass the flag is already false, so no further upsert is
 						// made.
 						facilityInfo.DataSynchronized = false; // This prevents the "journal" from being created again
-						var lwpModel = Core.Upsert("Facility", facilityInfo, false);
+						Core.Upsert("Facility", facilityInfo, false);
 					}
 				}
 			}
@@ -275,7 +275,7 @@ namespace CysaFen.SyncSide.Translators
 		{
 			// The index is round-tripped through JSON so fields with matching names are copied
 			// onto a JournalRecord.
-			var item = ((JObject)JObject.FromObject(journal)).ToObject<JournalRecord>();
+			var item = JObject.FromObject(journal).ToObject<JournalRecord>();
 			SaveJournal(item);
 		}
 		public void SaveJournal(JournalRecord journal)
