@@ -54,10 +54,10 @@ namespace CysaFen.SyncSide.Translators
       // The incoming core item is read as the model so ConvertToCore writes onto it and keeps
       // fields the row does not carry.
       var model = coreItem.ToObject<OrderResultInfo>();
-      var testModel = GetCoreModel(clientUniqueKey, model);
-      if (testModel == null) return null;
+      var resultModel = GetCoreModel(clientUniqueKey, model);
+      if (resultModel == null) return null;
 
-      JObject jModel = JObject.FromObject(testModel);
+      JObject jModel = JObject.FromObject(resultModel);
       // Only properties that have values are copied back onto the original JObject, so fields of
       // coreItem that are not on OrderResultInfo survive.
       foreach (JProperty jProperty in jModel.Properties())
@@ -83,10 +83,10 @@ namespace CysaFen.SyncSide.Translators
       var model = GetCoreModel(clientUniqueKey);
       if (model == null) return null;
 
-      var testOrder = Core.Upsert(RepoName, model, false);
-      if (testOrder == null) return null;
+      var stored = Core.Upsert(RepoName, model, false);
+      if (stored == null) return null;
 
-      return JObject.FromObject(testOrder);
+      return JObject.FromObject(stored);
     }
 
     public List<OrderResultInfo> GetAllResults(string key)
@@ -132,7 +132,7 @@ namespace CysaFen.SyncSide.Translators
     }
     public void SaveJournal(JournalIndex journal)
     {
-      var record = ((JObject)JObject.FromObject(journal)).ToObject<JournalRecord>();
+      var record = JObject.FromObject(journal).ToObject<JournalRecord>();
       SaveJournal(record);
     }
     public void SaveJournal(JournalRecord journal)
@@ -288,7 +288,7 @@ namespace CysaFen.SyncSide.Translators
 
         if (convModel == null) continue;
 
-        var newMdl = Common.Core.Upsert<OrderResultInfo>(RepoName, convModel, false);
+        Common.Core.Upsert<OrderResultInfo>(RepoName, convModel, false);
       }
 
 
