@@ -148,9 +148,8 @@ namespace CysaFen.SyncSide.Translators
 		{
 		}
 
-		public JObject CreateFromData(DataRow testOrderDataRow, FacilityInfo facility)
+		public JObject CreateFromData(DataRow data, FacilityInfo facility)
 		{
-			var data = testOrderDataRow;
 			var patientCore = new PatientInfo();
 			// The existing portal patient is loaded so fields not set from this row keep their
 			// stored values.
@@ -196,10 +195,10 @@ namespace CysaFen.SyncSide.Translators
 			var newItem = GetCoreModel(clientUniqueKey, oldItem);
 			if (newItem == null) return null;
 
-			var upsertedResults = Core.Upsert<PatientInfo>(RepoName, newItem, false);
-			if (upsertedResults == null) return null;
+			var upserted = Core.Upsert<PatientInfo>(RepoName, newItem, false);
+			if (upserted == null) return null;
 
-			return JObject.FromObject(upsertedResults);
+			return JObject.FromObject(upserted);
 		}
 		/// <summary>
 		/// Returns null when the client database has no row for the key.
@@ -256,10 +255,10 @@ namespace CysaFen.SyncSide.Translators
 		{
 			var patient = new PatientInfo();
 			if (coreModel != null) patient = coreModel;
-			var coreKey = Convert.ToString(row[UniqueKeyField].DbNullToNull())?.Trim();
+			var clientKey = Convert.ToString(row[UniqueKeyField].DbNullToNull())?.Trim();
 			try
 			{
-				patient.UpsertKey(Common.ClientId, coreKey);
+				patient.UpsertKey(Common.ClientId, clientKey);
 				patient.FirstName = Convert.ToString(row["FirstName"].DbNullToNull())?.Trim();
 				patient.LastName = Convert.ToString(row["LastName"].DbNullToNull())?.Trim();
 				patient.LimsPID = Convert.ToString(row[UniqueKeyField].DbNullToNull())?.Trim();
@@ -380,7 +379,7 @@ namespace CysaFen.SyncSide.Translators
 			catch
 			{
 				SynchronizionInfo.StepName = "(Patient.ConvertToCore) Converting from StarLims to Portal";
-				SynchronizionInfo.Subject = $"Error!  Conversione from SL for {RepoName} [PatientClientKey: {coreKey}]";
+				SynchronizionInfo.Subject = $"Error!  Conversione from SL for {RepoName} [PatientClientKey: {clientKey}]";
 				SynchronizionInfo.ResponseObject = JObject.FromObject(patient).ToString();
 				throw;
 			}
@@ -580,8 +579,6 @@ namespace CysaFen.SyncSide.Translators
 				}
 				if (tests.TotalItems == 0) return false;
 
-				var testFacilityKey = string.Empty;
-				var testFacilityName = string.Empty;
 				// The facility is taken from the last order the query returns.
 				var testOrder = ((JObject)tests.Data.Last()).ToObject<TestOrderInfo>();
 				var jsoner = new Jsoner() { Patient = patient, TestOrder = testOrder };
@@ -589,10 +586,8 @@ namespace CysaFen.SyncSide.Translators
 				// The relative file name puts this dump in the process working directory. It is
 				// written before the patient is changed.
 				JSON.DumpToFile(missedFile, jsoner);
-				testFacilityKey = testOrder.FacilityKey;
-				testFacilityName = testOrder.FacilityName;
-				patient.FacilityKey = testFacilityKey;
-				patient.FacilityName = testFacilityName;
+				patient.FacilityKey = testOrder.FacilityKey;
+				patient.FacilityName = testOrder.FacilityName;
 				Core.Upsert<PatientInfo>("Patient", patient, true);
 				return true;
 			}
@@ -669,7 +664,7 @@ namespace CysaFen.SyncSide.Translators
 			var totalCount = 0;
 			var pageNumber = 1;
 
-			var slKeyField = "";
+			var patientKey = "";
 			var facilityKey = facility.GetKey(Common.ClientId);
 			details.LogEvent($"Getting Patients for {facilityKey}.");
 			while (true)
@@ -686,11 +681,11 @@ namespace CysaFen.SyncSide.Translators
 							lastReport = DateTime.Now.AddMinutes(5);
 						}
 
-						slKeyField = Extensions.DbNullToNull(row[UniqueKeyField])?.ToString();
+						patientKey = Extensions.DbNullToNull(row[UniqueKeyField])?.ToString();
 
 						// The first-time load only adds patients. Ones already in the portal are
 						// left untouched.
-						var jOther = Core.GetByClientKey(RepoName, Common.ClientId, slKeyField);
+						var jOther = Core.GetByClientKey(RepoName, Common.ClientId, patientKey);
 						if (jOther != null)
 						{
 							// never update
@@ -704,7 +699,7 @@ namespace CysaFen.SyncSide.Translators
 							{
 								thePatient.FacilityKey = facility.Key;
 								thePatient.FacilityName = facility.Name;
-								runForEachRecord(slKeyField, thePatient);
+								runForEachRecord(patientKey, thePatient);
 								totalCount++;
 							}
 						}
@@ -713,7 +708,7 @@ namespace CysaFen.SyncSide.Translators
 					{
 						// A failing row is journaled for retry and the loop goes on with the next
 						// row.
-						var index = CreateJournalIndex(slKeyField, DateTime.Now);
+						var index = CreateJournalIndex(patientKey, DateTime.Now);
 						index.LastError = ex.ToString();
 						SaveJournal(index);
 					}
