@@ -137,7 +137,6 @@ namespace CysaFen.SyncSide.Translators
                             if (!string.IsNullOrEmpty(p[1].Trim()))
                             {
                                 DateTime cleanDate = Convert.ToDateTime(p[1]);
-                                TimeZoneInfo zone = this.DataAccess.TimeZone;
                                 // The parsed clock fields are kept as they are and marked UTC. No
                                 // zone conversion is applied to this value.
                                 DateTime d = new DateTime(cleanDate.Year, cleanDate.Month, cleanDate.Day, cleanDate.Hour, cleanDate.Minute, cleanDate.Second, DateTimeKind.Utc);
@@ -237,9 +236,9 @@ namespace CysaFen.SyncSide.Translators
         public List<ReportInfo> GetReportsFor(TestOrderInfo to)
         {
             List<ReportInfo> reports = new List<ReportInfo>();
-            DataTable reportInfo = DataAccess.GetReportsForTestOrder(to);
-            if (reportInfo.Rows.Count == 0) return reports;
-            foreach (DataRow row in reportInfo.Rows)
+            DataTable reportTable = DataAccess.GetReportsForTestOrder(to);
+            if (reportTable.Rows.Count == 0) return reports;
+            foreach (DataRow row in reportTable.Rows)
             {
                 ReportInfo newOne = new ReportInfo();
 
@@ -401,22 +400,22 @@ namespace CysaFen.SyncSide.Translators
 
                 report.DateReceived = TimeZoneInfo.ConvertTimeToUtc(d, zone);
                 report.UpsertKey(Common.ClientId, key);
-                string name2 = Convert.ToString(row["STARDOC_ID"].DbNullToNull())?.Trim();
+                string starDocId = Convert.ToString(row["STARDOC_ID"].DbNullToNull())?.Trim();
                 // Without a document id there is no file to attach, so the row is dropped and only
                 // logged.
-                if (string.IsNullOrEmpty(name2))
+                if (string.IsNullOrEmpty(starDocId))
                 {
-                    SynchronizionInfo.LogEvent("ConvertToCore - We did NOT find a report for StarDoc " + name2);
+                    SynchronizionInfo.LogEvent("ConvertToCore - We did NOT find a report for StarDoc " + starDocId);
                     return null;
                 }
 
-                string report2 = DataAccess.GetReport(name2);
+                string reportBase64 = DataAccess.GetReport(starDocId);
 
-                if (string.IsNullOrEmpty(report2)) return null;
-                SynchronizionInfo.LogEvent(string.Format("Report.ConvertToCore - We have a report! {0} long!", report2.Length));
+                if (string.IsNullOrEmpty(reportBase64)) return null;
+                SynchronizionInfo.LogEvent(string.Format("Report.ConvertToCore - We have a report! {0} long!", reportBase64.Length));
                 // The lab returns the document as base64 text. A malformed string throws here and
                 // is rethrown after the sync info is filled in.
-                report.AttachmentFileBytes = Convert.FromBase64String(report2);
+                report.AttachmentFileBytes = Convert.FromBase64String(reportBase64);
                 report.FileType = "pdf";
 
                 return report;
