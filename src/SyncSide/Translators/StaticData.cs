@@ -29,8 +29,7 @@ namespace CysaFen.SyncSide.Translators
     {
       // Polling only refreshes the cache; static data never produces journals.
       CheckStaticCache();
-      List<JournalIndex> journalIndices = new List<JournalIndex>();
-      return journalIndices;
+      return new List<JournalIndex>();
     }
 
     public KeyResponse AddNewItem(string jsonString)
@@ -46,10 +45,10 @@ namespace CysaFen.SyncSide.Translators
     public JObject UpdateCoreJournalItem(string uniqueKey, JObject coreItem)
     {
       var model = coreItem.ToObject<StaticValueInfo>();
-      var testModel = GetCoreModel(uniqueKey, model);
-      if (testModel == null) return null;
+      var staticValue = GetCoreModel(uniqueKey, model);
+      if (staticValue == null) return null;
 
-      JObject jModel = JObject.FromObject(testModel);
+      JObject jModel = JObject.FromObject(staticValue);
       foreach (JProperty jProperty in jModel.Properties())
       {
         if (jProperty.HasValues)
@@ -72,10 +71,10 @@ namespace CysaFen.SyncSide.Translators
       if (model == null) return null;
 
       // Unlike OrderResult, this upsert passes true as the third argument.
-      var testOrder = Core.Upsert(RepoName, model, true);
-      if (testOrder == null) return null;
+      var stored = Core.Upsert(RepoName, model, true);
+      if (stored == null) return null;
 
-      return JObject.FromObject(testOrder);
+      return JObject.FromObject(stored);
     }
 
     private StaticValueInfo GetCoreModel(string clientUniqueKey, StaticValueInfo coreModel = null)
@@ -101,7 +100,7 @@ namespace CysaFen.SyncSide.Translators
     }
     public void SaveJournal(JournalIndex journal)
     {
-      var record = ((JObject)JObject.FromObject(journal)).ToObject<JournalRecord>();
+      var record = JObject.FromObject(journal).ToObject<JournalRecord>();
       SaveJournal(record);
     }
     public void SaveJournal(JournalRecord journal)
@@ -280,9 +279,9 @@ namespace CysaFen.SyncSide.Translators
       foreach (DataRow row in table.Rows)
       {
         // ConvertToCore never returns null; a bad row throws and aborts the whole category.
-        var resultRow = ConvertToCore(row);
-        if (resultRow != null)
-          answer.Add(resultRow);
+        var staticValue = ConvertToCore(row);
+        if (staticValue != null)
+          answer.Add(staticValue);
       }
 
       return answer;
