@@ -127,7 +127,7 @@ namespace CysaFen.SyncSide.Translators
         {
             KeyResponse KeyResponse = new KeyResponse();
             SupplyOrderInfo supplyOrder = JSON.Deserialize<SupplyOrderInfo>(jsonString);
-            var klientOrder = ConvertToClient(supplyOrder);
+            var clientOrder = ConvertToClient(supplyOrder);
 
             // The raw JSON travels alongside the converted dictionary. recordType is added only
             // when the portal JSON lacks it, so a value sent by the portal is kept.
@@ -135,7 +135,7 @@ namespace CysaFen.SyncSide.Translators
             if (!updateRec.ContainsKey("recordType"))
                 updateRec.Add("recordType", RepoName);
 
-            MessageResponse msgResult = DataAccess.ModifyRecords(RepoName, klientOrder, updateRec);
+            MessageResponse msgResult = DataAccess.ModifyRecords(RepoName, clientOrder, updateRec);
 
             KeyResponse.Compete = msgResult.IsGood;
             if (!KeyResponse.Compete)
@@ -147,7 +147,7 @@ namespace CysaFen.SyncSide.Translators
                                            + supplyOrder.Key;
 
                 //insert RequestObject
-                SynchronizionInfo.RequestObject = klientOrder;
+                SynchronizionInfo.RequestObject = clientOrder;
             }
             else
             {
@@ -166,26 +166,26 @@ namespace CysaFen.SyncSide.Translators
             SupplyOrderInfo supplyOrder = JSON.Deserialize<SupplyOrderInfo>(itemJson);
             // Computed only for the error message; the update itself is keyed by what
             // ConvertToClient and the raw JSON carry, not by uniqueKey.
-            string CoreUniqueKey = supplyOrder.GetKey(Common.ClientId);
-            var klientOrder = ConvertToClient(supplyOrder);
+            string clientKey = supplyOrder.GetKey(Common.ClientId);
+            var clientOrder = ConvertToClient(supplyOrder);
 
             var updateRec = JSON.Deserialize<Dictionary<string, object>>(itemJson);
             if (!updateRec.ContainsKey("recordType"))
                 updateRec.Add("recordType", RepoName);
 
-            MessageResponse msgResult = DataAccess.ModifyRecords(RepoName, klientOrder, updateRec);
+            MessageResponse msgResult = DataAccess.ModifyRecords(RepoName, clientOrder, updateRec);
 
             KeyResponse.Compete = msgResult.IsGood;
             if (!KeyResponse.Compete)
             {
                 KeyResponse.ErrorMessage = msgResult.Message;
-                SynchronizionInfo.Message = RepoName + " did not update in StarLims [" + UniqueKeyField + ": " + CoreUniqueKey + ", Key: " + supplyOrder.Key + "] do to the Error: "
+                SynchronizionInfo.Message = RepoName + " did not update in StarLims [" + UniqueKeyField + ": " + clientKey + ", Key: " + supplyOrder.Key + "] do to the Error: "
                                             + KeyResponse.ErrorMessage;
                 SynchronizionInfo.Subject = "Error updating item From the Portal with key: "
                                            + supplyOrder.Key;
 
                 //insert RequestObject
-                SynchronizionInfo.RequestObject = klientOrder;
+                SynchronizionInfo.RequestObject = clientOrder;
             }
             else
             {
@@ -203,9 +203,9 @@ namespace CysaFen.SyncSide.Translators
         /// </summary>
         public JObject UpdateCoreJournalItem(string clientUniqueKey, JObject coreItem)
         {
-            var run = coreItem.ToObject<SupplyOrderInfo>();
+            var cachedOrder = coreItem.ToObject<SupplyOrderInfo>();
             SynchronizionInfo.LogEvent("Running GetCoreModel with " + clientUniqueKey);
-            var supplyOrder = GetCoreModel(clientUniqueKey, run);
+            var supplyOrder = GetCoreModel(clientUniqueKey, cachedOrder);
             try
             {
                 if (supplyOrder == null)
@@ -213,18 +213,18 @@ namespace CysaFen.SyncSide.Translators
 
                 var theOrderJson = JObject.FromObject(supplyOrder);
                 bool hasChanges = false;
-                foreach (var propr in theOrderJson.Properties())
+                foreach (var property in theOrderJson.Properties())
                 {
                     // HasValues is true for every property, so none is skipped here.
-                    if (!propr.HasValues)
+                    if (!property.HasValues)
                         continue;
                     // Values are compared, so a property the lab row left as it was does not
                     // count as changed.
-                    if (JToken.DeepEquals(propr.Value, coreItem[propr.Name]))
+                    if (JToken.DeepEquals(property.Value, coreItem[property.Name]))
                         continue;
 
-                    coreItem[propr.Name] = propr.Value;
-                    SynchronizionInfo.LogEvent(propr.Name + " = " + propr.Value?.ToString());
+                    coreItem[property.Name] = property.Value;
+                    SynchronizionInfo.LogEvent(property.Name + " = " + property.Value?.ToString());
                     hasChanges = true;
 
                 }
@@ -302,7 +302,7 @@ namespace CysaFen.SyncSide.Translators
         }
         public void SaveJournal(JournalIndex journal)
         {
-            JournalRecord jRecord = (JObject.FromObject(journal).ToObject<JournalRecord>());
+            JournalRecord jRecord = JObject.FromObject(journal).ToObject<JournalRecord>();
             SaveJournal(jRecord);
         }
         /// <summary>
@@ -363,21 +363,21 @@ namespace CysaFen.SyncSide.Translators
         public Dictionary<string, object> ConvertToClient(SupplyOrderInfo supplyOrder)
         {
 
-            Dictionary<string, object> klientModel = new Dictionary<string, object>();
-            klientModel.Add("key", supplyOrder.Key);
-            klientModel.Add("ClientKey", supplyOrder.GetKey(Common.ClientId));
+            Dictionary<string, object> clientModel = new Dictionary<string, object>();
+            clientModel.Add("key", supplyOrder.Key);
+            clientModel.Add("ClientKey", supplyOrder.GetKey(Common.ClientId));
 
             FacilityInfo facility = Core.Get<FacilityInfo>("Facility", supplyOrder.FacilityKey);
             if (facility != null)
-                klientModel.Add("FacilityClientKey", facility.GetKey(Common.ClientId));
+                clientModel.Add("FacilityClientKey", facility.GetKey(Common.ClientId));
 
-            klientModel.Add("CreatedBy", supplyOrder.CreatedByName);
-            klientModel.Add("requestedDate", supplyOrder.CreationDate);
+            clientModel.Add("CreatedBy", supplyOrder.CreatedByName);
+            clientModel.Add("requestedDate", supplyOrder.CreationDate);
 
             foreach (var prod in supplyOrder.OrderItems)
-                klientModel.Add(prod.Key, prod.Value);
+                clientModel.Add(prod.Key, prod.Value);
 
-            return klientModel;
+            return clientModel;
         }
 
         public void GetEachRecord(Action<string, object> runForEachRecord)
