@@ -85,13 +85,13 @@ namespace CysaFen.SyncSide.Translators
         {
             int pageNumber = 1;
             List<JournalIndex> journals = new List<JournalIndex>();
-            DataTable jourDr = null;
+            DataTable updates = null;
             do
             {
 
-                jourDr = DataAccess.GetUpdatesForTest(hotStamp, pageNumber);
+                updates = DataAccess.GetUpdatesForTest(hotStamp, pageNumber);
 
-                foreach (DataRow row in jourDr.Rows)
+                foreach (DataRow row in updates.Rows)
                 {
                     string uniqueKey = row[UniqueKeyField].DbNullToNull()?.ToString().Trim();
                     if (string.IsNullOrEmpty(uniqueKey))
@@ -109,7 +109,7 @@ namespace CysaFen.SyncSide.Translators
                     journals.Add(ji);
                 }
 
-                if (jourDr.Rows.Count == 0)
+                if (updates.Rows.Count == 0)
                 {
                     break;
                 }
@@ -137,17 +137,17 @@ namespace CysaFen.SyncSide.Translators
         /// </summary>
         public JObject UpdateCoreJournalItem(string uniqueKey, JObject coreItem)
         {
-            var run = coreItem.ToObject<TestInfo>();
-            var model = GetCoreModel(uniqueKey, run);
+            var cachedTest = coreItem.ToObject<TestInfo>();
+            var model = GetCoreModel(uniqueKey, cachedTest);
             if (model == null)
                 return null;
             var theJson = JObject.FromObject(model);
 
-            foreach (var propr in theJson.Properties())
+            foreach (var property in theJson.Properties())
             {
-                if (!propr.HasValues) continue;
+                if (!property.HasValues) continue;
 
-                coreItem[propr.Name] = propr.Value;
+                coreItem[property.Name] = property.Value;
             }
 
             return coreItem;
@@ -197,7 +197,7 @@ namespace CysaFen.SyncSide.Translators
         }
         public void SaveJournal(JournalIndex journal)
         {
-            JournalRecord jRecord = (JObject.FromObject(journal).ToObject<JournalRecord>());
+            JournalRecord jRecord = JObject.FromObject(journal).ToObject<JournalRecord>();
             SaveJournal(jRecord);
         }
         public void SaveJournal(JournalRecord journal)
@@ -231,11 +231,11 @@ namespace CysaFen.SyncSide.Translators
             if (coreModel != null)
                 model = coreModel;
 
-            string clientUiqueKey = Convert.ToString(row[UniqueKeyField].DbNullToNull())?.Trim();
+            string clientUniqueKey = Convert.ToString(row[UniqueKeyField].DbNullToNull())?.Trim();
             try
             {
 
-                model.UpsertKey(Common.ClientId, clientUiqueKey);
+                model.UpsertKey(Common.ClientId, clientUniqueKey);
                 model.Name = Convert.ToString(row["PortalTestName"].DbNullToNull())?.Trim();
                 model.TestGroup = Convert.ToString(row["AssayType"].DbNullToNull())?.Trim();
 
@@ -244,7 +244,7 @@ namespace CysaFen.SyncSide.Translators
             catch
             {
                 SynchronizionInfo.StepName = "(Test.ConvertToCore) Converting from StarLims to Portal";
-                SynchronizionInfo.Subject = "Error!  ConvertToCore from StarLims to Portal [" + UniqueKeyField + ": " + clientUiqueKey + "]";
+                SynchronizionInfo.Subject = "Error!  ConvertToCore from StarLims to Portal [" + UniqueKeyField + ": " + clientUniqueKey + "]";
                 SynchronizionInfo.ResponseObject = model;
                 throw;
             }
