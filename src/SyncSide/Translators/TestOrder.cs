@@ -300,13 +300,13 @@ namespace CysaFen.SyncSide.Translators
         /// </summary>
         public void SaveJournal(JournalRecord journal)
         {
-            var rasClientId = Core.ServiceCode;
+            var serviceCode = Core.ServiceCode;
             var fileName = journal.Title + ".Journal";
-            var folderLocation = Path.Combine(SyncSettings.JournalLocation, rasClientId);
+            var folderLocation = Path.Combine(SyncSettings.JournalLocation, serviceCode);
             if (!Directory.Exists(folderLocation)) Directory.CreateDirectory(folderLocation);
             var path = Path.Combine(folderLocation, fileName);
             journal.From = Common.ClientId;
-            journal.To = rasClientId;
+            journal.To = serviceCode;
             journal.JournalFilePath = path;
 
             // We don't want to overwrite existing journals
@@ -559,10 +559,10 @@ namespace CysaFen.SyncSide.Translators
                             item.DateOnset = null;
                         else
                         {
-                            string Dt_Cur = Convert.ToString(row["DateOnset"].DbNullToNull())?.Trim();
-                            string[] split = Dt_Cur.Split(' ');
-                            DateTime DateOnset = DateTime.Parse(split[0]);
-                            item.DateOnset = DateOnset;
+                            string onsetText = Convert.ToString(row["DateOnset"].DbNullToNull())?.Trim();
+                            string[] split = onsetText.Split(' ');
+                            DateTime onsetDate = DateTime.Parse(split[0]);
+                            item.DateOnset = onsetDate;
                         }
                     }
                 }
@@ -709,10 +709,10 @@ namespace CysaFen.SyncSide.Translators
                         if (Convert.ToDateTime(row["DateSubmitted"]) == DateTime.MinValue) { }
                         else
                         {
-                            string Dt_Cur = Convert.ToString(row["DateSubmitted"].DbNullToNull())?.Trim();
-                            string[] split = Dt_Cur.Split(' ');
-                            DateTime DateSubmitted = DateTime.Parse(split[0]);
-                            item.DateSubmitted = DateSubmitted;
+                            string submittedText = Convert.ToString(row["DateSubmitted"].DbNullToNull())?.Trim();
+                            string[] split = submittedText.Split(' ');
+                            DateTime submittedDate = DateTime.Parse(split[0]);
+                            item.DateSubmitted = submittedDate;
                         }
                     }
                 }
@@ -1340,13 +1340,13 @@ namespace CysaFen.SyncSide.Translators
         /// </summary>
         void AddObjectToDictionary(Dictionary<string, object> result, object obj, string prefix)
         {
-            var serializedFacility = JSON.ToDictionary(obj);
-            foreach (var kv in serializedFacility)
+            var serialized = JSON.ToDictionary(obj);
+            foreach (var kv in serialized)
             {
                 var propertyName = kv.Key.Substring(0, 1).ToUpper() + kv.Key.Substring(1);
-                var properNamedKeyKey = prefix + propertyName;
-                if (result.ContainsKey(properNamedKeyKey)) result.Remove(properNamedKeyKey);
-                result.Add(properNamedKeyKey, kv.Value);
+                var prefixedKey = prefix + propertyName;
+                if (result.ContainsKey(prefixedKey)) result.Remove(prefixedKey);
+                result.Add(prefixedKey, kv.Value);
             }
         }
 
@@ -1533,12 +1533,11 @@ namespace CysaFen.SyncSide.Translators
             // ParseExact with the invariant culture accepts only 00-23 hours and 00-59 minutes. A
             // value such as "25:00" throws here.
             var hourMin = DateTime.ParseExact(time, "HH:mm", CultureInfo.InvariantCulture);
-            // Despite its name, this variable holds the date as seen in the lab's time zone. Only
-            // its Year, Month and Day are used.
-            var dateInUtc = TimeZoneInfo.ConvertTimeFromUtc(convertedDateTime, tz);
+            // The date as seen in the lab's time zone. Only its Year, Month and Day are used.
+            var labDate = TimeZoneInfo.ConvertTimeFromUtc(convertedDateTime, tz);
             // Kind is Unspecified so that ConvertTimeToUtc reads the value as lab-zone wall-clock
             // time.
-            var result = new DateTime(dateInUtc.Year, dateInUtc.Month, dateInUtc.Day, hourMin.Hour, hourMin.Minute, hourMin.Second,
+            var result = new DateTime(labDate.Year, labDate.Month, labDate.Day, hourMin.Hour, hourMin.Minute, hourMin.Second,
                 DateTimeKind.Unspecified);
             return TimeZoneInfo.ConvertTimeToUtc(result, tz);
         }
@@ -1583,7 +1582,7 @@ namespace CysaFen.SyncSide.Translators
                 {
                     TestOrderInfo order = null;
                     var clientId = string.Empty;
-                    var clientKey = string.Empty;
+                    var portalKey = string.Empty;
 
                     try
                     {
@@ -1596,7 +1595,7 @@ namespace CysaFen.SyncSide.Translators
 
                         order = ((JObject)item).ToObject<TestOrderInfo>();
                         clientId = order.GetKey(Common.ClientId);
-                        clientKey = order.Key;
+                        portalKey = order.Key;
                         // An order with no lab key can never be matched to a lab row. Its flag is
                         // cleared so it is not selected again.
                         if (string.IsNullOrEmpty(clientId.Trim()))
@@ -1621,7 +1620,7 @@ namespace CysaFen.SyncSide.Translators
                         }
 
                         Common.FullSyncInfo.CurrentFacility = updatedOrder.FacilityKey;
-                        Common.FullSyncInfo.CurrentKey = clientKey;
+                        Common.FullSyncInfo.CurrentKey = portalKey;
                         var orderResult = Core.Upsert(RepoName, updatedOrder, false);
                         // The stored result, not the converted model, drives the report and result
                         // refresh.
