@@ -842,7 +842,7 @@ namespace CysaFen.SyncSide.Translators
             if (!result.ContainsKey("PortalKey")) result.Add("PortalKey", order.Key);
             if (result.ContainsKey("ClientKey")) result.Remove("ClientKey");
             // Lab keys are sent upper-cased.
-            result.Add("ClientKey", ((EntityRecord)order).GetKey(Common.ClientId).ToUpper());
+            result.Add("ClientKey", order.GetKey(Common.ClientId).ToUpper());
             result.Add("ClientAccessionId", order.LimsAccessionId);
             result.Add("ClientFolderNo", order.SpecimenId);
             result.Add("ClientExternalId", order.LimsAccessionId);
@@ -856,7 +856,7 @@ namespace CysaFen.SyncSide.Translators
             if (string.IsNullOrEmpty(facility.LimsId)) facility.LimsId = "Unknown"; // Default the Lims id if it's null
             AddObjectToDictionary(result, facility, "Facility");
             if (result.ContainsKey("FacilityClientKey")) result.Remove("FacilityClientKey");
-            result.Add("FacilityClientKey", ((EntityRecord)facility).GetKey(Common.ClientId).ToUpper());
+            result.Add("FacilityClientKey", facility.GetKey(Common.ClientId).ToUpper());
 
             if (!string.IsNullOrEmpty(order.PatientKey))
             {
@@ -888,7 +888,7 @@ namespace CysaFen.SyncSide.Translators
                 AddObjectToDictionary(result, physician, "Physician");
                 if (result.ContainsKey("PhysicianKeysAsDictionary")) result.Remove("PhysicianKeysAsDictionary");
                 result.Remove("PhysicianClientKey");
-                result.Add("PhysicianClientKey", ((EntityRecord)physician).GetKey(Common.ClientId).ToUpper());
+                result.Add("PhysicianClientKey", physician.GetKey(Common.ClientId).ToUpper());
                 result["PhysicianName"] = physician.FullName;
             }
 
@@ -899,7 +899,7 @@ namespace CysaFen.SyncSide.Translators
                     throw new Exception("CORE Error: While generating order for client! The Contact does not Exist for this order anymore? Please contact support personal to figure this out?\nStack: TestOrder.CreateOrderForClient\nFacility: " + facility.LimsId + "\nContact: " + order.ContactKey + "\nOrder: " + order.Key);
                 AddObjectToDictionary(result, contact, "ReportingContact");
                 if (result.ContainsKey("ReportingContactClientKey")) result.Remove("ReportingContactClientKey");
-                result.Add("ReportingContactClientKey", ((EntityRecord)contact).GetKey(Common.ClientId).ToUpper());
+                result.Add("ReportingContactClientKey", contact.GetKey(Common.ClientId).ToUpper());
                 result.Add("ReportingContactName", contact.FullName);
             }
 
@@ -1005,7 +1005,7 @@ namespace CysaFen.SyncSide.Translators
                 AddObjectToDictionary(result, labContact, "LabContact");
                 if (result.ContainsKey("LabContactKeysAsDictionary")) result.Remove("LabContactKeysAsDictionary");
                 result.Remove("LabContactClientKey");
-                result.Add("LabContactClientKey", ((EntityRecord)labContact).GetKey(Common.ClientId).ToUpper());
+                result.Add("LabContactClientKey", labContact.GetKey(Common.ClientId).ToUpper());
                 result["LabContactName"] = labContact.FullName;
             }
 
@@ -1016,7 +1016,7 @@ namespace CysaFen.SyncSide.Translators
                 if (collectionFacility == null) collectionFacility = new FacilityInfo();
                 AddObjectToDictionary(result, collectionFacility, "CollectionFacility");
                 if (result.ContainsKey("CollectionFacilityClientKey")) result.Remove("CollectionFacilityClientKey");
-                result.Add("CollectionFacilityClientKey", ((EntityRecord)collectionFacility).GetKey(Common.ClientId));
+                result.Add("CollectionFacilityClientKey", collectionFacility.GetKey(Common.ClientId));
             }
 
             // Screening Reasons - map from CORE to Client
@@ -1106,7 +1106,7 @@ namespace CysaFen.SyncSide.Translators
 
             if (!result.ContainsKey("PortalKey")) result.Add("PortalKey", order.Key);
             if (result.ContainsKey("ClientKey")) result.Remove("ClientKey");
-            result.Add("ClientKey", ((EntityRecord)order).GetKey(Common.ClientId).ToUpper());
+            result.Add("ClientKey", order.GetKey(Common.ClientId).ToUpper());
             result.Add("ClientAccessionId", order.LimsAccessionId);
             result.Add("ClientFolderNo", order.SpecimenId);
             result.Add("ClientExternalId", order.LimsAccessionId);
@@ -1118,7 +1118,7 @@ namespace CysaFen.SyncSide.Translators
             if (string.IsNullOrEmpty(facility.LimsId)) facility.LimsId = "Unknown"; // Default the Lims id if it's null
             AddObjectToDictionary(result, facility, "Facility");
             if (result.ContainsKey("FacilityClientKey")) result.Remove("FacilityClientKey");
-            result.Add("FacilityClientKey", ((EntityRecord)facility).GetKey(Common.ClientId).ToUpper());
+            result.Add("FacilityClientKey", facility.GetKey(Common.ClientId).ToUpper());
 
             if (!string.IsNullOrEmpty(order.PatientKey))
             {
@@ -1148,7 +1148,7 @@ namespace CysaFen.SyncSide.Translators
                 AddObjectToDictionary(result, physician, "Physician");
                 if (result.ContainsKey("PhysicianKeysAsDictionary")) result.Remove("PhysicianKeysAsDictionary");
                 result.Remove("PhysicianClientKey");
-                result.Add("PhysicianClientKey", ((EntityRecord)physician).GetKey(Common.ClientId).ToUpper());
+                result.Add("PhysicianClientKey", physician.GetKey(Common.ClientId).ToUpper());
                 result["PhysicianName"] = physician.FullName;
             }
 
@@ -1159,7 +1159,7 @@ namespace CysaFen.SyncSide.Translators
                     throw new Exception("CORE Error: While generating order for client! The Contact does not Exist for this order anymore? Please contact support personal to figure this out?\nStack: TestOrder.CreateOrderForClient\nFacility: " + facility.LimsId + "\nContact: " + order.ContactKey + "\nOrder: " + order.Key);
                 AddObjectToDictionary(result, contact, "ReportingContact");
                 if (result.ContainsKey("ReportingContactClientKey")) result.Remove("ReportingContactClientKey");
-                result.Add("ReportingContactClientKey", ((EntityRecord)contact).GetKey(Common.ClientId).ToUpper());
+                result.Add("ReportingContactClientKey", contact.GetKey(Common.ClientId).ToUpper());
                 result.Add("ReportingContactName", contact.FullName);
             }
 
@@ -1255,7 +1255,7 @@ namespace CysaFen.SyncSide.Translators
                 AddObjectToDictionary(result, labContact, "LabContact");
                 if (result.ContainsKey("LabContactKeysAsDictionary")) result.Remove("LabContactKeysAsDictionary");
                 result.Remove("LabContactClientKey");
-                result.Add("LabContactClientKey", ((EntityRecord)labContact).GetKey(Common.ClientId).ToUpper());
+                result.Add("LabContactClientKey", labContact.GetKey(Common.ClientId).ToUpper());
                 result["LabContactName"] = labContact.FullName;
             }
 
@@ -1266,7 +1266,7 @@ namespace CysaFen.SyncSide.Translators
                 if (collectionFacility == null) collectionFacility = new FacilityInfo();
                 AddObjectToDictionary(result, collectionFacility, "CollectionFacility");
                 if (result.ContainsKey("CollectionFacilityClientKey")) result.Remove("CollectionFacilityClientKey");
-                result.Add("CollectionFacilityClientKey", ((EntityRecord)collectionFacility).GetKey(Common.ClientId));
+                result.Add("CollectionFacilityClientKey", collectionFacility.GetKey(Common.ClientId));
             }
 
             // Screening Reasons - map from CORE to Client
