@@ -137,10 +137,10 @@ namespace CysaFen.SyncSide.Translators
             var cached = Core.GetByClientKey(RepoName, Common.ClientId, clientUniqueKey);
             if (cached != null) return cached;
 
-            var npgsqlContactInfo = GetCoreModel(clientUniqueKey);
-            if (npgsqlContactInfo == null) return null;
+            var contactModel = GetCoreModel(clientUniqueKey);
+            if (contactModel == null) return null;
 
-            var contactInfo = Core.Upsert(RepoName, npgsqlContactInfo, true);
+            var contactInfo = Core.Upsert(RepoName, contactModel, true);
             if (contactInfo == null) return null;
 
             return contactInfo;
@@ -184,11 +184,11 @@ namespace CysaFen.SyncSide.Translators
 
         public void SaveJournal(JournalRecord journal)
         {
-            var coreProcessing = Core.ServiceCode;
+            var serviceCode = Core.ServiceCode;
             // The file name comes from the journal title, so journals that share a title map to
             // one file.
             var fileName = journal.Title + ".Journal";
-            var journalPath = Path.Combine(SyncSettings.JournalLocation, coreProcessing);
+            var journalPath = Path.Combine(SyncSettings.JournalLocation, serviceCode);
 
             if (!Directory.Exists(journalPath))
             {
@@ -198,7 +198,7 @@ namespace CysaFen.SyncSide.Translators
             var filePath = Path.Combine(journalPath, fileName);
 
             journal.From = Common.ClientId;
-            journal.To = coreProcessing;
+            journal.To = serviceCode;
             journal.JournalFilePath = filePath;
 
             // An existing file is never overwritten, so the first error saved for a given title is
@@ -213,9 +213,9 @@ namespace CysaFen.SyncSide.Translators
 
         public List<ContactInfo> GetContactsForFolder(string folderNo)
         {
-            var dtTestOrders = DataAccess.GetContactsForTestOrder(folderNo);
+            var dtContacts = DataAccess.GetContactsForTestOrder(folderNo);
             var coreContactsInfo = new List<ContactInfo>();
-            foreach (DataRow row in dtTestOrders.Rows)
+            foreach (DataRow row in dtContacts.Rows)
             {
                 // This read has no Trim, unlike the key handling in GetNextJournals and
                 // ConvertToCore.
@@ -248,11 +248,11 @@ namespace CysaFen.SyncSide.Translators
             var pageNo = 1;
             while (true)
             {
-                DataTable dtTestOrders = DataAccess.GetContactsForFacility(rasClientID, pageNo);
+                DataTable dtContacts = DataAccess.GetContactsForFacility(rasClientID, pageNo);
 
-                if (dtTestOrders.Rows.Count == 0) return;
+                if (dtContacts.Rows.Count == 0) return;
 
-                foreach (DataRow row in dtTestOrders.Rows)
+                foreach (DataRow row in dtContacts.Rows)
                 {
                     try
                     {
@@ -316,7 +316,7 @@ namespace CysaFen.SyncSide.Translators
 
                 foreach (JObject obj in facilityitemsNow)
                 {
-                    var fac = (FacilityInfo)obj.ToObject<FacilityInfo>();
+                    var fac = obj.ToObject<FacilityInfo>();
                     var rasClientId = fac.GetClientKey(Common.ClientId);
 
                     firstTimeSync.LogEvent($"Getting Contacts for {fac.Name} ({rasClientId})");
