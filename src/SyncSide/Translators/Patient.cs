@@ -685,8 +685,8 @@ namespace CysaFen.SyncSide.Translators
 
 						// The first-time load only adds patients. Ones already in the portal are
 						// left untouched.
-						var jOther = Core.GetByClientKey(RepoName, Common.ClientId, patientKey);
-						if (jOther != null)
+						var existing = Core.GetByClientKey(RepoName, Common.ClientId, patientKey);
+						if (existing != null)
 						{
 							// never update
 							continue;
