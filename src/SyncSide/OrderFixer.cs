@@ -1134,12 +1134,12 @@ namespace CysaFen.SyncSide
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
-                            var bao = (PatientInfo)item2;
-                            if( bao == null )
+                            var candidate = item2;
+                            if( candidate == null )
                                 continue;
                             if( !gotGoodPat )
                             {
-                                newGood = bao;
+                                newGood = candidate;
                                 gotGoodPat = true;
                                 break;
                             }
@@ -1388,20 +1388,20 @@ namespace CysaFen.SyncSide
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
-                            var bao = (ContactInfo)item2;
-                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = converted[item2.Key] = DraftContactReplace( item2 );
-                            if( bao == null )
+                            var candidate = item2;
+                            if( item2.Key.StartsWith( "DRAFT" ) ) candidate = converted[item2.Key] = DraftContactReplace( item2 );
+                            if( candidate == null )
                                 continue;
                             if( !gotGoodPat )
                             {
-                                goodItem = bao;
+                                goodItem = candidate;
                                 gotGoodPat = true;
                             }
                             // A LimsId wins over sort order: the loop stops at the first eligible
                             // contact that has one.
-                            if( !string.IsNullOrEmpty( bao.LimsId ) )
+                            if( !string.IsNullOrEmpty( candidate.LimsId ) )
                             {
-                                goodItem = bao;
+                                goodItem = candidate;
                                 break;
                             }
                         }
@@ -1867,18 +1867,18 @@ namespace CysaFen.SyncSide
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
-                            var bao = item2;
-                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = converted[item2.Key] = DraftContactReplace( item2 );
-                            if( bao == null )
+                            var candidate = item2;
+                            if( item2.Key.StartsWith( "DRAFT" ) ) candidate = converted[item2.Key] = DraftContactReplace( item2 );
+                            if( candidate == null )
                                 continue;
                             if( !gotGoodPat )
                             {
-                                goodItem = bao;
+                                goodItem = candidate;
                                 gotGoodPat = true;
                             }
-                            if( !string.IsNullOrEmpty( bao.LimsId ) )
+                            if( !string.IsNullOrEmpty( candidate.LimsId ) )
                             {
-                                goodItem = bao;
+                                goodItem = candidate;
                                 break;
                             }
                         }
@@ -2227,18 +2227,18 @@ namespace CysaFen.SyncSide
                 {
                     if( item.InternalStatus == PortalStatus.OFF_HOLD )
                         continue;
-                    var bao = (ContactInfo)item;
-                    if( item.Key.StartsWith( "DRAFT" ) ) bao = converted[item.Key] = DraftContactReplace( item );
-                    if( bao == null )
+                    var candidate = item;
+                    if( item.Key.StartsWith( "DRAFT" ) ) candidate = converted[item.Key] = DraftContactReplace( item );
+                    if( candidate == null )
                         continue;
                     if( !gotGoodPat )
                     {
-                        goodItem = bao;
+                        goodItem = candidate;
                         gotGoodPat = true;
                     }
-                    if( !string.IsNullOrEmpty( bao.LimsId ) )
+                    if( !string.IsNullOrEmpty( candidate.LimsId ) )
                     {
-                        goodItem = bao;
+                        goodItem = candidate;
                         break;
                     }
                 }
@@ -2323,18 +2323,18 @@ namespace CysaFen.SyncSide
                 {
                     if( item.InternalStatus == PortalStatus.OFF_HOLD )
                         continue;
-                    var bao = (ContactInfo)item;
-                    if( item.Key.StartsWith( "DRAFT" ) ) bao = converted[item.Key] = DraftContactReplace( item );
-                    if( bao == null )
+                    var candidate = item;
+                    if( item.Key.StartsWith( "DRAFT" ) ) candidate = converted[item.Key] = DraftContactReplace( item );
+                    if( candidate == null )
                         continue;
                     if( !gotGoodPat )
                     {
-                        goodItem = bao;
+                        goodItem = candidate;
                         gotGoodPat = true;
                     }
-                    if( !string.IsNullOrEmpty( bao.LimsId ) )
+                    if( !string.IsNullOrEmpty( candidate.LimsId ) )
                     {
-                        goodItem = bao;
+                        goodItem = candidate;
                         break;
                     }
                 }
@@ -2775,21 +2775,21 @@ namespace CysaFen.SyncSide
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
-                            var bao = item2;
-                            if( item2.Key.StartsWith( "DRAFT" ) ) bao = converted[item2.Key] = DraftContactReplace( item2 );
+                            var candidate = item2;
+                            if( item2.Key.StartsWith( "DRAFT" ) ) candidate = converted[item2.Key] = DraftContactReplace( item2 );
                             // A client key of -1 excludes a contact from becoming the survivor.
                             // The draft conversion above still runs first.
                             if( item2.GetKey(Common.ClientId) == "-1" ) continue;
-                            if( bao == null )
+                            if( candidate == null )
                                 continue;
                             if( !gotGoodPat )
                             {
-                                newGood = bao;
+                                newGood = candidate;
                                 gotGoodPat = true;
                             }
-                            if( !string.IsNullOrEmpty( bao.LimsId ) )
+                            if( !string.IsNullOrEmpty( candidate.LimsId ) )
                             {
-                                newGood = bao;
+                                newGood = candidate;
                                 break;
                             }
                         }
