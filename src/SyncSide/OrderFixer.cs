@@ -1366,7 +1366,7 @@ namespace CysaFen.SyncSide
 
 
                     var qr2 = Common.Core.Query( qf2 );
-                    var gotGoodPat = false;
+                    var gotSurvivor = false;
                     var contactList = new List<ContactInfo>();
                     foreach( var item2 in qr2.Data ) contactList.Add( ( (JObject)item2 ).ToObject<ContactInfo>() );
                     var sortList = from x in contactList orderby x.Key select x; ;
@@ -1392,10 +1392,10 @@ namespace CysaFen.SyncSide
                             if( item2.Key.StartsWith( "DRAFT" ) ) candidate = converted[item2.Key] = DraftContactReplace( item2 );
                             if( candidate == null )
                                 continue;
-                            if( !gotGoodPat )
+                            if( !gotSurvivor )
                             {
                                 goodItem = candidate;
-                                gotGoodPat = true;
+                                gotSurvivor = true;
                             }
                             // A LimsId wins over sort order: the loop stops at the first eligible
                             // contact that has one.
@@ -1837,7 +1837,7 @@ namespace CysaFen.SyncSide
 
 
                     var qr2 = Common.Core.Query( qf2 );
-                    var gotGoodPat = false;
+                    var gotSurvivor = false;
                     // With fewer than two matches there is nothing to merge. The contact is only
                     // flagged, so that it leaves the unhandled filter.
                     if( qr2.TotalItems < 2 )
@@ -1871,10 +1871,10 @@ namespace CysaFen.SyncSide
                             if( item2.Key.StartsWith( "DRAFT" ) ) candidate = converted[item2.Key] = DraftContactReplace( item2 );
                             if( candidate == null )
                                 continue;
-                            if( !gotGoodPat )
+                            if( !gotSurvivor )
                             {
                                 goodItem = candidate;
-                                gotGoodPat = true;
+                                gotSurvivor = true;
                             }
                             if( !string.IsNullOrEmpty( candidate.LimsId ) )
                             {
@@ -2205,7 +2205,7 @@ namespace CysaFen.SyncSide
                     "Contact",
                     qfList
                         );
-            var gotGoodPat = false;
+            var gotSurvivor = false;
             var contactList = qr.Data.CloneAs<List<ContactInfo>>();
             var sortList = from x in contactList orderby x.Key select x; ;
             // A single match is used as it is, after any draft conversion. If DraftContactReplace
@@ -2231,10 +2231,10 @@ namespace CysaFen.SyncSide
                     if( item.Key.StartsWith( "DRAFT" ) ) candidate = converted[item.Key] = DraftContactReplace( item );
                     if( candidate == null )
                         continue;
-                    if( !gotGoodPat )
+                    if( !gotSurvivor )
                     {
                         goodItem = candidate;
-                        gotGoodPat = true;
+                        gotSurvivor = true;
                     }
                     if( !string.IsNullOrEmpty( candidate.LimsId ) )
                     {
@@ -2307,7 +2307,7 @@ namespace CysaFen.SyncSide
                     "Contact",
                     qfList
                         );
-            var gotGoodPat = false;
+            var gotSurvivor = false;
             var contactList = qr.Data.CloneAs<List<ContactInfo>>();
             var sortList = from x in contactList orderby x.Key select x; ;
             if( sortList.Count() == 1 )
@@ -2327,10 +2327,10 @@ namespace CysaFen.SyncSide
                     if( item.Key.StartsWith( "DRAFT" ) ) candidate = converted[item.Key] = DraftContactReplace( item );
                     if( candidate == null )
                         continue;
-                    if( !gotGoodPat )
+                    if( !gotSurvivor )
                     {
                         goodItem = candidate;
-                        gotGoodPat = true;
+                        gotSurvivor = true;
                     }
                     if( !string.IsNullOrEmpty( candidate.LimsId ) )
                     {
@@ -2573,7 +2573,6 @@ namespace CysaFen.SyncSide
 
 
                     var qr2 = Common.Core.Query( qf2 );
-                    var gotGoodPat = false;
                     var contactList = qr2.Data.CloneAs<List<ContactInfo>>();
                     var sortList = from x in contactList orderby x.Key select x; ;
 
@@ -2751,7 +2750,7 @@ namespace CysaFen.SyncSide
 
 
                     var qr2 = Common.Core.Query( qf2 );
-                    var gotGoodPat = false;
+                    var gotSurvivor = false;
                     var contactList = qr2.Data.CloneAs<List<ContactInfo>>();
                     var sortList = from x in contactList orderby x.Key select x; ;
 
@@ -2782,10 +2781,10 @@ namespace CysaFen.SyncSide
                             if( item2.GetKey(Common.ClientId) == "-1" ) continue;
                             if( candidate == null )
                                 continue;
-                            if( !gotGoodPat )
+                            if( !gotSurvivor )
                             {
                                 newGood = candidate;
-                                gotGoodPat = true;
+                                gotSurvivor = true;
                             }
                             if( !string.IsNullOrEmpty( candidate.LimsId ) )
                             {
