@@ -1290,8 +1290,8 @@ namespace CysaFen.SyncSide
             var nextCheckInDateTime = DateTime.Now.AddMinutes( 30 );
             Common.Logger.LogEvent( "Started: RemoveDuplicateContacts" );
             var filePath = Common.ClientId + "_KeySet.json";
-            var removeCount = 0;
-            var contactsUpdatedWithNewPatientKey = 0;
+            var readCount = 0;
+            var removedCount = 0;
             var updatedOrderJournals = 0;
             var usedContactsKeyList = new List<String>();
             var newKeySet = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
@@ -1324,9 +1324,7 @@ namespace CysaFen.SyncSide
                 usedContactsKeyList = new List<String>();
                 foreach( JObject jo in data )
                 {
-                    // removeCount counts contacts read, not contacts removed. The logged "Removed"
-                    // figure uses contactsUpdatedWithNewPatientKey instead.
-                    removeCount++;
+                    readCount++;
                     var item = jo.ToObject<ContactInfo>();
                     var key = item.Key;
                     // The lower-cased key "first-last-facility-Reporting" marks a group already
@@ -1431,14 +1429,14 @@ namespace CysaFen.SyncSide
                             if( !usedContactsKeyList.Contains( combinedName2 ) )
                                 usedContactsKeyList.Add( combinedName2 );
                             Common.Core.Delete( "Contact", oldKeyToRemove );
-                            contactsUpdatedWithNewPatientKey++;
+                            removedCount++;
                         }
                     }
 
                     usedContactsKeyList.Add( combinedName );
                     if( DateTime.Now > nextCheckInDateTime )
                     {
-                        Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicateContacts\nRemoved: {0}\nUpdated Orders: {1}", contactsUpdatedWithNewPatientKey, updatedOrderJournals ) );
+                        Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicateContacts\nRemoved: {0}\nUpdated Orders: {1}", removedCount, updatedOrderJournals ) );
                         nextCheckInDateTime = DateTime.Now.AddMinutes( 30 );
                         JSON.DumpToFile( filePath, newKeySet );
                     }
@@ -1446,7 +1444,7 @@ namespace CysaFen.SyncSide
             }
 
             JSON.DumpToFile( filePath, newKeySet );
-            Common.Logger.LogEvent( string.Format( "FINSHED: RemoveDuplicateContacts\nRemoved: {0}\nUpdated Orders: {1}", contactsUpdatedWithNewPatientKey, updatedOrderJournals ) );
+            Common.Logger.LogEvent( string.Format( "FINSHED: RemoveDuplicateContacts\nRemoved: {0}\nUpdated Orders: {1}", removedCount, updatedOrderJournals ) );
         }
 
         public void GetReportKeys()
@@ -1771,8 +1769,8 @@ namespace CysaFen.SyncSide
             var nextCheckInDateTime = DateTime.Now.AddMinutes( 30 );
             Common.Logger.LogEvent( "Started: RemoveDuplicatePhysicians" );
             var filePath = Common.ClientId + "_KeySet.json";
-            var removeCount = 0;
-            var contactsUpdatedWithNewPatientKey = 0;
+            var readCount = 0;
+            var removedCount = 0;
             var updatedOrderJournals = 0;
             var usedContactsKeyList = new List<String>();
             var newKeySet = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
@@ -1803,7 +1801,7 @@ namespace CysaFen.SyncSide
                 usedContactsKeyList = new List<String>();
                 foreach( JObject jo in data )
                 {
-                    removeCount++;
+                    readCount++;
                     var item = jo.ToObject<ContactInfo>();
                     var key = item.Key;
                     var combinedName = item.FirstName + "-" + item.LastName + "-" + item.FacilityKey + "-Physician";
@@ -1895,7 +1893,7 @@ namespace CysaFen.SyncSide
                             // logs and saves the key set while it skips converted drafts.
                             if( DateTime.Now > nextCheckInDateTime )
                             {
-                                Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", contactsUpdatedWithNewPatientKey, updatedOrderJournals ) );
+                                Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", removedCount, updatedOrderJournals ) );
                                 nextCheckInDateTime = DateTime.Now.AddMinutes( 5 );
                                 JSON.DumpToFile( filePath, newKeySet );
                             }
@@ -1912,10 +1910,10 @@ namespace CysaFen.SyncSide
                             if( !usedContactsKeyList.Contains( combinedName2 ) )
                                 usedContactsKeyList.Add( combinedName2 );
                             Common.Core.Delete( "Contact", oldKeyToRemove );
-                            contactsUpdatedWithNewPatientKey++;
+                            removedCount++;
                             if( DateTime.Now > nextCheckInDateTime )
                             {
-                                Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", contactsUpdatedWithNewPatientKey, updatedOrderJournals ) );
+                                Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", removedCount, updatedOrderJournals ) );
                                 nextCheckInDateTime = DateTime.Now.AddMinutes( 5 );
                                 JSON.DumpToFile( filePath, newKeySet );
                             }
@@ -1925,7 +1923,7 @@ namespace CysaFen.SyncSide
                     usedContactsKeyList.Add( combinedName );
                     if( DateTime.Now > nextCheckInDateTime )
                     {
-                        Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", contactsUpdatedWithNewPatientKey, updatedOrderJournals ) );
+                        Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", removedCount, updatedOrderJournals ) );
                         nextCheckInDateTime = DateTime.Now.AddMinutes( 5 );
                         JSON.DumpToFile( filePath, newKeySet );
                     }
@@ -1933,7 +1931,7 @@ namespace CysaFen.SyncSide
             }
 
             JSON.DumpToFile( filePath, newKeySet );
-            Common.Logger.LogEvent( string.Format( "FINSHED: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", contactsUpdatedWithNewPatientKey, updatedOrderJournals ) );
+            Common.Logger.LogEvent( string.Format( "FINSHED: RemoveDuplicatePhysicians\nRemoved: {0}\nUpdated Orders: {1}", removedCount, updatedOrderJournals ) );
         }
 
         /// <summary>
@@ -2694,7 +2692,6 @@ namespace CysaFen.SyncSide
             Common.Logger.LogEvent( "Started: RemoveDuplicatePhysicians" );
             var filePath = Common.ClientId + "_KeySet.json";
             var removeCount = 0;
-            var contactsUpdatedWithNewPatientKey = 0;
             var updatedOrderJournals = 0;
             var usedContactsKeyList = new List<String>();
             var newKeySet = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
