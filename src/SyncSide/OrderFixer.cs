@@ -1661,7 +1661,7 @@ namespace CysaFen.SyncSide
                     continue;
                 }
                 var sortList = from x in allGoodContacts orderby x.Key select x; ;
-                ContactInfo lastOltGood = null;
+                ContactInfo survivor = null;
                 // The survivor is the lowest-key active contact that is not a draft. LimsId plays
                 // no part in this method's choice.
                 foreach( var item2 in sortList )
@@ -1670,12 +1670,12 @@ namespace CysaFen.SyncSide
                         continue;
                     if( item2.Key.StartsWith( "DRAFT" ) )
                         continue;
-                    lastOltGood = item2;
+                    survivor = item2;
                     break;
                 }
                 // If the group has no active, non-draft contact, nothing is merged, and only the
                 // starting contact is flagged.
-                if( lastOltGood == null)
+                if( survivor == null)
                 {
                     theContact.NeedsReSynced = true;
                     Core.Upsert<ContactInfo>( "Contact", theContact, false );
@@ -1688,13 +1688,12 @@ namespace CysaFen.SyncSide
                     nextCheckInDateTime = DateTime.Now.AddMinutes( 5 );
                 }
 
-                foreach( var item2 in sortList )
+                foreach( var duplicate in sortList )
                 {
-                    var newBad = item2;
-                    if( newBad.Key == lastOltGood.Key )
+                    if( duplicate.Key == survivor.Key )
                         continue;
-                    var oldBadKey = newBad.Key;
-                    var newGoodKey = lastOltGood.Key;
+                    var oldBadKey = duplicate.Key;
+                    var newGoodKey = survivor.Key;
                     if( !newKeySet.ContainsKey( oldBadKey ) )
                     {
                         // A later run can remap a key to a new survivor, so an existing entry is
@@ -1708,11 +1707,11 @@ namespace CysaFen.SyncSide
                     // The key set is saved after every mapping, so a stopped run loses at most the
                     // current contact, and phase two can pick up from the file.
                     JSON.DumpToFile(filePath, newKeySet);
-                    newBad.NeedsReSynced = true;
+                    duplicate.NeedsReSynced = true;
                     // Duplicates are only flagged here. Their deletion and order moves wait for
                     // phase two, so orders are never left pointing at a deleted contact in
                     // between.
-                    Core.Upsert<ContactInfo>( "Contact", newBad, false );
+                    Core.Upsert<ContactInfo>( "Contact", duplicate, false );
 
                     removeCount++;
                     if( DateTime.Now > nextCheckInDateTime )
@@ -1721,14 +1720,14 @@ namespace CysaFen.SyncSide
                         nextCheckInDateTime = DateTime.Now.AddMinutes( 5 );
                     }
                 }
-                lastOltGood.NeedsReSynced = true;
-                Core.Upsert<ContactInfo>( "Contact", lastOltGood, false );
+                survivor.NeedsReSynced = true;
+                Core.Upsert<ContactInfo>( "Contact", survivor, false );
             }
 
-            // removeCount2 is the total number of mappings. The progress figure is entries done
+            // mappingCount is the total number of mappings. The progress figure is entries done
             // divided by it. For example, 150 of 600 logs as 25%.
-            var removeCount2 = newKeySet.Count;
-            var patsUpdatedWithNewPatientKey2 = 0;
+            var mappingCount = newKeySet.Count;
+            var mappingsDone = 0;
             var problemCount = 0;
             // Phase two covers every entry in the key set, including entries from earlier runs and
             // from other merge methods that share the same file.
@@ -1736,10 +1735,10 @@ namespace CysaFen.SyncSide
             {
                 var oldID = item.Key;
                 var newID = item.Value;
-                patsUpdatedWithNewPatientKey2++;
+                mappingsDone++;
                 if( DateTime.Now > nextCheckInDateTime )
                 {
-                    var progress = Convert.ToDouble((double)patsUpdatedWithNewPatientKey2 / (double)removeCount2);
+                    var progress = (double)mappingsDone / mappingCount;
                     Common.Logger.LogEvent( string.Format( "Still Working: RemoveDuplicatePhysicians\nUpdated Orders: {0}\nCompleted: {1}\nProblems: {2}", updatedOrderJournals, progress.ToString("P"), problemCount ) );
                     nextCheckInDateTime = DateTime.Now.AddMinutes( 5 );
                 }
