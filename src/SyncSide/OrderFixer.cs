@@ -2143,33 +2143,33 @@ namespace CysaFen.SyncSide
         /// the draft, the copy is removed, the draft is marked Deleted, and the method returns
         /// null. Callers must treat null as "skip this contact".
         /// </summary>
-        private ContactInfo DraftContactReplace( ContactInfo bad )
+        private ContactInfo DraftContactReplace( ContactInfo draft )
         {
-            var oldKey = bad.Key;
-            var newBad = bad.CloneAs<ContactInfo>();
+            var oldKey = draft.Key;
+            var copy = draft.CloneAs<ContactInfo>();
             // The key and Id are cleared so that the upsert creates a new record instead of
             // overwriting the draft.
-            newBad.Key = "";
-            newBad.Id = Guid.Empty;
+            copy.Key = "";
+            copy.Id = Guid.Empty;
             // The key is read from the upsert result, because the new key is only known after the
             // store assigns it.
-            newBad = Common.Core.Upsert<ContactInfo>( "Contact", newBad, false );
-            var newKey = newBad.Key;
+            copy = Common.Core.Upsert<ContactInfo>( "Contact", copy, false );
+            var newKey = copy.Key;
             var count = ReplaceAllOrdersWithContact( oldKey, newKey );
             // The draft is deleted only after its orders point at the copy, so no order is left
             // referencing a missing contact.
             if( count > 0 )
             {
                 Common.Core.Delete( "Contact", oldKey );
-                return newBad;
+                return copy;
             }
             else
             {
                 // With no orders to carry over, the copy is not needed. The original draft is
                 // kept, flagged Deleted, rather than removed.
                 Common.Core.Delete( "Contact", newKey );
-                bad.InternalStatus = PortalStatus.Deleted;
-                Common.Core.Upsert<ContactInfo>( "Contact", bad, false );
+                draft.InternalStatus = PortalStatus.Deleted;
+                Common.Core.Upsert<ContactInfo>( "Contact", draft, false );
                 return null;
             }
         }
