@@ -2279,8 +2279,7 @@ namespace CysaFen.SyncSide
                 newContact.State = to.ContactState;
                 newContact.ZipCode = to.ContactZipCode;
                 newContact.ContactType = "Reporting";
-                var test = newContact;
-                goodItem = Common.Core.Upsert<ContactInfo>( "Contact", test, false );
+                goodItem = Common.Core.Upsert<ContactInfo>( "Contact", newContact, false );
             }
             return goodItem;
         }
@@ -2371,8 +2370,7 @@ namespace CysaFen.SyncSide
                 newContact.State = to.PhysicianState;
                 newContact.ZipCode = to.PhysicianZipCode;
                 newContact.ContactType = "Physician";
-                var test = newContact;
-                goodItem = Common.Core.Upsert<ContactInfo>( "Contact", test, false );
+                goodItem = Common.Core.Upsert<ContactInfo>( "Contact", newContact, false );
             }
             return goodItem;
         }
