@@ -1942,7 +1942,7 @@ namespace CysaFen.SyncSide
         public TestOrderInfo FixTestOrder( TestOrderInfo to )
         {
             var needsResync = false;
-            var toOrg = to;
+            var saved = to;
             try
             {
                 var orgKey = to.ContactKey;
@@ -1961,22 +1961,22 @@ namespace CysaFen.SyncSide
                         // A key that is neither mapped nor found belongs to a deleted record. A
                         // matching reporting contact is looked up or rebuilt from the order's
                         // Contact* fields.
-                        var test = Common.Core.Get<ContactInfo>( "Contact", orgKey );
-                        if( test == null )
+                        var existing = Common.Core.Get<ContactInfo>( "Contact", orgKey );
+                        if( existing == null )
                         {
                             needsResync = true;
-                            var newReponting = GetOrAddReportingContactBaseOnOrder( to, KeySet );
+                            var newReporting = GetOrAddReportingContactBaseOnOrder( to, KeySet );
                             // A new mapping is recorded only when the key actually changed.
                             // Otherwise KeySet.Add would map a key to itself, and a later call for
                             // the same key would throw a duplicate-key exception.
-                            if( orgKey != newReponting.Key )
+                            if( orgKey != newReporting.Key )
                             {
-                                to.ContactKey = newReponting.Key;
+                                to.ContactKey = newReporting.Key;
                                 // KeySet.Add throws if orgKey is already present. This is reached
                                 // only when ContainsKey was false above, but
                                 // GetOrAddReportingContactBaseOnOrder may have added entries to
                                 // the same dictionary during the call.
-                                KeySet.Add( orgKey, newReponting.Key );
+                                KeySet.Add( orgKey, newReporting.Key );
                             }
                         }
                     }
@@ -1992,8 +1992,8 @@ namespace CysaFen.SyncSide
                     }
                     else
                     {
-                        var test = Common.Core.Get<ContactInfo>( "Contact", orgKey );
-                        if( test == null )
+                        var existing = Common.Core.Get<ContactInfo>( "Contact", orgKey );
+                        if( existing == null )
                         {
                             needsResync = true;
                             var newPhys = GetOrAddPhysicianContactBaseOnOrder( to, KeySet );
@@ -2012,8 +2012,8 @@ namespace CysaFen.SyncSide
                     // Patients are not tracked in KeySet. A missing patient is rebuilt from the
                     // Patient* fields on the order under the same key, so PatientKey normally
                     // keeps its value.
-                    var test = Common.Core.Get<PatientInfo>( "Patient", orgKey );
-                    if( test == null )
+                    var existing = Common.Core.Get<PatientInfo>( "Patient", orgKey );
+                    if( existing == null )
                     {
                         needsResync = true;
                         var newPatient = GetPatientsBack( to );
@@ -2030,13 +2030,13 @@ namespace CysaFen.SyncSide
                 if( to.Status == TestOrderStatus.Accepted || to.Status == TestOrderStatus.Synced )
                 {
                     var jo = Common.Core.EntityUpdate("TestOrder", to );
-                    toOrg = jo.ToObject<TestOrderInfo>();
+                    saved = jo.ToObject<TestOrderInfo>();
                 }
                 else
-                    toOrg = Common.Core.Upsert<TestOrderInfo>( "TestOrder", to, false );
+                    saved = Common.Core.Upsert<TestOrderInfo>( "TestOrder", to, false );
             }
 
-            return toOrg;
+            return saved;
         }
 
         /// <summary>
