@@ -151,12 +151,12 @@ namespace CysaFen.SyncSide
 
         /// <summary>
         /// Deletes patients that have no order, reading pages in ascending key order and deleting
-        /// in batches once more than chuckSize keys are collected.
+        /// in batches once more than chunkSize keys are collected.
         /// </summary>
         public void RemovePatientsWithNoOrderAcending()
         {
             var pageNumber = 1;
-            var chuckSize = 100;
+            var chunkSize = 100;
             var qf = new QueryFilterInfo
             {
                 NumberPerPage = 200,
@@ -194,7 +194,7 @@ namespace CysaFen.SyncSide
                         pats.Add( patKey );
                     }
 
-                    if( pats.Count > chuckSize )
+                    if( pats.Count > chunkSize )
                         break;
                     qf.PageNumber++;
                 }
@@ -218,7 +218,7 @@ namespace CysaFen.SyncSide
         public void RemovePatientsWithNoOrderDecending()
         {
             var pageNumber = 1;
-            var chuckSize = 1000;
+            var chunkSize = 1000;
             var qf = new QueryFilterInfo
             {
                 NumberPerPage = 200,
@@ -254,7 +254,7 @@ namespace CysaFen.SyncSide
                         pats.Add( patKey );
                     }
 
-                    if( pats.Count > chuckSize )
+                    if( pats.Count > chunkSize )
                         break;
                     qf.PageNumber++;
                 }
