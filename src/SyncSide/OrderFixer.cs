@@ -1030,7 +1030,7 @@ namespace CysaFen.SyncSide
         /// </summary>
         public void FixBadOrdersThatAreDuplicates( string oid, string changeOrigRecTo, bool cloneSample )
         {
-            var dllDir = @"T:\Workspace\quaroMex Consulting\SyncV8.2\Output\Synchronizer\Journals\ar";
+            var journalFolder = @"T:\Workspace\quaroMex Consulting\SyncV8.2\Output\Synchronizer\Journals\ar";
             var to = Core.Get<TestOrderInfo>( "TestOrder", oid );
             // The clone's keys and Id are cleared so that EntityUpdate creates a new order.
             var to2 = to.CloneAs<TestOrderInfo>();
@@ -1042,9 +1042,9 @@ namespace CysaFen.SyncSide
             var oid2 = to3.Key;
             to.UpsertKey( Common.ClientId, changeOrigRecTo );
             Core.Upsert<TestOrderInfo>( "TestOrder", to, false );
-            var json = File.ReadAllText( dllDir + @"\Template.Temp" );
+            var json = File.ReadAllText( journalFolder + @"\Template.Temp" );
             json = json.Replace( "<origrec>", changeOrigRecTo );
-            File.WriteAllText( dllDir + @"\" + changeOrigRecTo + ".journal", json );
+            File.WriteAllText( journalFolder + @"\" + changeOrigRecTo + ".journal", json );
         }
 
         /// <summary>
