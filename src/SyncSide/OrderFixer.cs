@@ -2861,12 +2861,11 @@ namespace CysaFen.SyncSide
                         var data = qr.Data;
                     foreach( JObject jo in data )
                     {
-                        var order = jo.ToObject<FacilityInfo>();
-                        var oKey = order.Key;
-                        if( order.InternalStatus == PortalStatus.Disabled)
+                        var facility = jo.ToObject<FacilityInfo>();
+                        if( facility.InternalStatus == PortalStatus.Disabled)
                             continue;
-                        order.InternalStatus = PortalStatus.Disabled;
-                        Common.Core.Upsert<FacilityInfo>( "Facility", order, false );
+                        facility.InternalStatus = PortalStatus.Disabled;
+                        Common.Core.Upsert<FacilityInfo>( "Facility", facility, false );
                     }
                     qf.PageNumber++;
                 }
@@ -2889,7 +2888,7 @@ namespace CysaFen.SyncSide
             };
             qf.Ordering.Add( QueryOrderingInfo.AcendingOrder( "Key" ) );
             qf.Filters.Add( QueryFieldFilterInfo.EqualsValue( "InternalStatus", PortalStatus.Active ) );
-            var oids = new List<string>();
+            var facilityKeys = new List<string>();
             while( true )
             {
                 var qr = Common.Core.Query( qf );
@@ -2898,9 +2897,8 @@ namespace CysaFen.SyncSide
                 var data = qr.Data;
                 foreach( JObject jo in data )
                 {
-                    var order = jo.ToObject<FacilityInfo>();
-                    var oKey = order.Key;
-                    oids.Add( oKey );
+                    var facility = jo.ToObject<FacilityInfo>();
+                    facilityKeys.Add( facility.Key );
                 }
                 qf.PageNumber++;
             }
@@ -2908,7 +2906,7 @@ namespace CysaFen.SyncSide
             if( !Directory.Exists( folder ) )
                 Directory.CreateDirectory( folder );
 
-            JSON.DumpToFile( folder + @"\" + "ActiveFacilitys.json", oids );
+            JSON.DumpToFile( folder + @"\" + "ActiveFacilitys.json", facilityKeys );
         }
 
         /// <summary>
@@ -2926,7 +2924,7 @@ namespace CysaFen.SyncSide
                 ResourceName = "Users"
             };
             qf.Ordering.Add( QueryOrderingInfo.AcendingOrder( "Key" ) );
-            var oids = new List<string>();
+            var activeUserNames = new List<string>();
             while( true )
             {
                 var qr = Common.Core.Query( qf );
@@ -2935,17 +2933,16 @@ namespace CysaFen.SyncSide
                 var data = qr.Data;
                 foreach( JObject jo in data )
                 {
-                    var order = jo.ToObject<UserInfo>();
-                    var oKey = order.UserName;
-                    if( order.Status == UserStatus.Active)
-                        oids.Add( oKey );
+                    var user = jo.ToObject<UserInfo>();
+                    if( user.Status == UserStatus.Active)
+                        activeUserNames.Add( user.UserName );
                 }
                 qf.PageNumber++;
             }
             var folder = @"T:\Temp\_" + Common.ClientId;
             if( !Directory.Exists( folder ) )
                 Directory.CreateDirectory( folder );
-            JSON.DumpToFile( folder + @"\" + "ActiveUsers.json", oids );
+            JSON.DumpToFile( folder + @"\" + "ActiveUsers.json", activeUserNames );
         }
 
         /// <summary>
@@ -2964,7 +2961,7 @@ namespace CysaFen.SyncSide
                 UseHotDate = false,
                 ResourceName = "Users"
             };
-            var oids = new List<string>();
+            var userKeys = new List<string>();
             while( true )
             {
                 var qr = Common.Core.Query( qf );
@@ -2973,15 +2970,14 @@ namespace CysaFen.SyncSide
                 var data = qr.Data;
                 foreach( JObject jo in data )
                 {
-                    var order = jo.ToObject<UserInfo>();
-                    var oKey = order.Key;
-                    if( usersToKeepList.Contains( order.UserName ) )
+                    var user = jo.ToObject<UserInfo>();
+                    if( usersToKeepList.Contains( user.UserName ) )
                         continue;
-                    oids.Add( oKey );
+                    userKeys.Add( user.Key );
                 }
                 qf.PageNumber++;
             }
-            foreach( var item in oids )
+            foreach( var item in userKeys )
             {
                 Core.Delete( "Users", item );
             }
