@@ -63,11 +63,10 @@ namespace CysaFen.SyncSide
         public void FixDuplicateFacilities()
         {
             var allFacilities = new Dictionary<string, FacilityInfo>();
-            var badSubmitters = new List<FacilityInfo>();
-            var badSubmitters2 = new List<FacilityInfo>();
+            var activeWithoutKey = new List<FacilityInfo>();
+            var inactiveWithoutKey = new List<FacilityInfo>();
             var dups = new List<FacilityInfo>();
             var pageNumber = 1;
-            var tst = new List<TestInfo>();
             while( true )
             {
                 var qResult = Common.Core.Query(
@@ -83,15 +82,15 @@ namespace CysaFen.SyncSide
                 foreach( JObject jo in data )
                 {
                     var item = jo.ToObject<FacilityInfo>();
-                    var value = item.GetKey( Common.ClientId );
-                    if( string.IsNullOrEmpty( value ) )
+                    var clientKey = item.GetKey( Common.ClientId );
+                    if( string.IsNullOrEmpty( clientKey ) )
                     {
                         if( item.InternalType == FacilityType.Physician )
                             continue;
                         if( item.InternalStatus == PortalStatus.Active )
-                            badSubmitters.Add( item );
+                            activeWithoutKey.Add( item );
                         else
-                            badSubmitters2.Add( item );
+                            inactiveWithoutKey.Add( item );
                     }
                     else
                     {
@@ -101,14 +100,14 @@ namespace CysaFen.SyncSide
                             // reference. Later active or inactive facilities with that key count
                             // as duplicates. An inactive facility met before its active twin is
                             // not counted.
-                            if( allFacilities.ContainsKey( value ) )
+                            if( allFacilities.ContainsKey( clientKey ) )
                                 dups.Add( item );
                             else
-                                allFacilities.Add( value, item );
+                                allFacilities.Add( clientKey, item );
                         }
                         else
                         {
-                            if( allFacilities.ContainsKey( value ) )
+                            if( allFacilities.ContainsKey( clientKey ) )
                                 dups.Add( item );
                         }
                     }
@@ -117,8 +116,8 @@ namespace CysaFen.SyncSide
                 pageNumber++;
             }
 
-            JSON.DumpToFile( @"T:\Temp\_MD\SubmittersWithoutClientKeysButActive.json", badSubmitters );
-            JSON.DumpToFile( @"T:\Temp\_MD\SubmittersWithoutClientKeysInactive.json", badSubmitters2 );
+            JSON.DumpToFile( @"T:\Temp\_MD\SubmittersWithoutClientKeysButActive.json", activeWithoutKey );
+            JSON.DumpToFile( @"T:\Temp\_MD\SubmittersWithoutClientKeysInactive.json", inactiveWithoutKey );
         }
 
         public List<TestInfo> GetAllTests()
