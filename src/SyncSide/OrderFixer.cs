@@ -154,7 +154,6 @@ namespace CysaFen.SyncSide
         /// </summary>
         public void RemovePatientsWithNoOrderAcending()
         {
-            var pageNumber = 1;
             var chunkSize = 100;
             var qf = new QueryFilterInfo
             {
@@ -168,7 +167,6 @@ namespace CysaFen.SyncSide
             var pats = new List<string>();
             while( true )
             {
-                var doneCount = 0;
                 while( true )
                 {
                     var qr = Common.Core.Query( qf );
@@ -216,7 +214,6 @@ namespace CysaFen.SyncSide
         /// </summary>
         public void RemovePatientsWithNoOrderDecending()
         {
-            var pageNumber = 1;
             var chunkSize = 1000;
             var qf = new QueryFilterInfo
             {
@@ -230,7 +227,6 @@ namespace CysaFen.SyncSide
             var pats = new List<string>();
             while( true )
             {
-                var doneCount = 0;
                 while( true )
                 {
                     var qr = Common.Core.Query( qf );
@@ -1094,7 +1090,6 @@ namespace CysaFen.SyncSide
                 foreach( JObject jo in data )
                 {
                     var item = jo.ToObject<PatientInfo>();
-                    var batKey = item.Key;
                     var newGood = new PatientInfo();
 
                     // Page size and page number of 0 ask for the whole match set in one query.
@@ -2536,7 +2531,6 @@ namespace CysaFen.SyncSide
             };
             qf.Filters.Add( QueryFieldFilterInfo.EqualsValue( "ContactType", "Physician" ) );
             qf.Filters.Add( QueryFieldFilterInfo.EqualsValue( "FacilityKey", "FIDME200000900" ) );
-            var count = 0;
             while( true )
             {
                 var qr = Common.Core.Query( qf );
@@ -2711,7 +2705,6 @@ namespace CysaFen.SyncSide
             // only inside it. Each outside physician is therefore folded into the matching
             // facility contact.
             qf.Filters.Add( QueryFieldFilterInfo.NotEqualsValue( "FacilityKey", "FIDME200000900" ) );
-            var count = 0;
             while( true )
             {
                 var qr = Common.Core.Query( qf );
@@ -2838,7 +2831,6 @@ namespace CysaFen.SyncSide
         /// </summary>
         public void DisableAllFacilities()
         {
-            var pageNumber = 1;
             var qf = new QueryFilterInfo
             {
                 NumberPerPage = 200,
@@ -2848,10 +2840,8 @@ namespace CysaFen.SyncSide
                 ResourceName = "Facility"
             };
             qf.Ordering.Add( QueryOrderingInfo.AcendingOrder( "Key" ) );
-            var oids = new List<string>();
             while( true )
             {
-                var doneCount = 0;
                 while( true )
                 {
                     var qr = Common.Core.Query( qf );
@@ -3036,7 +3026,6 @@ namespace CysaFen.SyncSide
                 ResourceName = "TestOrder"
             };
             qf.Filters.Add( QueryFieldFilterInfo.EqualsValue( "FacilityKey", facilityKey ) );
-            var oids = new List<string>();
             while( true )
             {
                 var qr = Common.Core.Query( qf );
