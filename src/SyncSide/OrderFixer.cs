@@ -1513,15 +1513,12 @@ namespace CysaFen.SyncSide
         {
             var list = JSON.LoadFromFile<List<string>>( "PhysicianMissing.json" );
             var filePath = Common.ClientId + "_KeySet.json";
-            var limit = 0;
-            var removeCount = 0;
-            var usedContactsKeyList = new List<String>();
-            var phyKey = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
+            var keySet = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
             var tmp = JSON.LoadFromFile<Dictionary<string, string>>( filePath );
             if( tmp != null )
             {
                 foreach( var item in tmp )
-                    phyKey.Add( item.Key, item.Value );
+                    keySet.Add( item.Key, item.Value );
             }
 
             foreach( var orderKey in list )
@@ -1530,9 +1527,9 @@ namespace CysaFen.SyncSide
                 var oldPhyKey = order.PhysicianKey;
                 // A mapped key is applied directly, without checking that the mapped contact still
                 // exists.
-                if( phyKey.ContainsKey( oldPhyKey ) )
+                if( keySet.ContainsKey( oldPhyKey ) )
                 {
-                    order.PhysicianKey = phyKey[oldPhyKey];
+                    order.PhysicianKey = keySet[oldPhyKey];
                     Core.Upsert<TestOrderInfo>( "TestOrder", order, false );
                     continue;
                 }
@@ -1555,8 +1552,8 @@ namespace CysaFen.SyncSide
                     continue;
                 // The mapping is saved right away, so orders that share the old key resolve
                 // through the dictionary on later iterations.
-                phyKey.Add( order.PhysicianKey, newPhy.Key );
-                JSON.DumpToFile( filePath, phyKey );
+                keySet.Add( order.PhysicianKey, newPhy.Key );
+                JSON.DumpToFile( filePath, keySet );
                 order.PhysicianKey = newPhy.Key;
                 Core.Upsert<TestOrderInfo>( "TestOrder", order, true );
             }
