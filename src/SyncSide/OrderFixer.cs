@@ -594,8 +594,8 @@ namespace CysaFen.SyncSide
             foreach( var oid in oids )
             {
                 var order = Core.Get<TestOrderInfo>("TestOrder", oid );
-                var lk = order.GetKey(Common.ClientId);
-                if( string.IsNullOrEmpty(lk ) )
+                var clientKey = order.GetKey(Common.ClientId);
+                if( string.IsNullOrEmpty(clientKey ) )
                 {
                     JSON.DumpToFile(@"Journals\TalviRel\DeletedSamples\" + oid + "-" + DateTime.Now.ToString( "yyyyMMdd" ) + ".json", order );
                     Core.Delete( "TestOrder", oid );
@@ -840,12 +840,12 @@ namespace CysaFen.SyncSide
                 var leftFilter = false;
                 foreach( JObject jo in data )
                 {
-                    var or = jo.ToObject<OrderResultInfo>();
-                    var to = Core.Get<TestOrderInfo>( "TestOrder", or.OrderKey );
-                    or.FacilityKey = to.FacilityKey;
-                    if( !string.IsNullOrEmpty( or.FacilityKey ) )
+                    var result = jo.ToObject<OrderResultInfo>();
+                    var to = Core.Get<TestOrderInfo>( "TestOrder", result.OrderKey );
+                    result.FacilityKey = to.FacilityKey;
+                    if( !string.IsNullOrEmpty( result.FacilityKey ) )
                         leftFilter = true;
-                    Core.Upsert<OrderResultInfo>( "OrderResult", or, false );
+                    Core.Upsert<OrderResultInfo>( "OrderResult", result, false );
                 }
 
                 // A result given a key leaves the filter and later rows move up, so the page is
@@ -943,10 +943,10 @@ namespace CysaFen.SyncSide
                     return;
                 foreach( JObject jo in data )
                 {
-                    var at = jo.ToObject<AuditTrailInfo>();
-                    if( at.Action != "TestOrder Added" )
+                    var entry = jo.ToObject<AuditTrailInfo>();
+                    if( entry.Action != "TestOrder Added" )
                         continue;
-                    if( at.Stamp.Month == 1 && at.Stamp.Day == 29 && at.Stamp.Year == 2022 )
+                    if( entry.Stamp.Month == 1 && entry.Stamp.Day == 29 && entry.Stamp.Year == 2022 )
                     { }
                     else
                         continue;
