@@ -1028,13 +1028,13 @@ namespace CysaFen.SyncSide
             var journalFolder = @"T:\Workspace\quaroMex Consulting\SyncV8.2\Output\Synchronizer\Journals\ar";
             var to = Core.Get<TestOrderInfo>( "TestOrder", oid );
             // The clone's keys and Id are cleared so that EntityUpdate creates a new order.
-            var to2 = to.CloneAs<TestOrderInfo>();
-            to2.Key = "";
-            to2.ClientKey = "";
-            to2.Id = Guid.Empty;
-            var jo = Core.EntityUpdate( "TestOrder", to2 );
-            var to3 = jo.ToObject<TestOrderInfo>();
-            var oid2 = to3.Key;
+            var clone = to.CloneAs<TestOrderInfo>();
+            clone.Key = "";
+            clone.ClientKey = "";
+            clone.Id = Guid.Empty;
+            var jo = Core.EntityUpdate( "TestOrder", clone );
+            var savedClone = jo.ToObject<TestOrderInfo>();
+            var cloneKey = savedClone.Key;
             to.UpsertKey( Common.ClientId, changeOrigRecTo );
             Core.Upsert<TestOrderInfo>( "TestOrder", to, false );
             var json = File.ReadAllText( journalFolder + @"\Template.Temp" );
