@@ -1120,7 +1120,7 @@ namespace CysaFen.SyncSide
                         continue;
                     var gotGoodPat = false;
                     var patList = qr2.Data.CloneAs<List<PatientInfo>>();
-                    var sortList = from x in patList orderby x.Key select x; ;
+                    var sortList = from x in patList orderby x.Key select x;
                     if( sortList.Count() > 1 )
                     {
                         // Survivor: the first patient by key whose status is not OFF_HOLD.
@@ -1361,7 +1361,7 @@ namespace CysaFen.SyncSide
                     var gotSurvivor = false;
                     var contactList = new List<ContactInfo>();
                     foreach( var item2 in qr2.Data ) contactList.Add( ( (JObject)item2 ).ToObject<ContactInfo>() );
-                    var sortList = from x in contactList orderby x.Key select x; ;
+                    var sortList = from x in contactList orderby x.Key select x;
 
                     if( sortList.Count() == 1 )
                     {
@@ -1651,7 +1651,7 @@ namespace CysaFen.SyncSide
                     Core.Upsert<ContactInfo>( "Contact", allGoodContacts[0], false );
                     continue;
                 }
-                var sortList = from x in allGoodContacts orderby x.Key select x; ;
+                var sortList = from x in allGoodContacts orderby x.Key select x;
                 ContactInfo survivor = null;
                 // The survivor is the lowest-key active contact that is not a draft. LimsId plays
                 // no part in this method's choice.
@@ -1836,7 +1836,7 @@ namespace CysaFen.SyncSide
                     }
                     var contactList = new List<ContactInfo>();
                     foreach( var item2 in qr2.Data ) contactList.Add( ( (JObject)item2 ).ToObject<ContactInfo>() );
-                    var sortList = from x in contactList orderby x.Key select x; ;
+                    var sortList = from x in contactList orderby x.Key select x;
 
                     if( sortList.Count() == 1 )
                     {
@@ -2195,7 +2195,7 @@ namespace CysaFen.SyncSide
                         );
             var gotSurvivor = false;
             var contactList = qr.Data.CloneAs<List<ContactInfo>>();
-            var sortList = from x in contactList orderby x.Key select x; ;
+            var sortList = from x in contactList orderby x.Key select x;
             // A single match is used as it is, after any draft conversion. If DraftContactReplace
             // returns null, goodItem stays an empty contact, and the creation step below runs.
             if( sortList.Count() == 1 )
@@ -2296,7 +2296,7 @@ namespace CysaFen.SyncSide
                         );
             var gotSurvivor = false;
             var contactList = qr.Data.CloneAs<List<ContactInfo>>();
-            var sortList = from x in contactList orderby x.Key select x; ;
+            var sortList = from x in contactList orderby x.Key select x;
             if( sortList.Count() == 1 )
             {
                 var good = sortList.First();
@@ -2559,7 +2559,7 @@ namespace CysaFen.SyncSide
 
                     var qr2 = Common.Core.Query( qf2 );
                     var contactList = qr2.Data.CloneAs<List<ContactInfo>>();
-                    var sortList = from x in contactList orderby x.Key select x; ;
+                    var sortList = from x in contactList orderby x.Key select x;
 
                     if( sortList.Count() == 1 )
                     {
@@ -2735,7 +2735,7 @@ namespace CysaFen.SyncSide
                     var qr2 = Common.Core.Query( qf2 );
                     var gotSurvivor = false;
                     var contactList = qr2.Data.CloneAs<List<ContactInfo>>();
-                    var sortList = from x in contactList orderby x.Key select x; ;
+                    var sortList = from x in contactList orderby x.Key select x;
 
                     if( sortList.Count() == 1 )
                     {
