@@ -920,8 +920,7 @@ namespace CysaFen.SyncSide
         /// </summary>
         public static char[] GetInvalidS3KeyChars()
         {
-            char[] chars = "&@:,$=+?; ^`<>{}[]#%~|\"'".ToCharArray();
-            return chars;
+            return "&@:,$=+?; ^`<>{}[]#%~|\"'".ToCharArray();
         }
 
         public void Redo2AccessioningReportsFromAudit()
