@@ -411,7 +411,6 @@ namespace CysaFen.SyncSide
                 foreach( JObject jo in data )
                 {
                     var entity = jo.ToObject<T>();
-                    var key = entity.GetKey( repoType );
                     // Add throws if two records share a Key.
                     keys.Add( entity.Key, entity.GetKey( repoType ) );
                 }
@@ -979,7 +978,6 @@ namespace CysaFen.SyncSide
                 foreach( JObject jo in data )
                 {
                     var to = jo.ToObject<TestOrderInfo>();
-                    var key = to.Key;
                     Core.EntityUpdate( "TestOrder", to );
                 }
 
@@ -1575,7 +1573,6 @@ namespace CysaFen.SyncSide
             var filePath = Common.ClientId + "_KeySet.json";
             var removeCount = 0;
             var updatedOrderJournals = 0;
-            var usedContactsKeyList = new List<String>();
             var newKeySet = new Dictionary<string, string>( StringComparer.OrdinalIgnoreCase );
             var tmp = JSON.LoadFromFile<Dictionary<string, string>>( filePath );
             if( tmp != null )
@@ -2426,7 +2423,6 @@ namespace CysaFen.SyncSide
                 ResourceName = "Contact"
             };
             qf.Filters.Add( QueryFieldFilterInfo.IsNotNull( "Key" ) );
-            var mergedItemsCount = 0;
             while( true )
             {
                 var qr = Common.Core.Query( qf );
@@ -2442,7 +2438,6 @@ namespace CysaFen.SyncSide
                         c.InternalStatus = PortalStatus.Active;
                         c.UpsertKey(Common.ClientId, "" );
                         Common.Core.EntityUpdate( "Contact", c );
-                        mergedItemsCount++;
                     }
                 }
 
@@ -2465,7 +2460,6 @@ namespace CysaFen.SyncSide
                 ResourceName = "Contact"
             };
             qf.Filters.Add( QueryFieldFilterInfo.EqualsValue( "ContactType", "Reporting" ) );
-            var mergedItemsCount = 0;
             while( true )
             {
                 var qr = Common.Core.Query( qf );
@@ -2480,7 +2474,6 @@ namespace CysaFen.SyncSide
                     {
                         c.InternalStatus = PortalStatus.Active;
                         Common.Core.EntityUpdate( "Contact", c );
-                        mergedItemsCount++;
                     }
                     else
                     {
