@@ -2576,9 +2576,9 @@ namespace CysaFen.SyncSide
                     }
 
                     // Both minimums start at Int64.MaxValue, so a group with no usable key keeps
-                    // lowestK at that value and never matches a survivor below.
+                    // lowestClientKey at that value and never matches a survivor below.
                     long lowestNPI = Int64.MaxValue;
-                    long lowestK = Int64.MaxValue;
+                    long lowestClientKey = Int64.MaxValue;
                     foreach( var item2 in sortList )
                     {
                         if( item2.Key.StartsWith( "DRAFT" ) )
@@ -2588,15 +2588,15 @@ namespace CysaFen.SyncSide
                         // A client key of 0 or -1 marks a contact with no usable key, and it
                         // cannot become the survivor. Convert.ToInt64 throws on text that is not a
                         // number.
-                        var itemK = Convert.ToInt64(item2.GetKey(Common.ClientId));
+                        var clientKey = Convert.ToInt64(item2.GetKey(Common.ClientId));
                         var itemNpi = 0L;
                         Int64.TryParse( item2.Npi, out itemNpi );
-                        if( itemK == 0 )
+                        if( clientKey == 0 )
                             continue;
-                        if( itemK == -1 )
+                        if( clientKey == -1 )
                             continue;
-                        if( Convert.ToInt32( itemK ) < lowestK )
-                            lowestK = itemK;
+                        if( Convert.ToInt32( clientKey ) < lowestClientKey )
+                            lowestClientKey = clientKey;
                         // Contacts without a parseable NPI still count for the key minimum, but
                         // not for the NPI minimum.
                         if( itemNpi == 0 )
@@ -2606,9 +2606,9 @@ namespace CysaFen.SyncSide
                     }
                     foreach( var item2 in sortList )
                     {
-                        long iK;
-                        Int64.TryParse( item2.GetKey(Common.ClientId), out iK );
-                        if( iK != lowestK ) continue;
+                        long clientKey;
+                        Int64.TryParse( item2.GetKey(Common.ClientId), out clientKey );
+                        if( clientKey != lowestClientKey ) continue;
                         newGood = item2;
                         // The survivor's NPI is rewritten to the group's lowest NPI. For NPIs
                         // 1234567893 and 1111111111 across the group, the survivor gets
