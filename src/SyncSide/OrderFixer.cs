@@ -44,9 +44,9 @@ namespace CysaFen.SyncSide
         public void OrdersMessedUp()
         {
             var lines = new List<string>();
-            var badSubmitters1 = JSON.LoadFromFile<List<FacilityInfo>>( @"T:\Temp\_MD\SubmittersWithoutClientKeysButActive.json" );
-            var badSubmitters2 = JSON.LoadFromFile<List<FacilityInfo>>( @"T:\Temp\_MD\SubmittersWithoutClientKeysInactive.json" );
-            foreach( var item in badSubmitters1 )
+            var activeWithoutKey = JSON.LoadFromFile<List<FacilityInfo>>( @"T:\Temp\_MD\SubmittersWithoutClientKeysButActive.json" );
+            var inactiveWithoutKey = JSON.LoadFromFile<List<FacilityInfo>>( @"T:\Temp\_MD\SubmittersWithoutClientKeysInactive.json" );
+            foreach( var item in activeWithoutKey )
             {
                 var newLine = item.Key + " - " + item.Name;
                 lines.Add( newLine );
