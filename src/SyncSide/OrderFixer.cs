@@ -1125,12 +1125,11 @@ namespace CysaFen.SyncSide
                         {
                             if( item2.InternalStatus == PortalStatus.OFF_HOLD )
                                 continue;
-                            var candidate = item2;
-                            if( candidate == null )
+                            if( item2 == null )
                                 continue;
                             if( !gotGoodPat )
                             {
-                                newGood = candidate;
+                                newGood = item2;
                                 gotGoodPat = true;
                                 break;
                             }

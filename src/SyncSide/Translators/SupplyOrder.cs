@@ -203,9 +203,9 @@ namespace CysaFen.SyncSide.Translators
         /// </summary>
         public JObject UpdateCoreJournalItem(string clientUniqueKey, JObject coreItem)
         {
-            var cachedOrder = coreItem.ToObject<SupplyOrderInfo>();
+            var coreOrder = coreItem.ToObject<SupplyOrderInfo>();
             SynchronizionInfo.LogEvent("Running GetCoreModel with " + clientUniqueKey);
-            var supplyOrder = GetCoreModel(clientUniqueKey, cachedOrder);
+            var supplyOrder = GetCoreModel(clientUniqueKey, coreOrder);
             try
             {
                 if (supplyOrder == null)

@@ -137,8 +137,8 @@ namespace CysaFen.SyncSide.Translators
         /// </summary>
         public JObject UpdateCoreJournalItem(string uniqueKey, JObject coreItem)
         {
-            var cachedTest = coreItem.ToObject<TestInfo>();
-            var model = GetCoreModel(uniqueKey, cachedTest);
+            var coreTest = coreItem.ToObject<TestInfo>();
+            var model = GetCoreModel(uniqueKey, coreTest);
             if (model == null)
                 return null;
             var theJson = JObject.FromObject(model);
